@@ -66,7 +66,7 @@ namespace Torvarix.Crm.TapiInterface.Configurator
         /// <summary>
         /// Schreibt die aufgezeichneten Meldungen in den CRM TAPI Event-Log.
         /// </summary>
-        public static void WriteLogToCrm(IOrganizationService service, string message, string stackTrace, MemoryStream zipAnnotation, EventLogEntryType entryType)
+        public static void WriteLogToCrm(IOrganizationService service, string message, string stackTrace = "", MemoryStream zipAnnotation = null, EventLogEntryType entryType = EventLogEntryType.Information)
         {
             try
             {

@@ -1,8 +1,4 @@
-using Torvarix.Crm.TapiInterface.Configurator.BL;
-using Torvarix.Crm.TapiInterface.Configurator.config;
-using Torvarix.Crm.TapiInterface.Configurator.Extensions;
-using Torvarix.Crm.TapiInterface.Configurator.Models;
-using Torvarix.Crm.TapiInterface.Configurator.Plugin;
+using Plugin;
 using Microsoft.Crm.Sdk.Messages;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Messages;
