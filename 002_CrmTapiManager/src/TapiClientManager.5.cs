@@ -99,7 +99,7 @@ namespace CrmTapiManager
                             {
                                 // The licensing object is disposed when the check ends, including
                                 // when it throws.
-                                using (Torvarix.Licensing licens = new Torvarix.Licensing("<RSAKeyValue>RSA_KEY_PLACEHOLDER</RSAKeyValue>"))
+                                using (Torvarix.Crm.Licensing licens = new Torvarix.Crm.Licensing("<RSAKeyValue>RSA_KEY_PLACEHOLDER</RSAKeyValue>"))
                                 {
                                     // Demo mode with two lines is set before the key is read. Any
                                     // path that leaves early or fails below therefore ends in demo
@@ -107,7 +107,7 @@ namespace CrmTapiManager
                                     this.LizenzArt = LizenzType.Demoversion;
                                     this.LizenzDaten.Tapilines = 2;
                                     // Lesen des Keys
-                                    if (licens.CheckLicenceSignatureOnly(lizenzSchluessel, ref lizenzKeyDoc) == true)
+                                    if (licens.CheckLicenceSignatureOnly(lizenzSchluessel, out lizenzKeyDoc) == true)
                                     {
                                         this.WriteLog(EventLogEntryType.Information, "FetchConfiguration - Der Lizenzkey wurde gelesen.", 4);
                                         // Root nachfüllen
