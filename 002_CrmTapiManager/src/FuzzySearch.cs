@@ -5,7 +5,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
-using TapiClientManager;
+using static CrmTapiManager.TapiClientManager;
 
 namespace CrmTapiManager
 {

@@ -22,7 +22,6 @@ using System.ServiceModel.Security;
 using Microsoft.Xrm.Sdk.WebServiceClient;
 using System.Net.WebSockets;
 using Torvarix.SysTools;
-using Torvarix.Licensing;
 using System.IdentityModel.Tokens;
 using System.Security.Permissions;
 using System.Windows.Forms;

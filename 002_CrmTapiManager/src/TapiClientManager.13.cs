@@ -1,5 +1,4 @@
-using Torvarix.Licensing;
-using Torvarix.SysTools.SysLog;
+using Torvarix.SysTools;
 using Microsoft.Crm.Sdk.Messages;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Messages;

@@ -45,7 +45,6 @@ namespace CrmTapiManager
             public Socket ClientSocket => clientSocket;
         }
 
-        public delegate void FetchConfigurationHandler(object source, EventArgs e);
         public struct IncallFetchInfos
         {
             public string EntityName;
@@ -58,7 +57,6 @@ namespace CrmTapiManager
             public List<string> AvailablePhoneFields;
             public bool Statecode;
         }
-        public delegate void InitPhoneNumberTableFinishedHandler(object source, EventArgs e);
 
         public enum LizenzType
         {
@@ -71,25 +69,22 @@ namespace CrmTapiManager
             /// </summary>
             Vollversion
         }
-        public delegate void NewInitUserSocketHandler(object source, EventArgs e);
 
-        public delegate void StartTapiManagerHandler();
+        public static class StandardDatenSetType
+        {
+            public const int Standard = 1;
+            public const int Location = 2;
+        }
 
-        public delegate void StartTelephonnumberRefreshTimerHandler(object source, EventArgs e);
 
-        public delegate void StopTapiManagerHandler();
 
-        public delegate void StopTelephonnumberRefreshTimerHandler(object source, EventArgs e);
 
-        public delegate void TapiEntitiesAvailableHandler(object source, EventArgs e);
-        public delegate void TapiInterfaceEntityHandler(object source, EventArgs e);
         public struct TelephonNumberItems
         {
             public Guid Id;
             public int Typecode;
         }
 
-        public delegate void WriteLogHandler(object sender, WriteLogEventArgs eventArgs);
 
         /// <summary>
         /// Returns the user of the first client on the line, or Guid.Empty when the line is

@@ -1,8 +1,7 @@
-using Torvarix.SysTools.SysLog;
+using Torvarix.SysTools;
 using Microsoft.Crm.Sdk.Messages;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Query;
-using Microsoft.Xrm.Sdk.Wcf;
 using System;
 using System.Diagnostics;
 using System.Text;

@@ -33,8 +33,6 @@ using System.Web.Services;
 using System.Web.Services.Protocols;
 
 using Torvarix.SysTools;
-using Torvarix.Licensing;
-using Torvarix.Crm.Licensing;
 
 namespace CrmTapiManager
 {

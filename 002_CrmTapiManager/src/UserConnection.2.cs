@@ -1,6 +1,4 @@
-using CrmSchema;
-using CrmTapiManager.LocalData;
-using Torvarix.SysLog;
+using Torvarix.SysTools;
 using Microsoft.Crm.Sdk.Messages;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Messages;

@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
-using Torvarix.Licensing;
 using Torvarix.SysTools;
 
 namespace CrmTapiManager

@@ -332,7 +332,7 @@ namespace CRMTapiManagerService
                     tapiLog.Log(
                         EventLogEntryType.FailureAudit,
                         "LizenzTimer - Das Ablaufdatum " + _daten.LizenzDaten.ExpiryDate.ToString() + " ist überschritten - auf Demoversion mit 2 Lines zurücksetzen");
-                    _daten.LizenzArt = TapiClientManager.LizenzType.Demo;
+                    _daten.LizenzArt = TapiClientManager.LizenzType.Demoversion;
                     _daten.LizenzDaten.Tapilines = 2;
                     if (_daten.BackToDemo == true)
                     {

@@ -212,7 +212,7 @@ namespace CRMTapiManagerService
 
 				TapiAction tAction = new TapiAction(_eventLogLogging)
 				{
-					Type = TapiActionType.TapiActionTypeInitTest,
+					Type = TapiActionType.inittest,
 					DateTime = DateTime.Now.ToLocalTime().ToString("o")
 				};
 
@@ -349,7 +349,7 @@ namespace CRMTapiManagerService
 
 								try
 								{
-									if (tapiAction.Type == TapiActionType.TapiActionTypeInitTestBack)
+									if (tapiAction.Type == TapiActionType.inittestack)
 									{
 										WriteTestLog(EventLogEntryType.Information, "ServerTest - inittestack empfangen" + Environment.NewLine);
 										_tListenertest = DateTime.Now;
@@ -365,7 +365,7 @@ namespace CRMTapiManagerService
 									_tapiLog.Log(EventLogEntryType.Error, "ServerTest - Start Timer" + Environment.NewLine + exception.Message + "ExceptionType: " + exception.GetType().Name + Environment.NewLine);
 								}
 
-								if (tapiAction.Type == TapiActionType.TapiActionTypeListenerTestBack)
+								if (tapiAction.Type == TapiActionType.listenertestack)
 								{
 									WriteTestLog(EventLogEntryType.Information, "ServerTest - listenertestack empfangen" + Environment.NewLine);
 									_tListenertest = DateTime.Now;
@@ -451,7 +451,7 @@ namespace CRMTapiManagerService
 		{
 			TapiAction tAction = new TapiAction(_eventLogLogging)
 			{
-				Type = TapiActionType.TapiActionTypeListenerTest,
+				Type = TapiActionType.listenertest,
 				DateTime = DateTime.Now.ToLocalTime().ToString("o")
 			};
 
