@@ -162,7 +162,7 @@ namespace Microsoft.Xrm.Tooling.Connector
             return (string)filter.Attribute("type") == "or" ? list.Count == 0 || list.Contains(true) : !list.Contains(false);
         }
 
-        private static bool Condition(Row row, Entity record, XElement condition, Guid actor)
+        private bool Condition(Row row, Entity record, XElement condition, Guid actor)
         {
             string entityName = (string)condition.Attribute("entityname");
             if (entityName != null)
@@ -172,6 +172,7 @@ namespace Microsoft.Xrm.Tooling.Connector
             List<string> values = condition.Elements("value").Select(v => v.Value).ToList();
             if (condition.Attribute("value") != null)
                 values.Insert(0, (string)condition.Attribute("value"));
+            values = EntityNameValues(record, (string)condition.Attribute("attribute"), values);
             switch (op)
             {
                 case "null": return value == null;
@@ -194,7 +195,7 @@ namespace Microsoft.Xrm.Tooling.Connector
                 case "le": return Compare(value, values[0]) <= 0;
                 case "like":
                 case "not-like":
-                    string pattern = "^" + Regex.Escape(values[0]).Replace("%", ".*").Replace("_", ".") + "$";
+                    string pattern = "^" + Regex.Replace(values[0], @"\[(.)\]|%|_|[^\[%_]+", m => m.Groups[1].Success ? Regex.Escape(m.Groups[1].Value) : m.Value == "%" ? ".*" : m.Value == "_" ? "." : Regex.Escape(m.Value)) + "$";
                     return Regex.IsMatch(value.ToString(), pattern, RegexOptions.IgnoreCase | RegexOptions.Singleline) == (op == "like");
                 case "begins-with": return value.ToString().StartsWith(values[0], StringComparison.OrdinalIgnoreCase);
                 case "ends-with": return value.ToString().EndsWith(values[0], StringComparison.OrdinalIgnoreCase);

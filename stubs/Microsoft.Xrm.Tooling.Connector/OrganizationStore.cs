@@ -352,8 +352,14 @@ namespace Microsoft.Xrm.Tooling.Connector
                     response.Results["Version"] = Version;
                     break;
                 case "RetrieveEntity":
-                    response = new RetrieveEntityResponse();
-                    response.Results["EntityMetadata"] = Access(false, () => Metadata(Definition((string)request["LogicalName"])));
+                case "RetrieveAllEntities":
+                case "ExportSolution":
+                case "AddSolutionComponent":
+                case "RemoveSolutionComponent":
+                case "PublishXml":
+                case "PublishAllXml":
+                case "RetrieveDependentComponents":
+                    response = ExecuteConfigurator(request);
                     break;
                 case "Create":
                     response = new CreateResponse();
