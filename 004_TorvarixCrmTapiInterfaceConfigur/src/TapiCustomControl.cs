@@ -691,7 +691,7 @@ namespace Torvarix.Crm.TapiInterface.Configurator
                 sb.AppendLine("LogicalName: " + logicalName);
                 string objectTypeCode = GetObjectTypeCode(context, logicalName);
 
-                Dictionary<Guid, FormInfo> forms = GetTapiForms(context, objectTypeCode);
+                Dictionary<Guid, FormInfo> forms = GetTapiForms(context, objectTypeCode) ?? new Dictionary<Guid, FormInfo>();
 
                 string entityName = string.Empty;
                 // The library template is fetched once per entity and reused for each of its
@@ -812,7 +812,7 @@ namespace Torvarix.Crm.TapiInterface.Configurator
         {
             StringBuilder sb = new StringBuilder();
 
-            Dictionary<Guid, FormInfo> forms = GetPhonecallForms(context);
+            Dictionary<Guid, FormInfo> forms = GetPhonecallForms(context) ?? new Dictionary<Guid, FormInfo>();
 
             string entityName = string.Empty;
             // The fixed entity name "phonecall" selects the script set for the outgoing phone call

@@ -503,11 +503,9 @@ namespace Torvarix.Crm.TapiInterface.Configurator
                 }
             }
 
-            // The remove path logs with the add tag and text, so these event log entries look like
-            // the add method's end.
             ConfigLog.EventlogWrite(
-                "ADDCLIENTFEATURE",
-                "AddClientFeature - Ende",
+                "REMOVECLIENTFEATURE",
+                "RemoveClientFeature - Ende",
                 EventLogEntryType.Information);
 
             return "An update is not required";

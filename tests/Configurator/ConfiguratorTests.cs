@@ -120,14 +120,15 @@ namespace Tests.Configurator
                 Assert.DoesNotContain("TapiIncallCommand", ids);
             }
 
-            Assert.Equal("<importexportxml><entities><entity>contact</entity><entity>account</entity><entity>phonecall</entity><entity>activitypointer</entity></entities></importexportxml>",
-                Send("<x method='UPDATETAPIENTITIESFINISH'><entitylist><entity metaDataId='" + account + "' /></entitylist></x>"));
+            // systemuser has no main form here; that must not keep the account form from its scripts.
+            Assert.Equal("<importexportxml><entities><entity>contact</entity><entity>systemuser</entity><entity>account</entity><entity>phonecall</entity><entity>activitypointer</entity></entities></importexportxml>",
+                Send("<x method='UPDATETAPIENTITIESFINISH'><entitylist><entity metaDataId='" + MetaId("systemuser") + "' /><entity metaDataId='" + account + "' /></entitylist></x>"));
             Assert.Contains("account.Handler.donau_tapi_form_onload", Form("account"));
             Assert.Contains("phonecall.Library.donau_tapi_phonecallform", Form("phonecall"));
             Assert.DoesNotContain("donau_/tapi/Form.js", Form("contact"));
             Assert.DoesNotContain("contact", Config("IncallPhoneFields"));
             Assert.Equal(string.Empty, Send("<x method='PUPBLISHTAPIENTITIES' />"));
-            Assert.Equal(account, (string)XElement.Parse(Send("<x method='GETTAPIENTITIES' />")).Elements().Single().Attribute("metaDataId"));
+            Assert.Equal(new[] { account }, XElement.Parse(Send("<x method='GETTAPIENTITIES' />")).Elements().Select(e => (string)e.Attribute("metaDataId")));
         }
 
         [Fact]
