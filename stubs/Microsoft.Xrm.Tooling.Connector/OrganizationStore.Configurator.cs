@@ -53,7 +53,7 @@ namespace Microsoft.Xrm.Tooling.Connector
                     return new PublishXmlResponse();
                 case "PublishAllXml":
                     return new PublishAllXmlResponse();
-                default:
+                default: // RetrieveDependentComponents
                     var dependents = new RetrieveDependentComponentsResponse();
                     dependents.Results["EntityCollection"] = Access(false, () => DependentComponents((Guid)request["ObjectId"], (int)request["ComponentType"]));
                     return dependents;
