@@ -175,16 +175,17 @@ namespace Tests.Configurator
         [Fact]
         public void Trace_WrittenToTheCrmOnlyWhenWriteConfigLogIsSet()
         {
+            // Without the switch, CLEANUP creates it switched off and nothing is written.
+            Send("<x method='CLEANUP' />");
+            Entity writeConfigLog = Records("donau_configuration").Single(c => c.GetAttributeValue<string>("donau_name") == "WriteConfigLog");
+            Assert.False(writeConfigLog.GetAttributeValue<bool>("donau_value_bit"));
+            Assert.Empty(Records("donau_eventlog"));
+
+            Client().Update(new Entity("donau_configuration", writeConfigLog.Id) { ["donau_value_bit"] = true });
             Send("<x method='TEST' />");
             Entity eventlog = Records("donau_eventlog").Single();
             Assert.Equal("EventLog - CRM TAPI Schnittstelle - Konfiguration: TEST", eventlog.GetAttributeValue<string>("donau_name"));
             Assert.Contains("Successful", eventlog.GetAttributeValue<string>("donau_trace_str"));
-
-            // Without the switch, CLEANUP creates it switched off and nothing is written.
-            Client().Delete("donau_configuration", Records("donau_configuration").Single(c => c.GetAttributeValue<string>("donau_name") == "WriteConfigLog").Id);
-            Send("<x method='CLEANUP' />");
-            Assert.False(Records("donau_configuration").Single(c => c.GetAttributeValue<string>("donau_name") == "WriteConfigLog").GetAttributeValue<bool>("donau_value_bit"));
-            Assert.Single(Records("donau_eventlog"));
         }
 
         [Fact]
