@@ -48,13 +48,15 @@ namespace CRMTapiInterface.Tests.Manager
         public void StartCreatesConfigurationRecordsBuildsIndexAndRunsAsDemo()
         {
             string file = CopyOrganisation();
+            Func<string, IEnumerable<XElement>> records = name => XElement.Load(file).Elements("entity")
+                .Single(e => (string)e.Attribute("name") == name).Elements("record");
+            List<string> shipped = records("donau_configuration").Select(r => (string)r.Element("donau_name")).ToList();
             TapiClientManager daten = Start(file);
             daten.FetchEntities(out bool fetchError, false, "release", 1033);
 
-            XElement org = XElement.Load(file);
-            Func<string, IEnumerable<XElement>> records = name => org.Elements("entity").Single(e => (string)e.Attribute("name") == name).Elements("record");
-            Assert.Equal(new[] { "IncallPhoneFields", "LicenceKey", "OutcallPhoneFields", "PhonecallTime" },
-                records("donau_configuration").Select(r => (string)r.Element("donau_name")).OrderBy(n => n));
+            Assert.Equal(new[] { "LicenceKey", "OutcallPhoneFields", "PhonecallTime" },
+                records("donau_configuration").Select(r => (string)r.Element("donau_name")).Except(shipped).OrderBy(n => n));
+            Assert.Equal(shipped.Count + 3, records("donau_configuration").Count());
             Assert.Equal(new[] { "1", "2" }, records("donau_tapiinterface").Select(r => (string)r.Element("donau_configtype")).OrderBy(n => n));
             Assert.Equal("4511", (string)records("donau_tapiinterface").Single(r => (string)r.Element("donau_configtype") == "1").Element("donau_inport"));
 
