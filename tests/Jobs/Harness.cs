@@ -1,0 +1,128 @@
+using System;
+using System.Collections.Concurrent;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Xml.Linq;
+using CrmTapiManager;
+using Microsoft.Xrm.Sdk;
+using Microsoft.Xrm.Sdk.Query;
+using Microsoft.Xrm.Tooling.Connector;
+using CRMTapiInterface.Tests.Manager;
+
+namespace CRMTapiInterface.Tests.Jobs
+{
+    /// <summary>
+    /// The manager as 003 joins it (TapiClientManager started on a copy of the organisation, ManagerUsers listening),
+    /// on a free loopback port; the organisation gets one user line record per (user, line).
+    /// </summary>
+    internal sealed class Manager : IDisposable
+    {
+        public static readonly Guid Anna = new Guid("a1e5b7c2-0d4f-4e21-8b3a-6c9d1f2e3a41");
+        public static readonly Guid Ben = new Guid("b2f6c8d3-1e5a-4f32-9c4b-7d0e2a3f4b52");
+        public readonly string File = ManagerStartTests.CopyOrganisation();
+        public readonly CrmServiceClient Crm;
+        public readonly TapiClientManager Daten;
+        public readonly ManagerUsers Users;
+        public readonly int Port = FreePort();
+
+        public Manager(params (Guid user, string line)[] lines)
+        {
+            Crm = new CrmServiceClient(ManagerStartTests.ConnectionString(File));
+            Daten = ManagerStartTests.Start(File);
+            Guid standard = Crm.RetrieveMultiple(new FetchExpression("<fetch><entity name='donau_tapiinterface'><filter><condition attribute='donau_configtype' operator='eq' value='1' /></filter></entity></fetch>")).Entities[0].Id;
+            Crm.Update(new Entity("donau_tapiinterface", standard)
+            {
+                ["donau_countrycode"] = 49, ["donau_areacode"] = "30", ["donau_internationalprefix"] = "0", ["donau_nationalprefix"] = "0",
+            });
+            foreach (var (user, line) in lines)
+                Crm.Create(new Entity("donau_tapiinterface")
+                {
+                    ["donau_name"] = line, ["donau_tapiline"] = line, ["donau_configtype"] = new OptionSetValue(4),
+                    ["donau_benutzerid"] = new EntityReference("systemuser", user), ["donau_parentid"] = new EntityReference("donau_tapiinterface", standard),
+                });
+            Daten.ManagerVersionObj = new Version(8, 1, 0, 0);
+            Daten.FetchTapiInterface(true, Guid.Empty, false, out _, out _, out _, out _);
+            Daten.FetchEntities(out _, false, "release", 1033);
+            Users = new ManagerUsers(Daten, new object());
+            new Thread(Users.Start) { IsBackground = true }.Start(new IPEndPoint(IPAddress.Loopback, Port));
+        }
+
+        public static int FreePort()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
+        public Peer Connect() => new Peer(Port);
+
+        /// <summary>The records of an entity in the organisation file.</summary>
+        public XElement[] Records(string entity) => XElement.Load(File).Elements("entity")
+            .Single(e => (string)e.Attribute("name") == entity).Elements("record").ToArray();
+
+        public void Dispose() => Users.Close();
+    }
+
+    /// <summary>A peer on the user port speaking the manager's framing: 2-byte big-endian length + UTF-8 XML.</summary>
+    internal sealed class Peer : IDisposable
+    {
+        private readonly TcpClient _client;
+        private readonly BlockingCollection<XElement> _received = new BlockingCollection<XElement>();
+
+        public Peer(int port)
+        {
+            for (int i = 0; ; i++)
+                try { _client = new TcpClient("127.0.0.1", port); break; }
+                catch (SocketException) when (i < 50) { Thread.Sleep(100); }
+            new Thread(Read) { IsBackground = true }.Start();
+        }
+
+        private void Read()
+        {
+            try
+            {
+                NetworkStream s = _client.GetStream();
+                while (true)
+                {
+                    byte[] head = Exactly(s, 2);
+                    _received.Add(XElement.Parse(Encoding.UTF8.GetString(Exactly(s, head[0] << 8 | head[1]))));
+                }
+            }
+            catch (Exception) { _received.CompleteAdding(); }
+        }
+
+        private static byte[] Exactly(NetworkStream s, int n)
+        {
+            var b = new byte[n];
+            for (int got = 0, r; got < n; got += r)
+                if ((r = s.Read(b, got, n - got)) == 0)
+                    throw new SocketException();
+            return b;
+        }
+
+        /// <summary>Sends &lt;tapiaction name="..."&gt; with the given child elements.</summary>
+        public void Send(string name, params (string element, object value)[] content)
+        {
+            byte[] body = Encoding.UTF8.GetBytes(new XElement("tapiaction", new XAttribute("name", name),
+                content.Select(c => new XElement(c.element, c.value))).ToString());
+            _client.GetStream().Write(new[] { (byte)(body.Length >> 8), (byte)body.Length }.Concat(body).ToArray(), 0, body.Length + 2);
+        }
+
+        /// <summary>The next message of that name within 5 s (others are skipped), else null.</summary>
+        public XElement Next(string name, int ms = 5000)
+        {
+            DateTime end = DateTime.Now.AddMilliseconds(ms);
+            while (_received.TryTake(out XElement m, Math.Max(0, (int)(end - DateTime.Now).TotalMilliseconds)))
+                if ((string)m.Attribute("name") == name)
+                    return m;
+            return null;
+        }
+
+        public void Dispose() => _client.Close();
+    }
+}

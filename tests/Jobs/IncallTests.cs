@@ -1,0 +1,69 @@
+using System.Linq;
+using Xunit;
+
+namespace CRMTapiInterface.Tests.Jobs
+{
+    public class IncallTests
+    {
+        internal static Peer Register(Manager manager, params string[] lines)
+        {
+            Peer connector = manager.Connect();
+            connector.Send("initconnector", ("host", "tapihost"), ("version", "8.1.0.0"));
+            Assert.NotNull(connector.Next("connectorack"));
+            foreach (string line in lines)
+            {
+                connector.Send("addline", ("line", line), ("callerNumber", line.Split(' ')[1]));
+                Assert.NotNull(connector.Next("addlineack"));
+            }
+            return connector;
+        }
+
+        internal static Peer Client(Manager manager, System.Guid user, string line, string reply = "ready")
+        {
+            Peer client = manager.Connect();
+            client.Send("initincall", ("userid", user), ("organisation", "torvarixdemo"), ("line", line),
+                ("incallVersion", "8.1.0.0"), ("incallClient", "form"));
+            Assert.NotNull(client.Next("ack"));
+            Assert.NotNull(client.Next(reply));
+            return client;
+        }
+
+        [Fact]
+        public void IncallClientRegistersAndTestsItsLine()
+        {
+            using (var manager = new Manager((Manager.Anna, "Line 201"), (Manager.Ben, "Line 202")))
+            using (Register(manager, "Line 201"))
+            using (Peer client = Client(manager, Manager.Anna, "Line 201"))
+            using (Peer other = manager.Connect())
+            {
+                client.Send("incalltest", ("userid", Manager.Anna), ("line", "Line 201"), ("incallVersion", "8.1.0.0"));
+                Assert.NotNull(client.Next("incalltestack"));
+                other.Send("initincall", ("userid", Manager.Ben), ("organisation", "torvarixdemo"), ("line", "Line 202"),
+                    ("incallVersion", "8.1.0.0"), ("incallClient", "form"));
+                Assert.Contains("Line 202", (string)other.Next("tapilineerror").Element("ackmsg"));
+            }
+        }
+    
+        [Fact]
+        public void IncomingCallPopsUpTheFoundRecordAndIsRecorded()
+        {
+            using (var manager = new Manager((Manager.Anna, "Line 201")))
+            using (Peer connector = Register(manager, "Line 201"))
+            using (Peer client = Client(manager, Manager.Anna, "Line 201"))
+            {
+                connector.Send("incall", ("line", "Line 201"), ("callerNumber", "+49891234567"), ("calledNumber", "201"), ("callIdentity", "c1"));
+                var popup = client.Next("incall");
+                Assert.Equal("Müller Maschinenbau GmbH", (string)popup.Element("founds").Element("found").Element("name"));
+                client.Send("incallphonecall", ("userid", Manager.Anna), ("line", "Line 201"), ("callIdentity", "c1"));
+                Assert.NotNull(client.Next("incallphonecallack"));
+                connector.Send("connected", ("line", "Line 201"), ("callerNumber", "+49891234567"), ("calledNumber", "201"), ("callIdentity", "c1"));
+                Assert.NotNull(client.Next("connected"));
+                connector.Send("disconnected", ("line", "Line 201"), ("callerNumber", "+49891234567"), ("calledNumber", "201"), ("callIdentity", "c1"));
+                System.Threading.Thread.Sleep(1500);
+                var record = manager.Records("donau_tapiprotocol").Single();
+                Assert.NotNull(record.Element("donau_connecting"));
+                Assert.NotNull(record.Element("donau_disconnecting"));
+            }
+        }
+    }
+}
