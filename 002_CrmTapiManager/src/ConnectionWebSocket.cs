@@ -1958,13 +1958,13 @@ namespace CrmTapiManager
                         string clientConnect = "nicht verbunden";
                         if (this.Daten.TapiLines[line].Clients != null && this.Daten.TapiLines[line].Clients.Count > 0)
                         {
-                            if (this.Daten.TapiLines[line].Clients[0].incallWebSocket != null && this.Daten.TapiLines[line].Clients[0].incallWebSocket.State == WebSocketState.Open)
+                            if (this.Daten.TapiLines[line].Clients[k].incallWebSocket != null && this.Daten.TapiLines[line].Clients[k].incallWebSocket.State == WebSocketState.Open)
                                 clientConnect = "CRM TAPI Web-Client";
-                            else if (this.Daten.TapiLines[line].Clients[0].incallSocket != null && this.Daten.TapiLines[line].Clients[0].incallSocket.Connected)
+                            else if (this.Daten.TapiLines[line].Clients[k].incallSocket != null && this.Daten.TapiLines[line].Clients[k].incallSocket.Connected)
                             {
-                                if (this.Daten.TapiLines[line].Clients[0].incallClient == "outlook")
+                                if (this.Daten.TapiLines[line].Clients[k].incallClient == "outlook")
                                     clientConnect = "CRM TAPI Outlook";
-                                else if (this.Daten.TapiLines[line].Clients[0].incallClient == "form")
+                                else if (this.Daten.TapiLines[line].Clients[k].incallClient == "form")
                                     clientConnect = "CRM TAPI Notifier";
                             }
                         }

@@ -377,9 +377,7 @@ namespace CrmTapiManager
 			}
 			if (string.IsNullOrEmpty(Organisation) == false)
 			{
-				// Written as organization, while Init reads organisation. A message produced here
-				// and read back through Init loses this value.
-				xmlwriter.WriteStartElement("organization");
+				xmlwriter.WriteStartElement("organisation");
 				xmlwriter.WriteString(Organisation);
 				xmlwriter.WriteEndElement();
 			}

@@ -160,8 +160,7 @@ namespace CrmTapiManager
 
         /// <summary>
         /// Every message goes to the system log, the diagnostics socket and the WriteLogEvent
-        /// subscribers, whatever its type. This overload uses DiagnoseWebSocket, while the others
-        /// use DiagnoseSocket.
+        /// subscribers, whatever its type.
         /// </summary>
         private void WriteLog(EventLogEntryType type, string msg)
         {
@@ -196,7 +195,7 @@ namespace CrmTapiManager
                     else
                     {
                         _tapiLog.Log(type, msg + Environment.NewLine, eventID, level);
-                        SetDiagnoseMessage(DiagnoseSocket, msg, "general");
+                        SetDiagnoseMessage(DiagnoseWebSocket, msg, "general");
                         WriteLogEventTrigger(msg, string.Empty, "general");
                     }
                 }
@@ -219,7 +218,7 @@ namespace CrmTapiManager
                     else
                     {
                         _tapiLog.Log(type, msg + Environment.NewLine, 0, level);
-                        SetDiagnoseMessage(DiagnoseSocket, msg, "general");
+                        SetDiagnoseMessage(DiagnoseWebSocket, msg, "general");
                         WriteLogEventTrigger(msg, string.Empty, "general");
                     }
                 }
@@ -233,7 +232,7 @@ namespace CrmTapiManager
         {
             if (!string.IsNullOrEmpty(msg))
             {
-                SetDiagnoseMessage(DiagnoseSocket, msg, "general");
+                SetDiagnoseMessage(DiagnoseWebSocket, msg, "general");
             }
         }
         public void WriteDiagnoseTestMessage(int len)
@@ -241,7 +240,7 @@ namespace CrmTapiManager
             string diagnoseMsg = SetTestDiagnoseMessage(len);
             if (!string.IsNullOrEmpty(diagnoseMsg))
             {
-                SetDiagnoseMessage(DiagnoseSocket, diagnoseMsg, "general");
+                SetDiagnoseMessage(DiagnoseWebSocket, diagnoseMsg, "general");
             }
         }
 

@@ -385,7 +385,6 @@ namespace CrmTapiManager
 							}
 							logIncall.AppendLine("ProcessConnectorIncall - konvertierte Nummer: " + protNumber);
 
-							if (protocol)
 							{
 								try
 								{
@@ -429,7 +428,7 @@ namespace CrmTapiManager
 
 										// A protocol is only created when the caller is not on the
 										// line's no-protocol list.
-										if (_userServer.Daten.GetNoProtocol(userClient.telefondaten.noprotocol, tapiActionObj.CallerNumber, tapiActionObj.CurrLinename) == false)
+										if (protocol && _userServer.Daten.GetNoProtocol(userClient.telefondaten.noprotocol, tapiActionObj.CallerNumber, tapiActionObj.CurrLinename) == false)
 										{
 											try
 											{

@@ -157,7 +157,7 @@ namespace CrmTapiManager {
                                         updateProtokollLoggingText.AppendLine("CallIdentity: " + currentCheckedCall.tapiCallKey);
                                         updateProtokollLoggingText.AppendLine("Tapiline: " + tapiActionObj.CurrLinename);
                                         updateProtokollLoggingText.AppendLine("Tapiline von Call: " + currentCheckedCall.TapiAction.CurrLinename);
-                                        if (currentTapiCall.TapiAction != null) {
+                                        if (currentCheckedCall.TapiAction != null) {
                                             if (!string.IsNullOrEmpty(currentCheckedCall.TapiAction.CallerNumber)) {
                                                 updateProtokollLoggingText.AppendLine("CallerNumber: " + currentCheckedCall.TapiAction.CallerNumber);
                                             }

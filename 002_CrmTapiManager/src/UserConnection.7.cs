@@ -596,7 +596,7 @@ namespace CrmTapiManager
                                             ClientKey clientKey = lineinfo.Clients[j];
                                             clientKey.incallSocket = handler;
                                             lineinfo.Clients[j] = clientKey;
-                                            _userServer.Daten.UpdateLineTapiInterface(Linename, lineinfo, @"ProcessIncallTestExt - IncallSocket gespeichert");
+                                            _userServer.Daten.UpdateLineTapiInterface(linename, lineinfo, @"ProcessIncallTestExt - IncallSocket gespeichert");
                                         }
                                     }
                                 }
