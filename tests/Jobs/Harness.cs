@@ -22,21 +22,29 @@ namespace CRMTapiInterface.Tests.Jobs
     {
         public static readonly Guid Anna = new Guid("a1e5b7c2-0d4f-4e21-8b3a-6c9d1f2e3a41");
         public static readonly Guid Ben = new Guid("b2f6c8d3-1e5a-4f32-9c4b-7d0e2a3f4b52");
+        public static readonly Guid Carla = new Guid("c3a7d9e4-0000-4c7e-9a61-0d3f2e7b8c10");
         public readonly string File = ManagerStartTests.CopyOrganisation();
         public readonly CrmServiceClient Crm;
         public readonly TapiClientManager Daten;
         public readonly ManagerUsers Users;
         public readonly int Port = FreePort();
 
-        public Manager(params (Guid user, string line)[] lines)
+        public Manager(params (Guid user, string line)[] lines) : this(null, lines) { }
+
+        /// <summary>settings: further line settings on the standard record (the parent of every user line).</summary>
+        public Manager(Entity settings, params (Guid user, string line)[] lines)
         {
             Crm = new CrmServiceClient(ManagerStartTests.ConnectionString(File));
             Daten = ManagerStartTests.Start(File);
             Guid standard = Crm.RetrieveMultiple(new FetchExpression("<fetch><entity name='donau_tapiinterface'><filter><condition attribute='donau_configtype' operator='eq' value='1' /></filter></entity></fetch>")).Entities[0].Id;
-            Crm.Update(new Entity("donau_tapiinterface", standard)
+            var standardRecord = new Entity("donau_tapiinterface", standard)
             {
                 ["donau_countrycode"] = 49, ["donau_areacode"] = "30", ["donau_internationalprefix"] = "0", ["donau_nationalprefix"] = "0",
-            });
+            };
+            foreach (var a in settings?.Attributes ?? new AttributeCollection())
+                standardRecord[a.Key] = a.Value;
+            Crm.Update(standardRecord);
+            Crm.Create(new Entity("systemuser", Carla) { ["fullname"] = "Carla Clausen", ["domainname"] = "carla@torvarix.local", ["isdisabled"] = false });
             foreach (var (user, line) in lines)
                 Crm.Create(new Entity("donau_tapiinterface")
                 {
@@ -73,6 +81,9 @@ namespace CRMTapiInterface.Tests.Jobs
     {
         private readonly TcpClient _client;
         private readonly BlockingCollection<XElement> _received = new BlockingCollection<XElement>();
+        public XElement Reply;
+        /// <summary>The names of the messages taken so far.</summary>
+        public readonly System.Collections.Generic.List<string> Seen = new System.Collections.Generic.List<string>();
 
         public Peer(int port)
         {
@@ -118,8 +129,11 @@ namespace CRMTapiInterface.Tests.Jobs
         {
             DateTime end = DateTime.Now.AddMilliseconds(ms);
             while (_received.TryTake(out XElement m, Math.Max(0, (int)(end - DateTime.Now).TotalMilliseconds)))
+            {
+                Seen.Add((string)m.Attribute("name"));
                 if ((string)m.Attribute("name") == name)
                     return m;
+            }
             return null;
         }
 

@@ -18,13 +18,14 @@ namespace CRMTapiInterface.Tests.Jobs
             return connector;
         }
 
+        /// <summary>A desktop client (CrmTapiNotifier) that sent initincall and got ack and the given reply.</summary>
         internal static Peer Client(Manager manager, System.Guid user, string line, string reply = "ready")
         {
             Peer client = manager.Connect();
             client.Send("initincall", ("userid", user), ("organisation", "torvarixdemo"), ("line", line),
                 ("incallVersion", "8.1.0.0"), ("incallClient", "form"));
-            Assert.NotNull(client.Next("ack"));
-            Assert.NotNull(client.Next(reply));
+            client.Reply = client.Next(reply);
+            Assert.NotNull(client.Reply);
             return client;
         }
 
@@ -34,13 +35,12 @@ namespace CRMTapiInterface.Tests.Jobs
             using (var manager = new Manager((Manager.Anna, "Line 201"), (Manager.Ben, "Line 202")))
             using (Register(manager, "Line 201"))
             using (Peer client = Client(manager, Manager.Anna, "Line 201"))
-            using (Peer other = manager.Connect())
+            using (Peer other = Client(manager, Manager.Ben, "Line 202", "tapilineerror"))
             {
+                Assert.Equal(new[] { "ack", "ready" }, client.Seen);
                 client.Send("incalltest", ("userid", Manager.Anna), ("line", "Line 201"), ("incallVersion", "8.1.0.0"));
                 Assert.NotNull(client.Next("incalltestack"));
-                other.Send("initincall", ("userid", Manager.Ben), ("organisation", "torvarixdemo"), ("line", "Line 202"),
-                    ("incallVersion", "8.1.0.0"), ("incallClient", "form"));
-                Assert.Contains("Line 202", (string)other.Next("tapilineerror").Element("ackmsg"));
+                Assert.Contains("Line 202 wurde vom TapiConnector nicht angemeldet", (string)other.Reply.Element("ackmsg"));
             }
         }
     
