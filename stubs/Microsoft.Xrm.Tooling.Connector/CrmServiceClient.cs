@@ -24,7 +24,7 @@ namespace Microsoft.Xrm.Tooling.Connector
         InvalidConnection = -1,
     }
 
-    public class CrmServiceClient : IOrganizationService, IDisposable
+    public class CrmServiceClient : IOrganizationService
     {
         private readonly OrganizationStore _store;
         private readonly Guid _connectedUserId;
@@ -92,9 +92,5 @@ namespace Microsoft.Xrm.Tooling.Connector
 
         public void Disassociate(string entityName, Guid entityId, Relationship relationship, EntityReferenceCollection relatedEntities)
             => throw OrganizationStore.NotSupported("Disassociate");
-
-        public void Dispose()
-        {
-        }
     }
 }

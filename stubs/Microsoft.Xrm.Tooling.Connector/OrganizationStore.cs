@@ -153,8 +153,7 @@ namespace Microsoft.Xrm.Tooling.Connector
             }
             string temp = _path + ".tmp";
             new XDocument(root).Save(temp);
-            File.Copy(temp, _path, true);
-            File.Delete(temp);
+            File.Replace(temp, _path, null);
             _loaded = File.GetLastWriteTimeUtc(_path);
         }
 
