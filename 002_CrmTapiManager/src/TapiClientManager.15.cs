@@ -76,15 +76,11 @@ namespace CrmTapiManager
             public const int Location = 2;
         }
 
-
-
-
         public struct TelephonNumberItems
         {
             public Guid Id;
             public int Typecode;
         }
-
 
         /// <summary>
         /// Returns the user of the first client on the line, or Guid.Empty when the line is
