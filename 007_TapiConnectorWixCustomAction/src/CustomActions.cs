@@ -137,7 +137,7 @@ namespace TapiConnectorWixCustomAction
                 {
                     sl.Log(EventLogEntryType.Information, "CustomActionEncryptUCCXPw - Das UCCX Passwort soll verschlüsselt werden.", 0, 0);
 
-                    string encryptPassword = Encrypt<AesCng>(value: uccxPassword, password: "passwort", salt: "salt");
+                    string encryptPassword = Encrypt<AesManaged>(value: uccxPassword, password: "passwort", salt: "salt");
 
                     if (!String.IsNullOrEmpty(encryptPassword))
                     {
@@ -189,7 +189,7 @@ namespace TapiConnectorWixCustomAction
             {
                 if (!String.IsNullOrEmpty(session["UCCXPASSWORD_E"]))
                 {
-                    session["UCCXPASSWORD"] = Decrypt<AesCng>(text: session["UCCXPASSWORD_E"], password: "passwort", salt: "salt");
+                    session["UCCXPASSWORD"] = Decrypt<AesManaged>(text: session["UCCXPASSWORD_E"], password: "passwort", salt: "salt");
                     sl.Log(EventLogEntryType.Information, "CustomActionDecryptUCCXPw - UCCX Passwort entschlüsselt", 0, 0);
                 }
                 else
