@@ -805,7 +805,7 @@ namespace WixCustomAction
                             string lasterrordetails = ((Microsoft.Xrm.Tooling.Connector.CrmServiceClient)serviceProxy).LastCrmError;
                             string lasterror = lasterrordetails.Split(Environment.NewLine.ToCharArray())[0];
 
-                            session["CRM_SERVICE_VALID"] = session["CRM_SERVICE_VALID"] + Environment.NewLine +
+                            session["CRM_SERVICE_VALID"] =
                                                            "LastCrmError: " + lasterror;
                             if(lcid == 1031)
                             {
@@ -1355,12 +1355,12 @@ namespace WixCustomAction
                 {
                     if(lcid == 1031)
                     {
-                        session["SERVICE_USER_VALID"] = session["SERVICE_USER_VALID"] + "Der Dienst wird mit dem Benutzer '" + userName + "' installiert."
+                        session["SERVICE_USER_VALID"] = session["SERVICE_USER_VALID"] + "Der Dienst wird mit dem Benutzer '" + session["SERVICEACCOUNT"] + "' installiert."
                                                         + Environment.NewLine;
                     }
                     else
                     {
-                        session["SERVICE_USER_VALID"] = session["SERVICE_USER_VALID"] + "The service is installed with the user '" + userName + "'."
+                        session["SERVICE_USER_VALID"] = session["SERVICE_USER_VALID"] + "The service is installed with the user '" + session["SERVICEACCOUNT"] + "'."
                                                       + Environment.NewLine;
                     }
                     session["SERVICE_USER_VALID_ICO"] = "Icon_Green";
@@ -1953,7 +1953,7 @@ namespace WixCustomAction
                 if (lcid == 1031)
                 {
                     session["SERVICE_USER_VALID"] = session["SERVICE_USER_VALID"] + "Der WebSocket-Port " + portwebsocket
-                                                    + " + ist nicht verfügbar." + Environment.NewLine
+                                                    + " ist nicht verfügbar." + Environment.NewLine
                                                     + ex.Message + Environment.NewLine
                                                     + "ExceptionType: " + ex.GetType().Name + Environment.NewLine;
                 }
