@@ -17,7 +17,17 @@ namespace CRMTapiInterface.Tests.Installer
         // The actions answer in German where the installed UI language is German, else in English.
         private static string T(string english, string german) => CultureInfo.InstalledUICulture.LCID == 1031 ? german : english;
 
-        private static string Organisation()
+        private static Session Form(params string[] properties)
+        {
+            var session = new Session();
+            session["SERVICEACCOUNT"] = @"TORVARIX\svc-tapi";
+            foreach (var property in properties)
+                session[property.Substring(0, property.IndexOf('='))] = property.Substring(property.IndexOf('=') + 1);
+            return session;
+        }
+
+        // Runs CheckServiceUrl with a connection string to a small stand-in organisation, logged in as the user given.
+        private static Session CheckConnectionString(string user)
         {
             string path = Path.Combine(Path.GetTempPath(), "organisation-" + Guid.NewGuid().ToString("N") + ".xml");
             File.WriteAllText(path,
@@ -30,16 +40,17 @@ namespace CRMTapiInterface.Tests.Installer
                 "<entity name='donau_tapiinterface' typecode='10001' primaryid='donau_tapiinterfaceid' primaryname='donau_name'>" +
                 "<attribute name='donau_name' type='String' /><attribute name='donau_configtype' type='Picklist' /></entity>" +
                 "</organisation>");
-            return path;
-        }
-
-        private static Session Form(params string[] properties)
-        {
-            var session = new Session();
-            session["SERVICEACCOUNT"] = @"TORVARIX\svc-tapi";
-            foreach (var property in properties)
-                session[property.Substring(0, property.IndexOf('='))] = property.Substring(property.IndexOf('=') + 1);
-            return session;
+            try
+            {
+                var session = Form("CRMTYPE=ConnectionString", "REGCRMTAPIWEBSOCKETPORT=4530",
+                    "CONNECTIONSTRING=AuthType=OAuth;Url=http://127.0.0.1/test;Username=" + user + ";OrganizationFile=" + path);
+                Assert.Equal(ActionResult.Success, CustomActions.CheckServiceUrl(session));
+                return session;
+            }
+            finally
+            {
+                File.Delete(path);
+            }
         }
 
         [Fact]
@@ -111,47 +122,27 @@ namespace CRMTapiInterface.Tests.Installer
         [Fact]
         public void CheckServiceUrlAcceptsAGoodConnectionString()
         {
-            string file = Organisation();
-            try
-            {
-                var session = Form("CRMTYPE=ConnectionString", "REGCRMTAPIWEBSOCKETPORT=4530",
-                    "CONNECTIONSTRING=AuthType=OAuth;Url=http://127.0.0.1/test;Username=anna@test.local;OrganizationFile=" + file);
-                Assert.Equal(ActionResult.Success, CustomActions.CheckServiceUrl(session));
+            var session = CheckConnectionString("anna@test.local");
 
-                Assert.Equal("1", session["URL_VALID"]);
-                Assert.Equal("Icon_Green", session["CRM_SERVICE_VALID_ICO"]);
-                Assert.Equal("Icon_Green", session["SERVICE_USER_VALID_ICO"]);
-                Assert.Contains("(WhoAmIRequest)", session["CRM_SERVICE_VALID"]);
-                Assert.Contains("4530", session["CRM_SERVICE_VALID"]);
-                Assert.Contains(T("configuration entity", "Konfigurations-Entität"), session["SERVICE_USER_VALID"]);
-                Assert.Contains(T("tapiinterface entity", "TapiInterface-Entität"), session["SERVICE_USER_VALID"]);
-                Assert.Equal(session["CONNECTIONSTRING"], session["CONNECTIONSTRING_OLD"]);
-            }
-            finally
-            {
-                File.Delete(file);
-            }
+            Assert.Equal("1", session["URL_VALID"]);
+            Assert.Equal("Icon_Green", session["CRM_SERVICE_VALID_ICO"]);
+            Assert.Equal("Icon_Green", session["SERVICE_USER_VALID_ICO"]);
+            Assert.Contains("(WhoAmIRequest)", session["CRM_SERVICE_VALID"]);
+            Assert.Contains("4530", session["CRM_SERVICE_VALID"]);
+            Assert.Contains(T("configuration entity", "Konfigurations-Entität"), session["SERVICE_USER_VALID"]);
+            Assert.Contains(T("tapiinterface entity", "TapiInterface-Entität"), session["SERVICE_USER_VALID"]);
+            Assert.Equal(session["CONNECTIONSTRING"], session["CONNECTIONSTRING_OLD"]);
         }
 
         [Fact]
         public void CheckServiceUrlShowsOnlyTheErrorForAFailedLogin()
         {
-            string file = Organisation();
-            try
-            {
-                var session = Form("CRMTYPE=ConnectionString", "REGCRMTAPIWEBSOCKETPORT=4530",
-                    "CONNECTIONSTRING=AuthType=OAuth;Url=http://127.0.0.1/test;Username=nobody@test.local;OrganizationFile=" + file);
-                CustomActions.CheckServiceUrl(session);
+            var session = CheckConnectionString("nobody@test.local");
 
-                Assert.Equal("", session["URL_VALID"]);
-                Assert.Equal("Icon_Red", session["CRM_SERVICE_VALID_ICO"]);
-                Assert.Equal("Icon_Red", session["SERVICE_USER_VALID_ICO"]);
-                Assert.StartsWith("LastCrmError: ", session["CRM_SERVICE_VALID"]);
-            }
-            finally
-            {
-                File.Delete(file);
-            }
+            Assert.Equal("", session["URL_VALID"]);
+            Assert.Equal("Icon_Red", session["CRM_SERVICE_VALID_ICO"]);
+            Assert.Equal("Icon_Red", session["SERVICE_USER_VALID_ICO"]);
+            Assert.StartsWith("LastCrmError: ", session["CRM_SERVICE_VALID"]);
         }
 
         [Theory]
