@@ -1,8 +1,4 @@
-using Torvarix.Crm.TapiInterface.Configurator.BL;
-using Torvarix.Crm.TapiInterface.Configurator.config;
-using Torvarix.Crm.TapiInterface.Configurator.Extensions;
-using Torvarix.Crm.TapiInterface.Configurator.Models;
-using Torvarix.Crm.TapiInterface.Configurator.Plugin;
+using Plugin;
 using Microsoft.Crm.Sdk.Messages;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Messages;
@@ -507,11 +503,9 @@ namespace Torvarix.Crm.TapiInterface.Configurator
                 }
             }
 
-            // The remove path logs with the add tag and text, so these event log entries look like
-            // the add method's end.
             ConfigLog.EventlogWrite(
-                "ADDCLIENTFEATURE",
-                "AddClientFeature - Ende",
+                "REMOVECLIENTFEATURE",
+                "RemoveClientFeature - Ende",
                 EventLogEntryType.Information);
 
             return "An update is not required";
