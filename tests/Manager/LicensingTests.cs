@@ -1,7 +1,7 @@
+extern alias manager;
 using System.Security.Cryptography;
 using System.Security.Cryptography.Xml;
 using System.Xml;
-using Torvarix.Crm;
 using Xunit;
 
 namespace CRMTapiInterface.Tests.Manager
@@ -29,11 +29,11 @@ namespace CRMTapiInterface.Tests.Manager
             using (var other = new RSACryptoServiceProvider(1024))
             {
                 string key = Sign(signer, licence);
-                using (var check = new Licensing(other.ToXmlString(false)))
+                using (var check = new manager::Torvarix.Crm.Licensing(other.ToXmlString(false)))
                     Assert.False(check.CheckLicenceSignatureOnly(key, out XmlDocument refused) || refused != null);
-                using (var check = new Licensing("<RSAKeyValue>RSA_KEY_PLACEHOLDER</RSAKeyValue>"))
+                using (var check = new manager::Torvarix.Crm.Licensing("<RSAKeyValue>RSA_KEY_PLACEHOLDER</RSAKeyValue>"))
                     Assert.False(check.CheckLicenceSignatureOnly(key, out _));
-                using (var check = new Licensing(signer.ToXmlString(false)))
+                using (var check = new manager::Torvarix.Crm.Licensing(signer.ToXmlString(false)))
                 {
                     Assert.False(check.CheckLicenceSignatureOnly(key.Replace(">50<", ">500<"), out _));
                     Assert.False(check.CheckLicenceSignatureOnly(licence, out _));
