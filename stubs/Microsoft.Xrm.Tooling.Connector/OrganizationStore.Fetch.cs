@@ -63,7 +63,7 @@ namespace Microsoft.Xrm.Tooling.Connector
                 EntityDefinition linked = Definition((string)link.Attribute("name"));
                 string alias = (string)link.Attribute("alias") ?? linked.Name;
                 string from = (string)link.Attribute("from") ?? linked.PrimaryId;
-                string to = (string)link.Attribute("to");
+                string to = (string)link.Attribute("to") ?? Definition((string)parent.Attribute("name")).PrimaryId;
                 bool outer = (string)link.Attribute("link-type") == "outer";
                 List<Row> input = rows.ToList();
                 var output = new List<Row>();
