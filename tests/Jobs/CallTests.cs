@@ -17,11 +17,16 @@ namespace CRMTapiInterface.Tests.Jobs
                 connector.Send("incall", ("line", "Line 201"), ("calledNumber", "201"), ("callIdentity", "c2"));
                 Assert.Equal("empty", (string)client.Next("incall").Element("callerNumber"));
                 connector.Send("connected", ("line", "Line 201"), ("calledNumber", "201"), ("callIdentity", "c2"));
+                Assert.NotNull(client.Next("connected"));
                 connector.Send("hold", ("line", "Line 201"), ("calledNumber", "201"), ("callIdentity", "c2"));
-                System.Threading.Thread.Sleep(500);
-                client.Send("incallphonecall", ("userid", Manager.Anna), ("line", "Line 201"), ("callIdentity", "c2"));
-                Assert.Equal("hold", (string)client.Next("incallphonecallack").Element("linestatus"));
-                Assert.Contains("Rufnummer unterdrückt", manager.Records("donau_tapiprotocol").Single().ToString());
+                string status = null;
+                for (int i = 0; i < 20 && status != "hold"; i++)
+                {
+                    client.Send("incallphonecall", ("userid", Manager.Anna), ("line", "Line 201"), ("callIdentity", "c2"));
+                    status = (string)client.Next("incallphonecallack").Element("linestatus");
+                }
+                Assert.Equal("hold", status);
+                Assert.Contains("Rufnummer unterdrückt", manager.Records("donau_tapiprotocol", r => r.Element("donau_connecting") != null).Single().ToString());
             }
         }
 

@@ -73,6 +73,14 @@ namespace CRMTapiInterface.Tests.Jobs
         public XElement[] Records(string entity) => XElement.Load(File).Elements("entity")
             .Single(e => (string)e.Attribute("name") == entity).Elements("record").ToArray();
 
+        /// <summary>The records of an entity once one matches (within 5 s).</summary>
+        public XElement[] Records(string entity, Func<XElement, bool> match)
+        {
+            for (int i = 0; i < 50 && !Records(entity).Any(match); i++)
+                Thread.Sleep(100);
+            return Records(entity);
+        }
+
         public void Dispose() => Users.Close();
     }
 

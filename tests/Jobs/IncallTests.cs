@@ -59,8 +59,7 @@ namespace CRMTapiInterface.Tests.Jobs
                 connector.Send("connected", ("line", "Line 201"), ("callerNumber", "+49891234567"), ("calledNumber", "201"), ("callIdentity", "c1"));
                 Assert.NotNull(client.Next("connected"));
                 connector.Send("disconnected", ("line", "Line 201"), ("callerNumber", "+49891234567"), ("calledNumber", "201"), ("callIdentity", "c1"));
-                System.Threading.Thread.Sleep(1500);
-                var record = manager.Records("donau_tapiprotocol").Single();
+                var record = manager.Records("donau_tapiprotocol", r => r.Element("donau_disconnecting") != null).Single();
                 Assert.NotNull(record.Element("donau_connecting"));
                 Assert.NotNull(record.Element("donau_disconnecting"));
             }
