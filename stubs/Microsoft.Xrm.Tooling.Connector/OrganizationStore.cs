@@ -289,7 +289,9 @@ namespace Microsoft.Xrm.Tooling.Connector
                 record["createdon"] = record["modifiedon"] = DateTime.UtcNow;
                 record["createdby"] = record["modifiedby"] = new EntityReference("systemuser", actor);
                 foreach (KeyValuePair<string, object> v in entity.Attributes)
-                    if (v.Key != def.PrimaryId)
+                    if (v.Value == null)
+                        record.Attributes.Remove(v.Key);   // a value set to null is cleared, as the CRM returns no empty attributes
+                    else if (v.Key != def.PrimaryId)
                         record[v.Key] = v.Value;
                 def.Records[id] = record;
                 return id;
@@ -307,7 +309,9 @@ namespace Microsoft.Xrm.Tooling.Connector
                 Guid id = entity.Id != Guid.Empty ? entity.Id : entity.Contains(def.PrimaryId) ? (Guid)entity[def.PrimaryId] : Guid.Empty;
                 Entity record = Find(entity.LogicalName, id);
                 foreach (KeyValuePair<string, object> v in entity.Attributes)
-                    if (v.Key != def.PrimaryId)
+                    if (v.Value == null)
+                        record.Attributes.Remove(v.Key);   // a value set to null is cleared, as the CRM returns no empty attributes
+                    else if (v.Key != def.PrimaryId)
                         record[v.Key] = v.Value;
                 record["modifiedon"] = DateTime.UtcNow;
                 record["modifiedby"] = new EntityReference("systemuser", actor);

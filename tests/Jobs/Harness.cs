@@ -28,6 +28,8 @@ namespace CRMTapiInterface.Tests.Jobs
         public readonly TapiClientManager Daten;
         public readonly ManagerUsers Users;
         public readonly int Port = FreePort();
+        public readonly System.Collections.Generic.Dictionary<string, Guid> LineRecords = new System.Collections.Generic.Dictionary<string, Guid>();
+        private readonly Guid _standard;
 
         public Manager(params (Guid user, string line)[] lines) : this(null, lines) { }
 
@@ -36,7 +38,7 @@ namespace CRMTapiInterface.Tests.Jobs
         {
             Crm = new CrmServiceClient(ManagerStartTests.ConnectionString(File));
             Daten = ManagerStartTests.Start(File);
-            Guid standard = Crm.RetrieveMultiple(new FetchExpression("<fetch><entity name='donau_tapiinterface'><filter><condition attribute='donau_configtype' operator='eq' value='1' /></filter></entity></fetch>")).Entities[0].Id;
+            Guid standard = _standard = Crm.RetrieveMultiple(new FetchExpression("<fetch><entity name='donau_tapiinterface'><filter><condition attribute='donau_configtype' operator='eq' value='1' /></filter></entity></fetch>")).Entities[0].Id;
             var standardRecord = new Entity("donau_tapiinterface", standard)
             {
                 ["donau_countrycode"] = 49, ["donau_areacode"] = "30", ["donau_internationalprefix"] = "0", ["donau_nationalprefix"] = "0",
@@ -46,16 +48,25 @@ namespace CRMTapiInterface.Tests.Jobs
             Crm.Update(standardRecord);
             Crm.Create(new Entity("systemuser", Carla) { ["fullname"] = "Carla Clausen", ["domainname"] = "carla@torvarix.local", ["isdisabled"] = false });
             foreach (var (user, line) in lines)
-                Crm.Create(new Entity("donau_tapiinterface")
-                {
-                    ["donau_name"] = line, ["donau_tapiline"] = line, ["donau_configtype"] = new OptionSetValue(4),
-                    ["donau_benutzerid"] = new EntityReference("systemuser", user), ["donau_parentid"] = new EntityReference("donau_tapiinterface", standard),
-                });
+                AddLine(user, line);
             Daten.ManagerVersionObj = new Version(8, 1, 0, 0);
             Daten.FetchTapiInterface(true, Guid.Empty, false, out _, out _, out _, out _);
             Daten.FetchEntities(out _, false, "release", 1033);
             Users = new ManagerUsers(Daten, new object());
             new Thread(Users.Start) { IsBackground = true }.Start(new IPEndPoint(IPAddress.Loopback, Port));
+        }
+
+        /// <summary>A user line record (no user: a line of the pool); its id is kept in LineRecords.</summary>
+        public Guid AddLine(Guid user, string line)
+        {
+            var record = new Entity("donau_tapiinterface")
+            {
+                ["donau_name"] = line, ["donau_tapiline"] = line, ["donau_configtype"] = new OptionSetValue(4),
+                ["donau_parentid"] = new EntityReference("donau_tapiinterface", _standard),
+            };
+            if (user != Guid.Empty)
+                record["donau_benutzerid"] = new EntityReference("systemuser", user);
+            return LineRecords[line] = Crm.Create(record);
         }
 
         public static int FreePort()
