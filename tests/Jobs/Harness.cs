@@ -36,6 +36,8 @@ namespace CRMTapiInterface.Tests.Jobs
         /// <summary>settings: further line settings on the standard record (the parent of every user line).</summary>
         public Manager(Entity settings, params (Guid user, string line)[] lines)
         {
+            // the manager's async void work (listener loop, WebSocket sends) runs as in the service, not on the test's context
+            SynchronizationContext.SetSynchronizationContext(null);
             Crm = new CrmServiceClient(ManagerStartTests.ConnectionString(File));
             Daten = ManagerStartTests.Start(File);
             Guid standard = _standard = Crm.RetrieveMultiple(new FetchExpression("<fetch><entity name='donau_tapiinterface'><filter><condition attribute='donau_configtype' operator='eq' value='1' /></filter></entity></fetch>")).Entities[0].Id;
@@ -79,6 +81,13 @@ namespace CRMTapiInterface.Tests.Jobs
         }
 
         public Peer Connect() => new Peer(Port);
+
+        /// <summary>The WebSocket server as 003 builds it, on a free port (started on first use).</summary>
+        public Server_WebSockets WebSockets => _webSockets ?? (_webSockets = new Server_WebSockets(Daten, WebSocketPort, null, new object(), out _));
+        public readonly int WebSocketPort = FreePort();
+        private Server_WebSockets _webSockets;
+
+        public Browser Web() => new Browser(WebSockets);
 
         /// <summary>The records of an entity in the organisation file.</summary>
         public XElement[] Records(string entity) => XElement.Load(File).Elements("entity")
