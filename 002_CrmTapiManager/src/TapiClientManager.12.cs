@@ -763,11 +763,9 @@ namespace CrmTapiManager
 
         public bool GetConnectorLineInfo(string linename, string source, out ConnectorLineDaten connectorLineInfo)
         {
-            // The same unprotected Enter/Exit pattern as with TapiLines applies. A null linename
-            // throws while the lock is held.
             Monitor.Enter(ConnectorLines);
             bool result;
-            if (ConnectorLines.ContainsKey(linename))
+            if (linename != null && ConnectorLines.ContainsKey(linename))
             {
                 connectorLineInfo = ConnectorLines[linename];
                 WriteLog(EventLogEntryType.Information, "GetConnectorLineInfo - " + source + Environment.NewLine

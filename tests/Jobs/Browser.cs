@@ -64,10 +64,10 @@ namespace CRMTapiInterface.Tests.Jobs
         }
 
         public void Send(string name, params (string element, object value)[] content)
-        {
-            string xml = new XElement("tapiaction", new XAttribute("name", name), content.Select(c => new XElement(c.element, c.value))).ToString();
-            _socket.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(xml)), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
-        }
+            => Send(new XElement("tapiaction", new XAttribute("name", name), content.Select(c => new XElement(c.element, c.value))).ToString());
+
+        public void Send(string text)
+            => _socket.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(text)), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
 
         /// <summary>The next message of that name within 5 s (others are skipped), else null.</summary>
         public XElement Next(string name, int ms = 5000)

@@ -52,8 +52,8 @@ namespace CRMTapiInterface.Tests.Jobs
             using (Register(manager, "Line 201"))
             using (Peer tool = manager.Connect())
             {
-                tool.Send("inverssearch", ("userid", Manager.Anna), ("line", "Line 201"), ("callerNumber", "+49407654322"));
-                Assert.Equal("Jan Schmidt", (string)tool.Next("inverssearch").Element("founds").Element("found").Element("name"));
+                tool.Send("inverssearch", ("userid", Manager.Anna), ("line", "Line 201"), ("callerNumber", "+49891234567"));
+                Assert.Equal("Müller Maschinenbau GmbH", (string)tool.Next("inverssearch").Element("founds").Element("found").Element("name"));
             }
         }
 

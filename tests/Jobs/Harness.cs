@@ -39,7 +39,16 @@ namespace CRMTapiInterface.Tests.Jobs
             // the manager's async void work (listener loop, WebSocket sends) runs as in the service, not on the test's context
             SynchronizationContext.SetSynchronizationContext(null);
             Crm = new CrmServiceClient(ManagerStartTests.ConnectionString(File));
-            Daten = ManagerStartTests.Start(File);
+            // started as 003 starts it; its start fetches the phone numbers on a thread of its own
+            Daten = new TapiClientManager(new object());
+            var indexed = new ManualResetEventSlim();
+            Daten.InitPhoneNumberTableFinished += (s, e) => indexed.Set();
+            Daten.TapiClientManager_Start(new ConfigParams
+            {
+                UserPort = Port, WebSocketPort = WebSocketPort, ManagerHostName = "127.0.0.1",
+                CrmType = "ConnectionString", ConnectionString = ManagerStartTests.ConnectionString(File),
+            });
+            indexed.Wait(10000);
             Guid standard = _standard = Crm.RetrieveMultiple(new FetchExpression("<fetch><entity name='donau_tapiinterface'><filter><condition attribute='donau_configtype' operator='eq' value='1' /></filter></entity></fetch>")).Entities[0].Id;
             var standardRecord = new Entity("donau_tapiinterface", standard)
             {
@@ -53,7 +62,6 @@ namespace CRMTapiInterface.Tests.Jobs
                 AddLine(user, line);
             Daten.ManagerVersionObj = new Version(8, 1, 0, 0);
             Daten.FetchTapiInterface(true, Guid.Empty, false, out _, out _, out _, out _);
-            Daten.FetchEntities(out _, false, "release", 1033);
             Users = new ManagerUsers(Daten, new object());
             new Thread(Users.Start) { IsBackground = true }.Start(new IPEndPoint(IPAddress.Loopback, Port));
         }

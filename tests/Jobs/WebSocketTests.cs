@@ -97,5 +97,19 @@ namespace CRMTapiInterface.Tests.Jobs
                 Assert.NotNull(general);
             }
         }
+    
+        [Fact]
+        public void AFrameThatIsNoTapiActionLeavesTheConnectorLinesFree()
+        {
+            using (var manager = new Manager((Manager.Anna, "Line 201")))
+            using (Browser web = manager.Web())
+            using (Peer connector = manager.Connect())
+            {
+                web.Send("ping");
+                System.Threading.Thread.Sleep(300);
+                connector.Send("initconnector", ("host", "tapihost"), ("version", "8.1.0.0"));
+                Assert.NotNull(connector.Next("connectorack"));
+            }
+        }
     }
 }
