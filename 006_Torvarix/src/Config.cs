@@ -310,7 +310,7 @@ namespace Torvarix
                     if (retVal.ToString() != String.Empty)
                     {
                         PasswordUCCX = retVal.ToString();
-                        PASSWORD_UCCX = Decrypt<AesCng>(PasswordUCCX, "passwort", "salt");
+                        PASSWORD_UCCX = Decrypt<AesManaged>(PasswordUCCX, "passwort", "salt");
                         if (!String.IsNullOrEmpty(PASSWORD_UCCX))
                         {
                             TapiLog.Log(EventLogEntryType.Information, "Der Registry-Eintrag „PasswordUCCX“ wurde gelesen", 23130);

@@ -315,7 +315,7 @@ namespace Torvarix
 
 				if (!string.IsNullOrEmpty(obj.SocketRemoteEndPoint))
 				{
-					xmlWriter.WriteStartElement("connectorRemoteEndpoint");
+					xmlWriter.WriteStartElement("connectorRemoteEndPoint");
 					xmlWriter.WriteString(obj.SocketRemoteEndPoint);
 					xmlWriter.WriteEndElement();
 				}
