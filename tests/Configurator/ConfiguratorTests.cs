@@ -60,7 +60,7 @@ namespace Tests.Configurator
             Assert.Equal("Successful", Send("<x method='test' />"));
             Assert.Equal("8.1.0", Send("<x method='GETVERSION' />"));
             Assert.Equal("9.1.0", Send("<x method='GETCRMVERSION' />"));
-            Assert.Equal("0", Send("<x method='GETTAPILINECOUNT' />"));
+            Assert.Equal("2", Send("<x method='GETTAPILINECOUNT' />"));
             Assert.Equal(string.Empty, Send("<x />"));
             Assert.Equal(string.Empty, Send("<x method='NOSUCHMETHOD' />"));
         }

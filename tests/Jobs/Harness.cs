@@ -39,6 +39,9 @@ namespace CRMTapiInterface.Tests.Jobs
             // the manager's async void work (listener loop, WebSocket sends) runs as in the service, not on the test's context
             SynchronizationContext.SetSynchronizationContext(null);
             Crm = new CrmServiceClient(ManagerStartTests.ConnectionString(File));
+            // each test assigns its own lines
+            foreach (var line in Records("donau_tapiinterface").Where(r => (string)r.Element("donau_configtype") == "4"))
+                Crm.Delete("donau_tapiinterface", (Guid)line.Attribute("id"));
             // started as 003 starts it; its start fetches the phone numbers on a thread of its own
             Daten = new TapiClientManager(new object());
             var indexed = new ManualResetEventSlim();

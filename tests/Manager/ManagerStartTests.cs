@@ -57,7 +57,7 @@ namespace CRMTapiInterface.Tests.Manager
             Assert.Equal(new[] { "LicenceKey", "OutcallPhoneFields", "PhonecallTime" },
                 records("donau_configuration").Select(r => (string)r.Element("donau_name")).Except(shipped).OrderBy(n => n));
             Assert.Equal(shipped.Count + 3, records("donau_configuration").Count());
-            Assert.Equal(new[] { "1", "2" }, records("donau_tapiinterface").Select(r => (string)r.Element("donau_configtype")).OrderBy(n => n));
+            Assert.Equal(new[] { "1", "2", "4", "4" }, records("donau_tapiinterface").Select(r => (string)r.Element("donau_configtype")).OrderBy(n => n));
             Assert.Equal("4511", (string)records("donau_tapiinterface").Single(r => (string)r.Element("donau_configtype") == "1").Element("donau_inport"));
 
             Assert.Equal(TapiClientManager.LizenzType.Demoversion, daten.LizenzArt);
