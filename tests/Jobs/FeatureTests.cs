@@ -63,7 +63,6 @@ namespace CRMTapiInterface.Tests.Jobs
             using (var manager = new Manager((Manager.Anna, "Line 201")))
             using (Peer connector = Register(manager, "Line 201"))
             {
-                manager.Crm.Update(new Entity("systemuser", Manager.Anna) { ["domainname"] = @"TORVARIX\anna" });
                 connector.Send("incalluseractivedirectoryname", ("line", "Line 201"), ("callIdentity", "c4"));
                 Assert.Equal("anna", (string)connector.Next("incalluseractivedirectorynameack").Element("activedirectoryname"));
             }
