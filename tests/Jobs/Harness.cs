@@ -27,15 +27,21 @@ namespace CRMTapiInterface.Tests.Jobs
         public readonly CrmServiceClient Crm;
         public readonly TapiClientManager Daten;
         public readonly ManagerUsers Users;
-        public readonly int Port = FreePort();
+        public readonly int Port;
         public readonly System.Collections.Generic.Dictionary<string, Guid> LineRecords = new System.Collections.Generic.Dictionary<string, Guid>();
         private readonly Guid _standard;
 
-        public Manager(params (Guid user, string line)[] lines) : this(null, lines) { }
+        public Manager(params (Guid user, string line)[] lines) : this(0, null, lines) { }
 
         /// <summary>settings: further line settings on the standard record (the parent of every user line).</summary>
-        public Manager(Entity settings, params (Guid user, string line)[] lines)
+        public Manager(Entity settings, params (Guid user, string line)[] lines) : this(0, settings, lines) { }
+
+        /// <summary>port: the user port (the connector accepts only 4502 to 4534).</summary>
+        public Manager(int port, params (Guid user, string line)[] lines) : this(port, null, lines) { }
+
+        private Manager(int port, Entity settings, (Guid user, string line)[] lines)
         {
+            Port = port == 0 ? FreePort() : port;
             // the manager's async void work (listener loop, WebSocket sends) runs as in the service, not on the test's context
             SynchronizationContext.SetSynchronizationContext(null);
             Crm = new CrmServiceClient(ManagerStartTests.ConnectionString(File));
