@@ -49,7 +49,7 @@ namespace CRMTapiInterface.Tests.Jobs
             foreach (var line in Records("donau_tapiinterface").Where(r => (string)r.Element("donau_configtype") == "4"))
                 Crm.Delete("donau_tapiinterface", (Guid)line.Attribute("id"));
             // started as 003 starts it; its start fetches the phone numbers on a thread of its own
-            Daten = new TapiClientManager(new object());
+            Daten = new TapiClientManager(new object()) { ManagerVersionObj = new Version(8, 1, 0, 0) };
             var indexed = new ManualResetEventSlim();
             Daten.InitPhoneNumberTableFinished += (s, e) => indexed.Set();
             Daten.TapiClientManager_Start(new ConfigParams
@@ -58,18 +58,17 @@ namespace CRMTapiInterface.Tests.Jobs
                 CrmType = "ConnectionString", ConnectionString = ManagerStartTests.ConnectionString(File),
             });
             indexed.Wait(10000);
-            Guid standard = _standard = Crm.RetrieveMultiple(new FetchExpression("<fetch><entity name='donau_tapiinterface'><filter><condition attribute='donau_configtype' operator='eq' value='1' /></filter></entity></fetch>")).Entities[0].Id;
-            var standardRecord = new Entity("donau_tapiinterface", standard)
+            _standard = Crm.RetrieveMultiple(new FetchExpression("<fetch><entity name='donau_tapiinterface'><filter><condition attribute='donau_configtype' operator='eq' value='1' /></filter></entity></fetch>")).Entities[0].Id;
+            var standardRecord = new Entity("donau_tapiinterface", _standard)
             {
                 ["donau_countrycode"] = 49, ["donau_areacode"] = "30", ["donau_internationalprefix"] = "0", ["donau_nationalprefix"] = "0",
             };
             foreach (var a in settings?.Attributes ?? new AttributeCollection())
                 standardRecord[a.Key] = a.Value;
             Crm.Update(standardRecord);
-            Crm.Create(new Entity("systemuser", Carla) { ["fullname"] = "Carla Clausen", ["domainname"] = "carla@torvarix.local", ["isdisabled"] = false });
+            Crm.Create(new Entity("systemuser", Carla) { ["fullname"] = "Carla Clausen", ["domainname"] = @"TORVARIX\carla", ["isdisabled"] = false });
             foreach (var (user, line) in lines)
                 AddLine(user, line);
-            Daten.ManagerVersionObj = new Version(8, 1, 0, 0);
             Daten.FetchTapiInterface(true, Guid.Empty, false, out _, out _, out _, out _);
             Users = new ManagerUsers(Daten, new object());
             new Thread(Users.Start) { IsBackground = true }.Start(new IPEndPoint(IPAddress.Loopback, Port));
