@@ -62,6 +62,7 @@ namespace CRMTapiInterface.Tests.Jobs
                 var record = manager.Records("donau_tapiprotocol", r => r.Element("donau_disconnecting") != null).Single();
                 Assert.NotNull(record.Element("donau_connecting"));
                 Assert.NotNull(record.Element("donau_disconnecting"));
+                Assert.NotNull(record.Element("donau_duration"));
             }
         }
     }
