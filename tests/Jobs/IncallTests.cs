@@ -45,6 +45,20 @@ namespace CRMTapiInterface.Tests.Jobs
         }
     
         [Fact]
+        public void IncallTestOfAUserWithAnUnlicensedSecondLineKeepsEachLinesData()
+        {
+            using (var manager = new Manager((Manager.Anna, "Line 201"), (Manager.Ben, "Line 202"), (Manager.Anna, "Line 203")))
+            using (Register(manager, "Line 201", "Line 202", "Line 203"))
+            using (Peer client = Client(manager, Manager.Anna, "Line 201", "tapilineerror"))
+            {
+                client.Send("incalltest", ("userid", Manager.Anna), ("line", "Line 201"), ("incallVersion", "8.1.0.0"));
+                Assert.Contains("Line 203 wurde nicht lizensiert", (string)client.Next("tapilineerror").Element("ackmsg"));
+                Assert.True(manager.Daten.TapiLines["Line 201"].licensed);
+                Assert.Equal("Line 201", manager.Daten.TapiLines["Line 201"].Clients.Single().Tapiline);
+            }
+        }
+
+        [Fact]
         public void IncomingCallPopsUpTheFoundRecordAndIsRecorded()
         {
             using (var manager = new Manager((Manager.Anna, "Line 201")))
