@@ -150,17 +150,27 @@ namespace TapiLines
             {
                 lock (_clients)
                     _clients.Add(writer);
-                string command;
-                while ((command = reader.ReadLine()) != null)
+                try
                 {
-                    string answer;
-                    try { answer = Execute(command.Trim().Split(' ')); }
-                    catch (Exception e) { answer = "error " + e.Message; }
-                    lock (_clients)
-                        writer.WriteLine(answer);
+                    string command;
+                    while ((command = reader.ReadLine()) != null)
+                    {
+                        string answer;
+                        try { answer = Execute(command.Trim().Split(' ')); }
+                        catch (Exception e) { answer = "error " + e.Message; }
+                        lock (_clients)
+                            writer.WriteLine(answer);
+                    }
                 }
-                lock (_clients)
-                    _clients.Remove(writer);
+                catch (IOException)
+                {
+                    // The control connection was dropped.
+                }
+                finally
+                {
+                    lock (_clients)
+                        _clients.Remove(writer);
+                }
             }
         }
 
