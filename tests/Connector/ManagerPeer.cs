@@ -84,7 +84,7 @@ namespace CRMTapiInterface.Tests.Connector
             }
         }
 
-        private static byte[] ReadFull(Stream stream, int count)
+        internal static byte[] ReadFull(Stream stream, int count)
         {
             var buffer = new byte[count];
             for (int read = 0, n; read < count; read += n)

@@ -144,20 +144,11 @@ namespace CRMTapiInterface.Tests.Jobs
                 NetworkStream s = _client.GetStream();
                 while (true)
                 {
-                    byte[] head = Exactly(s, 2);
-                    _received.Add(XElement.Parse(Encoding.UTF8.GetString(Exactly(s, head[0] << 8 | head[1]))));
+                    byte[] head = Connector.ManagerPeer.ReadFull(s, 2);
+                    _received.Add(XElement.Parse(Encoding.UTF8.GetString(Connector.ManagerPeer.ReadFull(s, head[0] << 8 | head[1]))));
                 }
             }
             catch (Exception) { _received.CompleteAdding(); }
-        }
-
-        private static byte[] Exactly(NetworkStream s, int n)
-        {
-            var b = new byte[n];
-            for (int got = 0, r; got < n; got += r)
-                if ((r = s.Read(b, got, n - got)) == 0)
-                    throw new SocketException();
-            return b;
         }
 
         /// <summary>Sends &lt;tapiaction name="..."&gt; with the given child elements.</summary>
