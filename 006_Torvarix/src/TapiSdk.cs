@@ -32,6 +32,7 @@ namespace Torvarix
         private readonly object _sendLock = new object();
         private LineApi _lineApi;
         private Timer _keepAliveTimer;
+        private readonly TimerEvent _keepAliveTick = new TimerEvent();
 
         // UCCX calls by call identity: waiting for the line user's directory name, then the number reported.
         private readonly Dictionary<string, Call> _uccxCalls = new Dictionary<string, Call>();
@@ -41,6 +42,7 @@ namespace Torvarix
         {
             _eventLogLogging = eventLogLogging;
             TapiLog = new SysLog(eventLogLogging, Config.eventProtokoll, Config.eventSource);
+            _keepAliveTick.Tick += KeepAlive;
         }
 
         /// <summary>
@@ -158,7 +160,7 @@ namespace Torvarix
                 return;
             int interval = ConfigObj.KeepAliveIntervall * 1000;
             if (_keepAliveTimer == null)
-                _keepAliveTimer = new Timer(KeepAlive);
+                _keepAliveTimer = new Timer(_keepAliveTick.TimerTick);
             _keepAliveTimer.Change(interval, interval);
             SocketObj.OnTimerStart(EventArgs.Empty);
             TapiLog.Log(EventLogEntryType.Information, "StartKeepAliveTimer - " + caller + " - Intervall: " + ConfigObj.KeepAliveIntervall + " s", 10500, 4);
@@ -177,7 +179,7 @@ namespace Torvarix
         /// Sends connectortest. A send on a lost socket reconnects in TapiSocket; a link that took no
         /// connectortestack for three intervals is reconnected here.
         /// </summary>
-        private void KeepAlive(object state)
+        private void KeepAlive(object source, EventArgs e)
         {
             TapiSocket socket = SocketObj;
             if (socket == null || !socket.SocketReconnect)

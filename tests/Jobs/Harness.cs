@@ -41,7 +41,7 @@ namespace CRMTapiInterface.Tests.Jobs
 
         private Manager(int port, Entity settings, (Guid user, string line)[] lines)
         {
-            Port = port == 0 ? FreePort() : port;
+            Port = port == 0 ? Connector.Connector.FreePort() : port;
             // the manager's async void work (listener loop, WebSocket sends) runs as in the service, not on the test's context
             SynchronizationContext.SetSynchronizationContext(null);
             Crm = new CrmServiceClient(ManagerStartTests.ConnectionString(File));
@@ -87,20 +87,11 @@ namespace CRMTapiInterface.Tests.Jobs
             return LineRecords[line] = Crm.Create(record);
         }
 
-        public static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
-
         public Peer Connect() => new Peer(Port);
 
         /// <summary>The WebSocket server as 003 builds it, on a free port (started on first use).</summary>
         public Server_WebSockets WebSockets => _webSockets ?? (_webSockets = new Server_WebSockets(Daten, WebSocketPort, null, new object(), out _));
-        public readonly int WebSocketPort = FreePort();
+        public readonly int WebSocketPort = Connector.Connector.FreePort();
         private Server_WebSockets _webSockets;
 
         public Browser Web() => new Browser(WebSockets);
