@@ -1803,7 +1803,7 @@ namespace CrmTapiManager
             }
         }
 
-        private void ProcessWSUserChange(TapiAction tapiActionObject, WebSocket handler)
+        private async void ProcessWSUserChange(TapiAction tapiActionObject, WebSocket handler)
         {
             if (tapiActionObject.Command == "userchangeall")
             {
@@ -1826,6 +1826,7 @@ namespace CrmTapiManager
                         this.WriteLog(EventLogEntryType.Information, "ProcessWSUserChange" + Environment.NewLine + message + Environment.NewLine + "zurückschicken", 4);
 						if (handler.State == WebSocketState.Open)
 						{
+							await handler.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(message)), WebSocketMessageType.Text, true, CancellationToken.None);
 							this.WriteLog(EventLogEntryType.Information, "ProcessWSUserChange" + Environment.NewLine + message + Environment.NewLine + "zurückgeschickt", 4);
                         }
                     }
@@ -1892,7 +1893,7 @@ namespace CrmTapiManager
             }
         }
 
-        private void ProcessWSDiagnose(TapiAction tapiActionObject, WebSocket handler)
+        private async void ProcessWSDiagnose(TapiAction tapiActionObject, WebSocket handler)
         {
             this.WriteLog(System.Diagnostics.EventLogEntryType.Information, "Diagnose TapiManager gestartet - " + this.Daten.LizenzStatus);
             tapiActionObject.Type = TapiActionType.diagnoseack;
@@ -1904,6 +1905,7 @@ namespace CrmTapiManager
                     this.WriteLog(System.Diagnostics.EventLogEntryType.Information, "ProcessWSDiagnose" + Environment.NewLine + fonMsg + Environment.NewLine + "zurückschicken");
 					if (handler.State == WebSocketState.Open)
                     {
+                        await handler.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(fonMsg)), WebSocketMessageType.Text, true, CancellationToken.None);
                         this.WriteLog(System.Diagnostics.EventLogEntryType.Information, "ProcessWSDiagnose" + Environment.NewLine + fonMsg + Environment.NewLine + "zurückgeschickt");
                     }
                 }

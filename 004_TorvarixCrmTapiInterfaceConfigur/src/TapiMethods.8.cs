@@ -131,11 +131,6 @@ namespace Torvarix.Crm.TapiInterface.Configurator
 
                     foreach (var item in resultWebresources.Entities)
                     {
-                        // Every found name is appended before the dependency check, so the
-                        // returned list also names resources that were kept because they had
-                        // dependents.
-                        sbDeletedWebresources.AppendLine(item.Attributes["name"].ToString());
-
                         Guid webressource = new Guid(item.Attributes["webresourceid"].ToString());
 
                         // Check if there are dependents which are of the type webressource.
@@ -156,6 +151,7 @@ namespace Torvarix.Crm.TapiInterface.Configurator
                         else
                         {
                             context.OrganizationService.Delete("webresource", webressource);
+                            sbDeletedWebresources.AppendLine(item.Attributes["name"].ToString());
                             deletedWebresources++;
                         }
                     }

@@ -169,6 +169,8 @@ namespace Tests.Configurator
             List<string> webresources = Records("webresource").Select(w => w.GetAttributeValue<string>("name")).ToList();
             Assert.DoesNotContain("donau_tapi_tapi.js", webresources);
             Assert.Contains("donau_tapi_incall_ribbon.js", webresources);
+            Assert.Contains("Diese Webresource wurde entfernt: " + System.Environment.NewLine + "donau_tapi_tapi.js", answer);
+            Assert.DoesNotContain("donau_tapi_incall_ribbon.js", answer);
             Assert.Equal("8.1.0.0", Records("pluginassembly").Single().GetAttributeValue<string>("version"));
         }
 

@@ -77,6 +77,20 @@ namespace CRMTapiInterface.Tests.Jobs
         }
 
         [Fact]
+        public void WebUserChangeLoadsALineAssignedMeanwhileAndIsAnswered()
+        {
+            using (var manager = new Manager((Manager.Anna, "Line 201")))
+            using (Browser web = manager.Web())
+            {
+                manager.AddLine(Manager.Ben, "Line 202");
+                web.Send("userchange", ("command", "userchangeall"));
+                var ack = web.Next("userchangeack");
+                Assert.False(string.IsNullOrEmpty((string)ack.Element("ackmsg")));
+                Assert.Equal(Manager.Ben, manager.Daten.TapiLines["Line 202"].Clients.Single().UserID);
+            }
+        }
+
+        [Fact]
         public void DiagnoseListsEachClientsStateAndFollowsTheManagersLog()
         {
             using (var manager = new Manager((Manager.Anna, "Line 201"), (Manager.Ben, "Line 201")))
@@ -85,6 +99,7 @@ namespace CRMTapiInterface.Tests.Jobs
             using (Browser diagnose = manager.Web())
             {
                 diagnose.Send("diagnose", ("userid", Manager.Anna));
+                Assert.NotNull(diagnose.Next("diagnoseack"));
                 var states = new System.Collections.Generic.List<string>();
                 for (var m = diagnose.Next("diagnosemessage"); m != null && states.Count < 2; m = diagnose.Next("diagnosemessage"))
                     if ((string)m.Element("command") == "tapiInterfaceLines")
