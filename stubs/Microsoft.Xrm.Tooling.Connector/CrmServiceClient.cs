@@ -85,7 +85,7 @@ namespace Microsoft.Xrm.Tooling.Connector
         public void Update(Entity entity) => Store.Update(entity, Actor);
         public void Delete(string entityName, Guid id) => Store.Delete(entityName, id);
         public OrganizationResponse Execute(OrganizationRequest request) => Store.Execute(request, Actor);
-        public EntityCollection RetrieveMultiple(QueryBase query) => Store.RetrieveMultiple(query, Actor);
+        public EntityCollection RetrieveMultiple(QueryBase query) => Store.RetrieveMultiple(query);
 
         public void Associate(string entityName, Guid entityId, Relationship relationship, EntityReferenceCollection relatedEntities)
             => throw OrganizationStore.NotSupported("Associate");

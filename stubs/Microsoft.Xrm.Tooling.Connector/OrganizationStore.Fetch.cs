@@ -1,8 +1,7 @@
 // Stand-in for a Dynamics CRM organisation: FetchXML over the records of the organisation file.
-// Handles attribute/all-attributes, filter (and/or, nested), condition (eq ne neq like not-like null not-null in
-// not-in ge gt le lt eq-userid, also on a linked alias through entityname), link-entity (inner/outer, alias,
-// nested), order, paging (count/page), distinct and aggregate (count, countcolumn with distinct, sum, min, max,
-// avg, groupby).
+// Handles what the project's queries use: attribute/all-attributes, filter (and/or, nested), condition (eq ne
+// like null not-null in ge lt), link-entity (inner/outer, alias, nested), order, paging (count/page), distinct and
+// the aggregate countcolumn (with distinct).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -22,13 +21,13 @@ namespace Microsoft.Xrm.Tooling.Connector
             public Dictionary<string, Entity> Linked = new Dictionary<string, Entity>();
         }
 
-        private EntityCollection Fetch(string fetchXml, Guid actor)
+        private EntityCollection Fetch(string fetchXml)
         {
             XElement fetch = XElement.Parse(fetchXml);
             XElement entity = fetch.Element("entity");
             EntityDefinition def = Definition((string)entity.Attribute("name"));
             IEnumerable<Row> rows = def.Records.Values.Select(r => new Row { Main = r });
-            rows = Join(rows, entity, null, actor).Where(row => entity.Elements("filter").All(f => Matches(row, row.Main, f, actor)));
+            rows = Join(rows, entity, null).Where(row => entity.Elements("filter").All(f => Matches(row.Main, f)));
             foreach (XElement order in entity.Elements("order").Reverse())
             {
                 string attr = (string)order.Attribute("attribute");
@@ -40,7 +39,7 @@ namespace Microsoft.Xrm.Tooling.Connector
             var result = new EntityCollection { EntityName = def.Name };
             if ((bool?)fetch.Attribute("aggregate") ?? false)
             {
-                result.Entities.AddRange(Aggregate(rows.ToList(), entity, def));
+                result.Entities.Add(Aggregate(rows.ToList(), entity, def));
                 return result;
             }
             if ((string)fetch.Attribute("distinct") == "true")
@@ -56,7 +55,7 @@ namespace Microsoft.Xrm.Tooling.Connector
         }
 
         /// <summary>Joins the link-entities below an entity element onto the rows.</summary>
-        private IEnumerable<Row> Join(IEnumerable<Row> rows, XElement parent, string parentAlias, Guid actor)
+        private IEnumerable<Row> Join(IEnumerable<Row> rows, XElement parent, string parentAlias)
         {
             foreach (XElement link in parent.Elements("link-entity"))
             {
@@ -73,12 +72,12 @@ namespace Microsoft.Xrm.Tooling.Connector
                     object key = source == null ? null : Comparable(source.GetAttributeValue<object>(to));
                     List<Entity> matches = key == null ? new List<Entity>()
                         : linked.Records.Values.Where(r => Equals(Comparable(r.GetAttributeValue<object>(from)), key)
-                            && link.Elements("filter").All(f => Matches(row, r, f, actor))).ToList();
+                            && link.Elements("filter").All(f => Matches(r, f))).ToList();
                     foreach (Entity match in matches)
                     {
                         var joined = new Row { Main = row.Main, Linked = new Dictionary<string, Entity>(row.Linked) };
                         joined.Linked[alias] = match;
-                        output.AddRange(Join(new[] { joined }, link, alias, actor));
+                        output.AddRange(Join(new[] { joined }, link, alias));
                     }
                     if (matches.Count == 0 && outer)
                     {
@@ -121,52 +120,31 @@ namespace Microsoft.Xrm.Tooling.Connector
             }
         }
 
-        private IEnumerable<Entity> Aggregate(List<Row> rows, XElement entity, EntityDefinition def)
+        private Entity Aggregate(List<Row> rows, XElement entity, EntityDefinition def)
         {
-            List<XElement> attributes = entity.Elements("attribute").ToList();
-            List<XElement> groupBy = attributes.Where(a => (bool?)a.Attribute("groupby") ?? false).ToList();
-            foreach (IGrouping<string, Row> group in rows.GroupBy(r => string.Join("|", groupBy.Select(g => Comparable(r.Main.GetAttributeValue<object>((string)g.Attribute("name"))) ?? ""))))
+            var result = new Entity(def.Name);
+            foreach (XElement a in entity.Elements("attribute"))
             {
-                var result = new Entity(def.Name);
-                foreach (XElement a in attributes)
-                {
-                    string name = (string)a.Attribute("name");
-                    string alias = (string)a.Attribute("alias") ?? name;
-                    List<object> values = group.Select(r => r.Main.GetAttributeValue<object>(name)).ToList();
-                    object value;
-                    switch ((string)a.Attribute("aggregate"))
-                    {
-                        case null: value = values.FirstOrDefault(); break;
-                        case "count": value = values.Count; break;
-                        case "countcolumn":
-                            IEnumerable<object> present = values.Where(v => v != null).Select(Comparable);
-                            value = ((bool?)a.Attribute("distinct") ?? false) ? present.Distinct().Count() : present.Count();
-                            break;
-                        case "sum": value = values.Where(v => v != null).Sum(v => Convert.ToDecimal(Comparable(v))); break;
-                        case "avg": value = values.Where(v => v != null).Select(v => Convert.ToDecimal(Comparable(v))).DefaultIfEmpty().Average(); break;
-                        case "min": value = values.Where(v => v != null).Min(Comparable); break;
-                        case "max": value = values.Where(v => v != null).Max(Comparable); break;
-                        default: throw NotSupported("The aggregate " + (string)a.Attribute("aggregate"));
-                    }
-                    result[alias] = new AliasedValue(def.Name, name, value);
-                }
-                yield return result;
+                if ((string)a.Attribute("aggregate") != "countcolumn")
+                    throw NotSupported("The aggregate " + (string)a.Attribute("aggregate"));
+                string name = (string)a.Attribute("name");
+                IEnumerable<object> present = rows.Select(r => r.Main.GetAttributeValue<object>(name)).Where(v => v != null).Select(Comparable);
+                int value = ((bool?)a.Attribute("distinct") ?? false) ? present.Distinct().Count() : present.Count();
+                result[(string)a.Attribute("alias") ?? name] = new AliasedValue(def.Name, name, value);
             }
+            return result;
         }
 
-        private bool Matches(Row row, Entity record, XElement filter, Guid actor)
+        private bool Matches(Entity record, XElement filter)
         {
             IEnumerable<bool> results = filter.Elements().Where(e => e.Name == "condition" || e.Name == "filter")
-                .Select(e => e.Name == "filter" ? Matches(row, record, e, actor) : Condition(row, record, e, actor));
+                .Select(e => e.Name == "filter" ? Matches(record, e) : Condition(record, e));
             List<bool> list = results.ToList();
             return (string)filter.Attribute("type") == "or" ? list.Count == 0 || list.Contains(true) : !list.Contains(false);
         }
 
-        private bool Condition(Row row, Entity record, XElement condition, Guid actor)
+        private bool Condition(Entity record, XElement condition)
         {
-            string entityName = (string)condition.Attribute("entityname");
-            if (entityName != null)
-                row.Linked.TryGetValue(entityName, out record);
             object value = Comparable(record?.GetAttributeValue<object>((string)condition.Attribute("attribute")));
             string op = (string)condition.Attribute("operator");
             List<string> values = condition.Elements("value").Select(v => v.Value).ToList();
@@ -177,28 +155,19 @@ namespace Microsoft.Xrm.Tooling.Connector
             {
                 case "null": return value == null;
                 case "not-null": return value != null;
-                case "eq-userid": return Equals(value, actor);
-                case "ne-userid": return value != null && !Equals(value, actor);
             }
             if (value == null)
                 return false;
             switch (op)
             {
                 case "eq": return Compare(value, values[0]) == 0;
-                case "ne":
-                case "neq": return Compare(value, values[0]) != 0;
+                case "ne": return Compare(value, values[0]) != 0;
                 case "in": return values.Any(v => Compare(value, v) == 0);
-                case "not-in": return values.All(v => Compare(value, v) != 0);
-                case "gt": return Compare(value, values[0]) > 0;
                 case "ge": return Compare(value, values[0]) >= 0;
                 case "lt": return Compare(value, values[0]) < 0;
-                case "le": return Compare(value, values[0]) <= 0;
                 case "like":
-                case "not-like":
                     string pattern = "^" + Regex.Replace(values[0], @"\[(.)\]|%|_|[^\[%_]+", m => m.Groups[1].Success ? Regex.Escape(m.Groups[1].Value) : m.Value == "%" ? ".*" : m.Value == "_" ? "." : Regex.Escape(m.Value)) + "$";
-                    return Regex.IsMatch(value.ToString(), pattern, RegexOptions.IgnoreCase | RegexOptions.Singleline) == (op == "like");
-                case "begins-with": return value.ToString().StartsWith(values[0], StringComparison.OrdinalIgnoreCase);
-                case "ends-with": return value.ToString().EndsWith(values[0], StringComparison.OrdinalIgnoreCase);
+                    return Regex.IsMatch(value.ToString(), pattern, RegexOptions.IgnoreCase | RegexOptions.Singleline);
                 default: throw NotSupported("The condition operator " + op);
             }
         }

@@ -288,14 +288,20 @@ namespace Microsoft.Xrm.Tooling.Connector
                     record["ownerid"] = new EntityReference("systemuser", actor);
                 record["createdon"] = record["modifiedon"] = DateTime.UtcNow;
                 record["createdby"] = record["modifiedby"] = new EntityReference("systemuser", actor);
-                foreach (KeyValuePair<string, object> v in entity.Attributes)
-                    if (v.Value == null)
-                        record.Attributes.Remove(v.Key);   // a value set to null is cleared, as the CRM returns no empty attributes
-                    else if (v.Key != def.PrimaryId)
-                        record[v.Key] = v.Value;
+                SetValues(def, record, entity);
                 def.Records[id] = record;
                 return id;
             });
+        }
+
+        /// <summary>Copies the given values onto the record; a value set to null is cleared, as the CRM returns no empty attributes.</summary>
+        private static void SetValues(EntityDefinition def, Entity record, Entity values)
+        {
+            foreach (KeyValuePair<string, object> v in values.Attributes)
+                if (v.Value == null)
+                    record.Attributes.Remove(v.Key);
+                else if (v.Key != def.PrimaryId)
+                    record[v.Key] = v.Value;
         }
 
         public Entity Retrieve(string entityName, Guid id, ColumnSet columnSet)
@@ -308,11 +314,7 @@ namespace Microsoft.Xrm.Tooling.Connector
                 EntityDefinition def = Definition(entity.LogicalName);
                 Guid id = entity.Id != Guid.Empty ? entity.Id : entity.Contains(def.PrimaryId) ? (Guid)entity[def.PrimaryId] : Guid.Empty;
                 Entity record = Find(entity.LogicalName, id);
-                foreach (KeyValuePair<string, object> v in entity.Attributes)
-                    if (v.Value == null)
-                        record.Attributes.Remove(v.Key);   // a value set to null is cleared, as the CRM returns no empty attributes
-                    else if (v.Key != def.PrimaryId)
-                        record[v.Key] = v.Value;
+                SetValues(def, record, entity);
                 record["modifiedon"] = DateTime.UtcNow;
                 record["modifiedby"] = new EntityReference("systemuser", actor);
                 return true;
@@ -328,10 +330,10 @@ namespace Microsoft.Xrm.Tooling.Connector
             });
         }
 
-        public EntityCollection RetrieveMultiple(QueryBase query, Guid actor)
+        public EntityCollection RetrieveMultiple(QueryBase query)
         {
             if (query is FetchExpression fetch)
-                return Access(false, () => Fetch(fetch.Query, actor));
+                return Access(false, () => Fetch(fetch.Query));
             throw NotSupported(query?.GetType().Name ?? "A null query");
         }
 
@@ -375,7 +377,7 @@ namespace Microsoft.Xrm.Tooling.Connector
                     break;
                 case "RetrieveMultiple":
                     response = new RetrieveMultipleResponse();
-                    response.Results["EntityCollection"] = RetrieveMultiple((QueryBase)request["Query"], actor);
+                    response.Results["EntityCollection"] = RetrieveMultiple((QueryBase)request["Query"]);
                     break;
                 case "Update":
                     Update((Entity)request["Target"], actor);

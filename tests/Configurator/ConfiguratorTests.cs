@@ -16,12 +16,9 @@ namespace Tests.Configurator
 {
     public class ConfiguratorTests : IDisposable
     {
-        private readonly string _file = Path.Combine(Path.GetTempPath(), "configurator-" + Guid.NewGuid().ToString("N") + ".xml");
+        private readonly string _file = CRMTapiInterface.Tests.Manager.ManagerStartTests.CopyOrganisation();
 
-        public ConfiguratorTests()
-            => File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Configurator", "organisation.xml"), _file);
-
-        public void Dispose() => File.Delete(_file);
+        public void Dispose() => Directory.Delete(Path.GetDirectoryName(_file), true);
 
         private string Send(string request) => PluginHost.Program.Run(_file, request, null, null);
 

@@ -135,8 +135,8 @@ namespace CRMTapiInterface.Tests.Jobs
                 NetworkStream s = _client.GetStream();
                 while (true)
                 {
-                    byte[] head = Connector.ManagerPeer.ReadFull(s, 2);
-                    _received.Add(XElement.Parse(Encoding.UTF8.GetString(Connector.ManagerPeer.ReadFull(s, head[0] << 8 | head[1]))));
+                    int length = Torvarix.TapiSocket.MakeIntFromByte2(Connector.ManagerPeer.ReadFull(s, 2));
+                    _received.Add(XElement.Parse(Encoding.UTF8.GetString(Connector.ManagerPeer.ReadFull(s, length))));
                 }
             }
             catch (Exception) { _received.CompleteAdding(); }
@@ -145,9 +145,9 @@ namespace CRMTapiInterface.Tests.Jobs
         /// <summary>Sends &lt;tapiaction name="..."&gt; with the given child elements.</summary>
         public void Send(string name, params (string element, object value)[] content)
         {
-            byte[] body = Encoding.UTF8.GetBytes(new XElement("tapiaction", new XAttribute("name", name),
-                content.Select(c => new XElement(c.element, c.value))).ToString());
-            _client.GetStream().Write(new[] { (byte)(body.Length >> 8), (byte)body.Length }.Concat(body).ToArray(), 0, body.Length + 2);
+            byte[] frame = Torvarix.TapiSocket.GetBytes2(Encoding.UTF8.GetBytes(new XElement("tapiaction", new XAttribute("name", name),
+                content.Select(c => new XElement(c.element, c.value))).ToString()));
+            _client.GetStream().Write(frame, 0, frame.Length);
         }
 
         /// <summary>The next message of that name within 5 s (others are skipped), else null.</summary>
