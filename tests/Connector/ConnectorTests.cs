@@ -139,14 +139,17 @@ namespace CRMTapiInterface.Tests.Connector
                 Connector.WriteSettings(peer.Port);
                 var service = new CRMTapiConnector();
                 Action<string, object[]> call = (name, args) => typeof(CRMTapiConnector).GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(service, args);
+                // Both lines signed on and their addlineacks read: a socket closed with unread data is reset,
+                // and the peer then loses the sign-off.
+                Action signedOn = () => { peer.Expect("Addline"); peer.Expect("Addline"); System.Threading.Thread.Sleep(500); };
                 call("OnStart", new object[] { new string[0] });
-                peer.Expect("Addline");
+                signedOn();
                 call("OnPause", null);
                 peer.Expect("Removealllines");
                 peer.Expect("Connectorquit");
                 call("OnContinue", null);
                 peer.Expect("Initconnector");
-                peer.Expect("Addline");
+                signedOn();
                 call("OnStop", null);
                 peer.Expect("Removealllines");
                 peer.Expect("Connectorquit");

@@ -73,7 +73,7 @@ namespace CRMTapiInterface.Tests.Connector
                     {
                         case "Initconnector": Send("connectorack", ("connectorRemoteEndPoint", client.Client.RemoteEndPoint.ToString())); break;
                         case "Addline": Send("addlineack", echo("line"), echo("callerNumber")); break;
-                        case "Connectortest": Send("connectortestack"); break;
+                        case "Connectortest": Send("connectortestack", ("connectorRemoteEndPoint", client.Client.RemoteEndPoint.ToString())); break;
                         case "incalluseractivedirectoryname": Send("incalluseractivedirectorynameack", echo("line"), echo("callIdentity"), ("activedirectoryname", "jdoe")); break;
                     }
                 }

@@ -68,6 +68,9 @@ namespace CRMTapiInterface.Tests.Jobs
                 connector.Send("incall", ("line", "Line 201"), ("callerNumber", "+49891234567"), ("calledNumber", "201"), ("callIdentity", "c1"));
                 var popup = client.Next("incall");
                 Assert.Equal("Müller Maschinenbau GmbH", (string)popup.Element("founds").Element("found").Element("name"));
+                // the client asks once the call carries its protocol: the manager's connection threads share the line's call list unguarded
+                for (int i = 0; i < 50 && manager.Daten.TapiLines["Line 201"].Calls["c1"].ProtokollId == System.Guid.Empty; i++)
+                    System.Threading.Thread.Sleep(100);
                 client.Send("incallphonecall", ("userid", Manager.Anna), ("line", "Line 201"), ("callIdentity", "c1"));
                 Assert.NotNull(client.Next("incallphonecallack"));
                 connector.Send("connected", ("line", "Line 201"), ("callerNumber", "+49891234567"), ("calledNumber", "201"), ("callIdentity", "c1"));
