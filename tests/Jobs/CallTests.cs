@@ -20,8 +20,7 @@ namespace CRMTapiInterface.Tests.Jobs
                 Assert.NotNull(client.Next("connected"));
                 connector.Send("hold", ("line", "Line 201"), ("calledNumber", "201"), ("callIdentity", "c2"));
                 // the client asks once the hold is stored: the manager's connection threads share the line's call list unguarded
-                for (int i = 0; i < 50 && manager.Daten.TapiLines["Line 201"].direction != "hold"; i++)
-                    System.Threading.Thread.Sleep(100);
+                Manager.Until(() => manager.Daten.TapiLines["Line 201"].direction == "hold");
                 client.Send("incallphonecall", ("userid", Manager.Anna), ("line", "Line 201"), ("callIdentity", "c2"));
                 Assert.Equal("hold", (string)client.Next("incallphonecallack").Element("linestatus"));
                 Assert.Contains("Rufnummer unterdrückt", manager.Records("donau_tapiprotocol", r => r.Element("donau_connecting") != null).Single().ToString());

@@ -1,7 +1,6 @@
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Threading;
 using Torvarix;
 using Xunit;
 using static CRMTapiInterface.Tests.Jobs.IncallTests;
@@ -31,8 +30,7 @@ namespace CRMTapiInterface.Tests.Jobs
                 sdk.Start();
                 try
                 {
-                    for (int i = 0; i < 50 && !manager.Daten.ConnectorLines.ContainsKey("Line 201"); i++)
-                        Thread.Sleep(100);
+                    Manager.Until(() => manager.Daten.ConnectorLines.ContainsKey("Line 201"));
                     using (Peer client = Client(manager, Manager.Anna, "Line 201"))
                     using (Browser form = manager.Web())
                     {
@@ -42,8 +40,7 @@ namespace CRMTapiInterface.Tests.Jobs
                         form.Send("outcall", ("userid", Manager.Anna), ("organisation", "torvarixdemo"), ("line", "Line 201"),
                             ("phonecallVersion", "8.1.0.0"), ("calledNumber", "0891234567"));
                         string calls = string.Empty;
-                        for (int i = 0; i < 50 && !calls.Contains("0891234567"); i++, Thread.Sleep(100))
-                            calls = ConnectorHost.Control("list");
+                        Manager.Until(() => (calls = ConnectorHost.Control("list")).Contains("0891234567"));
                         Assert.Contains("Dialing", calls);
                     }
                 }

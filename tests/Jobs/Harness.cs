@@ -103,9 +103,15 @@ namespace CRMTapiInterface.Tests.Jobs
         /// <summary>The records of an entity once one matches (within 5 s).</summary>
         public XElement[] Records(string entity, Func<XElement, bool> match)
         {
-            for (int i = 0; i < 50 && !Records(entity).Any(match); i++)
-                Thread.Sleep(100);
+            Until(() => Records(entity).Any(match));
             return Records(entity);
+        }
+
+        /// <summary>Waits until done holds, at most 5 s.</summary>
+        public static void Until(Func<bool> done)
+        {
+            for (int i = 0; i < 50 && !done(); i++)
+                Thread.Sleep(100);
         }
 
         public void Dispose() => Users.Close();

@@ -69,8 +69,7 @@ namespace CRMTapiInterface.Tests.Jobs
                 var popup = client.Next("incall");
                 Assert.Equal("Müller Maschinenbau GmbH", (string)popup.Element("founds").Element("found").Element("name"));
                 // the client asks once the call carries its protocol: the manager's connection threads share the line's call list unguarded
-                for (int i = 0; i < 50 && manager.Daten.TapiLines["Line 201"].Calls["c1"].ProtokollId == System.Guid.Empty; i++)
-                    System.Threading.Thread.Sleep(100);
+                Manager.Until(() => manager.Daten.TapiLines["Line 201"].Calls["c1"].ProtokollId != System.Guid.Empty);
                 client.Send("incallphonecall", ("userid", Manager.Anna), ("line", "Line 201"), ("callIdentity", "c1"));
                 Assert.NotNull(client.Next("incallphonecallack"));
                 connector.Send("connected", ("line", "Line 201"), ("callerNumber", "+49891234567"), ("calledNumber", "201"), ("callIdentity", "c1"));

@@ -40,8 +40,7 @@ namespace CRMTapiInterface.Tests.Jobs
                 manager.Crm.Create(new Entity("contact") { ["fullname"] = "Nina Neumann", ["telephone1"] = "+49 30 9998877" });
                 client.Send("newcrmfetch", ("command", "newcrmfetch"));
                 Assert.NotNull(client.Next("newcrmfetchinitack"));
-                for (int i = 0; i < 50 && !ManagerIndex(manager).ContainsKey("49309998877"); i++)
-                    System.Threading.Thread.Sleep(100);
+                Manager.Until(() => ManagerIndex(manager).ContainsKey("49309998877"));
                 connector.Send("incall", ("line", "Line 201"), ("callerNumber", "+49309998877"), ("calledNumber", "201"), ("callIdentity", "c5"));
                 Assert.Equal("Nina Neumann", (string)client.Next("incall").Element("founds").Element("found").Element("name"));
             }
