@@ -921,10 +921,10 @@ namespace CrmTapiManager
 				CurrDatasetId = new Guid(userXml.DocumentElement.SelectSingleNode("datasetid").InnerText);
 			}
 
-			if ((userXml != null) && (userXml.DocumentElement.SelectSingleNode("newDatasetid") != null))
+			if ((userXml != null) && (userXml.DocumentElement.SelectSingleNode("newDatasetid") != null) && (userXml.DocumentElement.SelectSingleNode("newDatasetid").InnerText != string.Empty))
 			{                     
-				// Here the element only has to exist. When it is present but empty, the Guid
-				// constructor throws and the rest of Init is skipped. The constructor's catch logs
+				// An empty element gives Guid.Empty, like a missing one. Text that is not a Guid
+				// makes the constructor throw and the rest of Init is skipped. The constructor's catch logs
 				// that exception, and the later fields keep their prior values.
 				NewDatasetId = new Guid(userXml.DocumentElement.SelectSingleNode("newDatasetid").InnerText);
 			}
