@@ -807,7 +807,14 @@ namespace CrmTapiManager
         /// </summary>
         private async void WebSocketSendAsync(WebSocket handler, string message)
         {
-            await handler.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(message)), WebSocketMessageType.Text, true, System.Threading.CancellationToken.None);
+            try
+            {
+                await handler.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(message)), WebSocketMessageType.Text, true, System.Threading.CancellationToken.None);
+            }
+            catch (Exception ex)
+            {
+                WriteLog(EventLogEntryType.Error, "WebSocketSendAsync - Exception" + Environment.NewLine + ex.Message + Environment.NewLine + "ExceptionType: " + ex.GetType().Name);
+            }
         }
 
     }
