@@ -264,11 +264,13 @@ namespace CrmTapiManager
         public string UpdateLineTapiInterface(string linename, LineDaten lineInfo, string info)
         {
             string result = string.Empty;
+            bool lockTaken = false;
 
             try
             {
                 // sperren des Objektes, weil mehrere TCP-Verbindungen die Collection in diesem Thread ändern könnten
                 Monitor.Enter(TapiLines);
+                lockTaken = true;
 
                 StringBuilder sb = new StringBuilder();
 
@@ -327,12 +329,16 @@ namespace CrmTapiManager
                 }
 
                 Monitor.Exit(TapiLines);
+                lockTaken = false;
 
                 return result;
 
             }
             catch (Exception ex)
             {
+                if (lockTaken)
+                    Monitor.Exit(TapiLines);
+
                 WriteLog(EventLogEntryType.Error, "UpdateLineTapiInterface - Exception: " +
                     ex.Message + Environment.NewLine + " - ExceptionType: " +
                     ex.GetType().Name + Environment.NewLine + "Linename: " + linename);
