@@ -83,10 +83,11 @@ namespace CrmTapiManager
 
 			ShowAllIncallSocketInfo("AddLineTapiInterface - 1a");
 
-			// Every path from here must reach the Monitor.Exit below; the early return in the Add
-			// catch and any exception not caught here (only SoapException is handled) leave
-			// TapiLines locked for all other threads.
+			// The finally below releases TapiLines on every path, including the early return in
+			// the Add catch and exceptions not caught here (only SoapException is handled).
 			Monitor.Enter(TapiLines);
+			try
+			{
 
 			ShowAllIncallSocketInfo("AddLineTapiInterface - 1b");
 
@@ -105,7 +106,7 @@ namespace CrmTapiManager
 				{
 					// The cast assumes the retrieved systemuser carries "isdisabled"; a missing
 					// attribute throws KeyNotFoundException, which is caught by the inner handler
-					// only if it happens inside it, so here it escapes with the lock held.
+					// only if it happens inside it, so here it escapes the method.
 					userIsDisabled = (bool)organizationService.Retrieve("systemuser", userKey.UserID, nameCols).Attributes["isdisabled"];
 				}
 				else
@@ -159,9 +160,8 @@ namespace CrmTapiManager
 								addlineResult = ex1.Message;
 								WriteLog(EventLogEntryType.Error, "AddLineTapiInterface - Tapiline: " + tapiline + " sollte zu Dictionary hinzugefügt werden - " + addlineResult);
 								error = false;
-								// Returns while still holding the TapiLines monitor, and error is
-								// false, so callers only see the failure through the false result
-								// and addlineResult.
+								// Returns with error false, so callers only see the failure
+								// through the false result and addlineResult.
 								return false;
 							}
 
@@ -273,9 +273,12 @@ namespace CrmTapiManager
 				result = false;
 			}
 
-			Monitor.Exit(TapiLines);
-
 			return result;
+			}
+			finally
+			{
+				Monitor.Exit(TapiLines);
+			}
 		}
 
 		public LineDaten GetLineDatenFromTapiline(string tapiline)
