@@ -562,13 +562,13 @@ namespace CrmTapiManager
                 case "account":
                     // Only records whose name starts with the test prefix are selected, and for
                     // contacts and leads the last name is used.
-                    sbFetchXml.Append("<condition value='Test_%' attribute='name' operator='like' />");
+                    sbFetchXml.Append("<condition value='Test[_]%' attribute='name' operator='like' />");
                     break;
                 case "contact":
-                    sbFetchXml.Append("<condition value='Test_%' attribute='lastname' operator='like' />");
+                    sbFetchXml.Append("<condition value='Test[_]%' attribute='lastname' operator='like' />");
                     break;
                 case "lead":
-                    sbFetchXml.Append("<condition value='Test_%' attribute='lastname' operator='like' />");
+                    sbFetchXml.Append("<condition value='Test[_]%' attribute='lastname' operator='like' />");
                     break;
                 default:
                     return;
