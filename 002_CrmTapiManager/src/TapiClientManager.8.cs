@@ -473,7 +473,7 @@ namespace CrmTapiManager
             LCID = lcid;
             try
             {
-                // Raised while this fetch runs and lowered after the status is set.
+                // Raised while this fetch runs and lowered in the finally below.
                 Interlocked.Increment(ref AnzahlUpdates);
                 FetchStatus = "Initialisierung der Telefonnummernliste gestartet";
                 DateTime now = DateTime.Now;
@@ -500,8 +500,6 @@ namespace CrmTapiManager
 
                 WriteLog(EventLogEntryType.Information, "StartFetchEntities - FetchEntities - FetchStatus:" + Environment.NewLine
                     + FetchStatus, 3, 4000);
-
-                Interlocked.Decrement(ref AnzahlUpdates);
             }
             catch (InvalidProgramException ex)
             {
@@ -513,6 +511,10 @@ namespace CrmTapiManager
             {
                 WriteLog(EventLogEntryType.Error, "StartFetchEntities - FetchEntities" + Environment.NewLine 
                     + ex.Message + Environment.NewLine + "ExceptionType: " + ex.GetType().Name + Environment.NewLine);
+            }
+            finally
+            {
+                Interlocked.Decrement(ref AnzahlUpdates);
             }
         }
     }
