@@ -247,6 +247,7 @@ namespace CrmTapiManager
                                 {
                                     // Without metadata, the entity is skipped entirely and never
                                     // gets an entry in the phone-field table.
+                                    error = true;
                                     continue;
                                 }
                                 DateTime RetrieveEntityRequestEnd = DateTime.Now;
@@ -572,6 +573,7 @@ namespace CrmTapiManager
                                         fetchXML.Append("<attribute name='" + phonefield + "' />");
                                     }
                                     fetchXML.Append("</entity></fetch>");
+                                    items = null;
                                     try
                                     {
                                         DateTime fetchCrmQueryFetchInformationServiceBegin = DateTime.Now;
@@ -592,8 +594,8 @@ namespace CrmTapiManager
                                             Environment.NewLine);
                                         error = true;
                                         // After a failed page, continue jumps to the loop
-                                        // condition, which is evaluated with the items value from
-                                        // the previous iteration.
+                                        // condition, which ends paging for this entity because
+                                        // items is still null.
                                         continue;
                                     }
                                     catch (WebException webex)
@@ -1289,9 +1291,9 @@ namespace CrmTapiManager
                         }
                     }
                     // The incremental start point only advances when no step cleared
-                    // fetchStateMgs. After a failed removal or insert, the next incremental run
+                    // fetchStateMgs or set error. After a failed query, removal or insert, the next incremental run
                     // re-reads everything since the previous successful point.
-                    if (fetchStateMgs)
+                    if (fetchStateMgs && !error)
                     {
                         // The stored value is "current", one second before this run began, not the
                         // end time. Records changed during this run are therefore fetched again on
@@ -1354,11 +1356,14 @@ namespace CrmTapiManager
                 // The new table replaces the old one as a single reference assignment. The lock is
                 // taken on the old instance, so readers that lock that same instance never see a
                 // half-built table.
-                lock (_sortedListInternTelephonNumbers)
+                if (!error || _sortedListInternTelephonNumbers.Count == 0)
                 {
-                    // From here on, lookups use the rebuilt table. The previous table is dropped
-                    // whole rather than merged.
-                    _sortedListInternTelephonNumbers = sortedListInternTelephonNumbers_new;
+                    lock (_sortedListInternTelephonNumbers)
+                    {
+                        // From here on, lookups use the rebuilt table. The previous table is dropped
+                        // whole rather than merged.
+                        _sortedListInternTelephonNumbers = sortedListInternTelephonNumbers_new;
+                    }
                 }
                 // This runs after every full rebuild, including one that produced no entries.
                 InitPhoneNumberTableFinishedAct();
