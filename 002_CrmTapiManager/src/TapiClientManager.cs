@@ -95,6 +95,7 @@ namespace CrmTapiManager
 
         private Uri _serviceUri;
         public DateTime _crmServiceStart;
+        private readonly SemaphoreSlim _diagnoseSendLock = new SemaphoreSlim(1, 1);
         
         #endregion Fields 
 
@@ -251,8 +252,8 @@ namespace CrmTapiManager
 
 
         /// <summary>
-        /// The event is raised on the calling thread. If a subscriber throws, the error is logged
-        /// through WriteLog, which raises this event again.
+        /// The event is raised on the calling thread. If a subscriber throws, the error is written
+        /// straight through _tapiLog, so the event is not raised again.
         /// </summary>
         public void WriteLogEventTrigger(string msg, string host, string target)
         {
@@ -265,7 +266,7 @@ namespace CrmTapiManager
             }
             catch (Exception ex)
             {
-                WriteLog(EventLogEntryType.Error, "WriteLogEventTrigger" + Environment.NewLine + ex.Message + Environment.NewLine + "ExceptionType: " + ex.GetType().Name);
+                _tapiLog.Log(EventLogEntryType.Error, "WriteLogEventTrigger" + Environment.NewLine + ex.Message + Environment.NewLine + "ExceptionType: " + ex.GetType().Name);
             }
         }
         public void TapiInterfaceEntityAct()
@@ -786,7 +787,19 @@ namespace CrmTapiManager
                         string info = action.GetXmlStr();
                         // The message is sent as one complete UTF-8 text frame with no
                         // cancellation.
-                        await diagnoseSocket.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(info)), WebSocketMessageType.Text, true, CancellationToken.None); 
+                        await _diagnoseSendLock.WaitAsync();
+                        try
+                        {
+                            await diagnoseSocket.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(info)), WebSocketMessageType.Text, true, CancellationToken.None);
+                        }
+                        catch (Exception ex)
+                        {
+                            _tapiLog.Log(EventLogEntryType.Error, "SetDiagnoseMessage - Exception" + Environment.NewLine + ex.Message + Environment.NewLine + "ExceptionType: " + ex.GetType().Name);
+                        }
+                        finally
+                        {
+                            _diagnoseSendLock.Release();
+                        }
                     }
                 }
             }
