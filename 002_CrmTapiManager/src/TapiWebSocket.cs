@@ -209,15 +209,25 @@ namespace CrmTapiManager
         }
 
         /// <summary>
-        /// async void: an exception from GetContextAsync, for example after the listener stops, is
-        /// not caught here and ends the loop.
+        /// async void: an exception from GetContextAsync is caught and logged here; the loop ends
+        /// once the listener has stopped.
         /// </summary>
         private async void Listen()
         {
             tapiLog.Log(EventLogEntryType.Information, "TAPIWebSocket: Listen - Start", 9011, 3);
             while (true)
             {
-                var context = await httpListener.GetContextAsync();
+                HttpListenerContext context;
+                try
+                {
+                    context = await httpListener.GetContextAsync();
+                }
+                catch (Exception ex)
+                {
+                    tapiLog.Log(EventLogEntryType.Error, "TAPIWebSocket: Listen Exception - " + ex.Message + " - ExceptionType: " + ex.GetType().Name, 9999, 0);
+                    if (!httpListener.IsListening) break;
+                    continue;
+                }
                 tapiLog.Log(EventLogEntryType.Information, "TAPIWebSocket: Listen - Client connected", 9010, 3);
                 // Not awaited, so the next accept starts at once and requests run concurrently.
                 ProcessRequest(context);
