@@ -29,8 +29,8 @@ namespace CrmTapiManager
 
         /// <summary>
         /// "ACK" gives &lt;tapiaction name='ack'&gt;; any other text becomes the message of an
-        /// error action. The text is inserted without escaping, so characters like '&lt;' or
-        /// '&amp;' make LoadXml throw.
+        /// error action. The text is escaped before it is inserted, so characters like '&lt;' or
+        /// '&amp;' are kept as message text.
         /// </summary>
         public static XmlDocument Command(string befehl)
         {
@@ -39,7 +39,7 @@ namespace CrmTapiManager
             if (befehl == "ACK")
                 xml += "ack'></tapiaction>";
             else
-                xml = xml + "error'><message>" + befehl + "</message></tapiaction>";
+                xml = xml + "error'><message>" + System.Security.SecurityElement.Escape(befehl) + "</message></tapiaction>";
             xmldoc.LoadXml(xml);
 
             return xmldoc;
