@@ -408,7 +408,14 @@ namespace CrmTapiManager
         /// </summary>
         private async void WebSocketSendAsync(System.Net.WebSockets.WebSocket handler, string message)
         {
-            await handler.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(message)), System.Net.WebSockets.WebSocketMessageType.Text, true, System.Threading.CancellationToken.None);
+            try
+            {
+                await handler.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(message)), System.Net.WebSockets.WebSocketMessageType.Text, true, System.Threading.CancellationToken.None);
+            }
+            catch (Exception exp)
+            {
+                WriteLog(EventLogEntryType.Error, "WebSocketSendAsync" + Environment.NewLine + exp.Message + Environment.NewLine + "ExceptionType: " + exp.GetType().Name);
+            }
         }
         private void ProcessTapiUserActiveDirectoryName(TapiAction tapiActionObject, Socket handler)
         {
