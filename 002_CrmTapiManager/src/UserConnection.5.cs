@@ -269,7 +269,7 @@ namespace CrmTapiManager
                 "UserId: " + tapiActionObject.UserId + Environment.NewLine + "Organisation: " +
                 tapiActionObject.Organisation + Environment.NewLine);
 
-            SortedList freigegebene_Leitungen = this.ProcessFetchTapiUser(tapiActionObject.UserId);
+            SortedList freigegebene_Leitungen = this.ProcessFetchTapiUser(tapiActionObject.UserId) ?? new SortedList();
 
             // begrenze auf maximale Grenze
             SortedList sortedList = new SortedList();
@@ -286,7 +286,7 @@ namespace CrmTapiManager
                     // same name.
                     foreach (string key in freigegebene_Leitungen.Keys)
                     {
-                        if(tapiline_list[count] == freigegebene_Leitungen[key].ToString())
+                        if(tapiline_list[count] == freigegebene_Leitungen[key].ToString() && !sortedList.ContainsKey(key))
                         {
                             sortedList.Add(key,tapiline_list[count]);
                         }
