@@ -655,15 +655,14 @@ namespace CRMTapiManagerService
             tapiLog.Log(EventLogEntryType.Information, "RefreshTelefonNumberTimerElapsed - LCID: " + _daten.LCID.ToString());
             System.DateTime start;
             Boolean fetchError;
+            // The increment comes before the try and the decrement sits in the finally, so an
+            // exception from FetchEntities or the early "expirydate" return cannot leave
+            // AnzahlUpdates raised and block the nightly rebuild in globalTimerElapsed.
+            Interlocked.Increment(ref _daten.AnzahlUpdates);
             try
             {
                 StopRefreshTelefonNumberTimer();
                 tapiLog.Log(EventLogEntryType.Information, "RefreshTelefonNumberTimerElapsed - Timer ausführen - Interne Liste der Telefonnummern aktualisieren", 0, 4);
-                // Here the increment and decrement are both inside the try. If FetchEntities
-                // throws, or the "expirydate" branch returns early, AnzahlUpdates stays raised and
-                // the nightly rebuild in globalTimerElapsed refuses to run until the service
-                // restarts.
-                Interlocked.Increment(ref _daten.AnzahlUpdates);
                 _daten.FetchStatus = "automatisches Aktualisieren der Telefonnummern gestartet";
                 start = System.DateTime.Now;
                 tapiLog.Log(EventLogEntryType.Information, "RefreshTelefonNumberTimerElapsed - FetchEntitiesChanged von Timer - modifiedon: " + !_daten.FetchEntitiesError, 0, 4);
@@ -705,11 +704,14 @@ namespace CRMTapiManagerService
                             Environment.NewLine + Environment.NewLine + fetchInfo;
                     }
                 }
-                Interlocked.Decrement(ref _daten.AnzahlUpdates);
             }
             catch (Exception exp)
             {
                 tapiLog.Log(EventLogEntryType.Error, "RefreshTelefonNumberTimerElapsed - Timer - FetchEntities" + Environment.NewLine + exp.Message + Environment.NewLine);
+            }
+            finally
+            {
+                Interlocked.Decrement(ref _daten.AnzahlUpdates);
             }
             // The refresh timer is one-shot (AutoReset false), so it has to be rebuilt and
             // restarted after every run. This happens even after an exception, so that the
@@ -1375,7 +1377,7 @@ namespace CRMTapiManagerService
 
             //LogLevel
             int iLevel;
-            int.TryParse(regKey.GetValue("LogLevel").ToString(), out iLevel);
+            int.TryParse(regKey.GetValue("LogLevel", string.Empty).ToString(), out iLevel);
             _logLevel = iLevel;
 
             //Socket_testen
