@@ -25,7 +25,7 @@ namespace CRMTapiManagerService
 			EventLog eventlog;
 			// The event source name is written out here so logging still works if the service
 			// itself failed to start.
-			eventlog = new EventLog("Application" , "CRMTapiManager");
+			eventlog = new EventLog("Application" , "." , "CRMTapiManager");
 
 			try
 			{
