@@ -195,6 +195,7 @@ namespace CRMTapiManagerService
             // This runs after AfterInstall has already started the service. It stops the service
             // and waits up to 5 s, and base.Commit then raises Committed, whose handler starts it
             // again.
+            sc.Refresh();
             if (sc.Status != ServiceControllerStatus.Stopped)
             {
                 try
