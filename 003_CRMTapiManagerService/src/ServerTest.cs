@@ -106,8 +106,8 @@ namespace CRMTapiManagerService
 			if (ts.TotalSeconds > _tapiManager.ListenerTestIntervall + 10)
 			{
 				WriteTestLog(EventLogEntryType.Warning , "ServerTest - socket_Listener_Thread muss neu gestartet werden" + Environment.NewLine + "Zeitdifferenz: " + ts.TotalSeconds + Environment.NewLine);
-				// Both timers stay off after a restart and are switched on again only by the next
-				// inittest acknowledgement in InitArgsCompleted.
+				// Both timers stay off after a restart; Start switches the control timer on again and
+				// the next inittest acknowledgement in InitArgsCompleted switches on both.
 				TestControlTimerStop();
 				Thread.Sleep(1000);
 				TestSocketTimerStop();
@@ -199,6 +199,7 @@ namespace CRMTapiManagerService
 				}
 			}
 			TapiTestSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+			TestControlTimerStart();
 			try
 			{
 				TapiTestSocket.SendTimeout = 600000;
@@ -309,7 +310,28 @@ namespace CRMTapiManagerService
 						// zweiter Durchlauf erwartet die Nachricht mit der im ersten Durchlauf ermittelten Laenge
 						// dann wieder erster Durchlauf unendlich oft.....
 						// normalerweise gibt es keinen Abbruch da immer Daten vom User kommen
-						if (_receiveLen == true)
+						int received = e.Offset + e.BytesTransferred;
+						if (received < e.Buffer.Length)
+						{
+							// The rest is read with new args into the same buffer, because e is
+							// disposed below while its receive may still be pending.
+							try
+							{
+								SocketAsyncEventArgs restArgs = new SocketAsyncEventArgs();
+								restArgs.SetBuffer(e.Buffer, received, e.Buffer.Length - received);
+								restArgs.UserToken = TapiTestSocket;
+								restArgs.Completed += InitArgsCompleted;
+								if (!TapiTestSocket.ReceiveAsync(restArgs))
+								{
+									InitArgsCompleted(null, restArgs);
+								}
+							}
+							catch (Exception exception)
+							{
+								_tapiLog.Log(EventLogEntryType.Error, "ServerTest - initArgs_Completed - Rest der Nachricht lesen" + Environment.NewLine + exception.Message + Environment.NewLine + "ExceptionType: " + exception.GetType().Name);
+							}
+						}
+						else if (_receiveLen == true)
 						{
 							try
 							{
@@ -354,7 +376,7 @@ namespace CRMTapiManagerService
 										WriteTestLog(EventLogEntryType.Information, "ServerTest - inittestack empfangen" + Environment.NewLine);
 										_tListenertest = DateTime.Now;
 										WriteTestLog(EventLogEntryType.Information, "inittestack empfangen - t_listenertest auf aktuelle Zeit gesetzt" + Environment.NewLine + "gesendet: " + tapiAction.DateTime + Environment.NewLine + "aktuell: " + DateTime.Now.ToLocalTime().ToString("o"));
-										// Only the inittest acknowledgement starts the timers; a
+										// Only the inittest acknowledgement starts the test timer; a
 										// listenertest acknowledgement only moves the timestamp.
 										TestSocketTimerStart();
 										TestControlTimerStart();
