@@ -20,7 +20,7 @@ namespace Torvarix.Crm.TapiInterface.Configurator
 		{
 			Major = version.Major;
 			Minor = version.Minor;
-			Build = version.Build;
+			Build = version.Build < 0 ? 0 : version.Build;
 		}
 
 		public InterfaceVersion(string version)
@@ -61,12 +61,14 @@ namespace Torvarix.Crm.TapiInterface.Configurator
 
 		public static bool operator ==(InterfaceVersion v1, InterfaceVersion v2)
 		{
-			return !ReferenceEquals(v1, null) && v1.Equals(v2);
+			if (ReferenceEquals(v1, null))
+				return ReferenceEquals(v2, null);
+			return v1.Equals(v2);
 		}
 
 		public static bool operator !=(InterfaceVersion v1, InterfaceVersion v2)
 		{
-			return ReferenceEquals(v1, null) || !v1.Equals(v2);
+			return !(v1 == v2);
 		}
 
 		public override bool Equals(object obj)
