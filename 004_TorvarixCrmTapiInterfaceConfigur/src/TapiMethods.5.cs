@@ -96,7 +96,7 @@ namespace Torvarix.Crm.TapiInterface.Configurator
                     return new XElement("CustomActions",
                             new XElement("CustomAction",
                                         new XAttribute("Id", "donau_tapi.quote.MainTab.Management.Button.InCall.CustomAction"),
-                                        new XAttribute("Location", "Mscrm.HomepageGrid.quote.MainTab.Management.Controls_children"),
+                                        new XAttribute("Location", "Mscrm.HomepageGrid.quote.MainTab.Management.Controls._children"),
                                         new XAttribute("Sequence", "5"),
                                         new XElement("CommandUIDefinition",
                                             new XElement("Button",
