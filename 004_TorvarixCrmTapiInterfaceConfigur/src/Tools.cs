@@ -566,15 +566,15 @@ namespace Torvarix.Crm.TapiInterface.Configurator
                 context.OrganizationService.Delete("sdkmessageprocessingstepimage", (Guid)((AliasedValue)assembly["Image.sdkmessageprocessingstepimageid"]).Value);
             }
             // Alle Steps löschen
-            foreach (var assembly in result.Entities.Where(assembly => assembly.Contains("Step.sdkmessageprocessingstepid")))
+            foreach (var stepId in result.Entities.Where(assembly => assembly.Contains("Step.sdkmessageprocessingstepid")).Select(assembly => (Guid)((AliasedValue)assembly["Step.sdkmessageprocessingstepid"]).Value).Distinct())
             {
-                context.OrganizationService.Delete("sdkmessageprocessingstep", (Guid)((AliasedValue)assembly["Step.sdkmessageprocessingstepid"]).Value);
+                context.OrganizationService.Delete("sdkmessageprocessingstep", stepId);
             }
 
             // Alle PlugIns löschen
-            foreach (var assembly in result.Entities.Where(assembly => assembly.Contains("pluginassemblyid")))
+            foreach (var assemblyId in result.Entities.Where(assembly => assembly.Contains("pluginassemblyid")).Select(assembly => (Guid)assembly["pluginassemblyid"]).Distinct())
             {
-                context.OrganizationService.Delete("pluginassembly", (Guid)assembly["pluginassemblyid"]);
+                context.OrganizationService.Delete("pluginassembly", assemblyId);
             }
         }
 
@@ -588,9 +588,9 @@ namespace Torvarix.Crm.TapiInterface.Configurator
                 context.OrganizationService.Delete("sdkmessageprocessingstepimage", (Guid)((AliasedValue)step["Image.sdkmessageprocessingstepimageid"]).Value);
             }
             // Alle Steps löschen
-            foreach (var step in result.Where(step => step.Contains("sdkmessageprocessingstepid")))
+            foreach (var stepId in result.Where(step => step.Contains("sdkmessageprocessingstepid")).Select(step => (Guid)step["sdkmessageprocessingstepid"]).Distinct())
             {
-                context.OrganizationService.Delete("sdkmessageprocessingstep", (Guid)step["sdkmessageprocessingstepid"]);
+                context.OrganizationService.Delete("sdkmessageprocessingstep", stepId);
             }
         }
 
