@@ -378,7 +378,7 @@ namespace Torvarix
 				string msg = "SocketException - Connect" + System.Environment.NewLine + "Der Tapi-Connector konnte sich nicht am Tapi-Manager anmelden." + System.Environment.NewLine + ex1.Message + System.Environment.NewLine + "ServerName: " + Server + System.Environment.NewLine + "Port: " + ServerPort.ToString();
 				TapiLog.Log(EventLogEntryType.Error, msg + System.Environment.NewLine, 10400);
 				WriteSocketMsg(msg);
-				return true;
+				return false;
 			}
 			catch (Exception e)
 			{
@@ -386,7 +386,7 @@ namespace Torvarix
 				msg = msg + "Server: " + Server + System.Environment.NewLine;
 				TapiLog.Log(EventLogEntryType.Error, msg + System.Environment.NewLine, 10400);
 				WriteSocketMsg(msg);
-				return true;
+				return false;
 			}
 		}
 
@@ -1109,7 +1109,20 @@ namespace Torvarix
 			{
 				if (e.LastOperation == SocketAsyncOperation.Receive && e.SocketError == SocketError.Success)
 				{
-					if (ReceiveLenght)
+					// Keep reading until the current buffer is completely filled. The rest is read
+					// with new args into the same buffer, because e is disposed below.
+					if (e.BytesTransferred > 0 && e.Offset + e.BytesTransferred < e.Buffer.Length && this.TapiSocketObject != null)
+					{
+						SocketAsyncEventArgs restArgs = new SocketAsyncEventArgs();
+						restArgs.SetBuffer(e.Buffer, e.Offset + e.BytesTransferred, e.Buffer.Length - e.Offset - e.BytesTransferred);
+						restArgs.UserToken = e.UserToken;
+						restArgs.Completed += this.InitArgsCompleted;
+						if (!this.TapiSocketObject.ReceiveAsync(restArgs))
+						{
+							this.InitArgsCompleted(null, restArgs);
+						}
+					}
+					else if (ReceiveLenght)
 					{
 						//Die ersten zwei Bytes enthalten die Länge der Nachricht
 						byte[] data = e.Buffer;
