@@ -340,8 +340,14 @@ namespace WixCustomAction
             {
                 if (EventLog.Exists("CRM Tapi Interface"))
                 {
-                    EventLog.DeleteEventSource("CRM Tapi Manager");
-                    EventLog.DeleteEventSource("CRM Tapi Monitoring");
+                    if (EventLog.SourceExists("CRM Tapi Manager"))
+                    {
+                        EventLog.DeleteEventSource("CRM Tapi Manager");
+                    }
+                    if (EventLog.SourceExists("CRM Tapi Monitoring"))
+                    {
+                        EventLog.DeleteEventSource("CRM Tapi Monitoring");
+                    }
                     if (!EventLog.SourceExists("CRM Tapi Connector"))
                     {
                         EventLog.Delete("CRM Tapi Interface");
