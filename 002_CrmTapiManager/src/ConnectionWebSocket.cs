@@ -786,7 +786,14 @@ namespace CrmTapiManager
                 if (webSocket.State == WebSocketState.Open)
                 {
                     this.tapiLog.Log(EventLogEntryType.Information, "SendFaultToOldWebSocket - Message:" + Environment.NewLine + successReadyMsg);
-                    await webSocket.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(successReadyMsg)), WebSocketMessageType.Text, true, CancellationToken.None);
+                    try
+                    {
+                        await webSocket.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(successReadyMsg)), WebSocketMessageType.Text, true, CancellationToken.None);
+                    }
+                    catch (Exception ex)
+                    {
+                        this.tapiLog.Log(EventLogEntryType.Error, "SendFaultToOldWebSocket - Exception" + Environment.NewLine + ex.Message + Environment.NewLine + "ExceptionType: " + ex.GetType().Name);
+                    }
                 }
             }
         }
@@ -1593,7 +1600,7 @@ namespace CrmTapiManager
                 for (int i = 0; i < 128; i++)
                 {
                     foreach (string tapiInterface in szList.Keys)
-                    if (tapilines[i] == szList[tapiInterface].ToString())
+                    if (tapilines[i] == szList[tapiInterface].ToString() && !szListLimit.ContainsKey(tapiInterface))
                         szListLimit.Add(tapiInterface, tapilines[i]);
                 }
                 szList = szListLimit;
