@@ -392,7 +392,13 @@ namespace CrmTapiManager
                     {
                         try
                         {
-                            handler.Receive(receiveBytes, 0, receiveBytes.Length, SocketFlags.None);
+                            // TCP may deliver the bytes in parts, so the read goes on until all arrived.
+                            int read = 0, count;
+                            do
+                            {
+                                count = handler.Receive(receiveBytes, read, receiveBytes.Length - read, SocketFlags.None);
+                                read += count;
+                            } while (count > 0 && read < receiveBytes.Length);
                             WriteLog(EventLogEntryType.Information,
                                 @"Receive - Länge gelesen", 5, 7210);
                         }
@@ -445,7 +451,13 @@ namespace CrmTapiManager
                     byte[] receiveBytes = new byte[length];
                     if (handler != null && handler.Connected)
                     {
-                        handler.Receive(receiveBytes, 0, receiveBytes.Length, SocketFlags.None);
+                        // TCP may deliver the bytes in parts, so the read goes on until all arrived.
+                        int read = 0, count;
+                        do
+                        {
+                            count = handler.Receive(receiveBytes, read, receiveBytes.Length - read, SocketFlags.None);
+                            read += count;
+                        } while (count > 0 && read < receiveBytes.Length);
                         WriteLog(EventLogEntryType.Information,
                                  @"Receive - Nachricht gelesen", 5, 7220);
                     }
