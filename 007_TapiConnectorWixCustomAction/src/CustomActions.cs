@@ -80,7 +80,10 @@ namespace TapiConnectorWixCustomAction
             {
                 if (EventLog.Exists("CRM Tapi Interface"))
                 {
-                    EventLog.DeleteEventSource("CRM Tapi Connector");
+                    if (EventLog.SourceExists("CRM Tapi Connector"))
+                    {
+                        EventLog.DeleteEventSource("CRM Tapi Connector");
+                    }
 
                     if (!EventLog.SourceExists("CRM Tapi Manager"))
                     {
