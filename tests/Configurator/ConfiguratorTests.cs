@@ -196,6 +196,10 @@ namespace Tests.Configurator
             Assert.Equal("8.09.03", new InterfaceVersion("8.9.3").ToString(true));
             Assert.True(new InterfaceVersion("8.1.0.7") == new InterfaceVersion("8.1.0"));
             Assert.True(new InterfaceVersion("8.1.0").CompareTo(new Version(8, 1, 1)) < 0);
+            // a version of two parts compares with build 0, and null equals null
+            Assert.True(new InterfaceVersion("8.2") > new InterfaceVersion("8.1.9"));
+            InterfaceVersion none = null;
+            Assert.True(none == null);
         }
     }
 }

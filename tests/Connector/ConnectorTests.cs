@@ -114,6 +114,11 @@ namespace CRMTapiInterface.Tests.Connector
                 Connector.Control("refuse " + id);
                 peer.Expect("Outcallbusy");
                 peer.Expect("Disconnected");
+
+                // a frame that arrives in two parts is read whole
+                peer.SplitAt = 10;
+                peer.Send("outcall", ("line", "Line 202"), ("calledNumber", "0302222"));
+                Assert.Equal("0302222", (string)peer.Expect("Outcallsuccess").Element("calledNumber"));
             });
         }
 

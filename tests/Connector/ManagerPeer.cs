@@ -99,7 +99,21 @@ namespace CRMTapiInterface.Tests.Connector
                 fields.Where(f => f.Value != null).Select(f => new XElement(f.Name, f.Value)));
             byte[] frame = TapiSocket.GetBytes2(Encoding.UTF8.GetBytes(msg.ToString(SaveOptions.DisableFormatting)));
             lock (_received)
-                _client.GetStream().Write(frame, 0, frame.Length);
+                WriteInParts(_client.GetStream(), frame, SplitAt);
+        }
+
+        /// <summary>When set, each frame goes out in two parts, split after this many bytes, as TCP may deliver it.</summary>
+        public int SplitAt;
+
+        internal static void WriteInParts(Stream stream, byte[] frame, int splitAt)
+        {
+            int first = splitAt > 0 ? splitAt : frame.Length;
+            stream.Write(frame, 0, first);
+            if (first < frame.Length)
+            {
+                Thread.Sleep(200);
+                stream.Write(frame, first, frame.Length - first);
+            }
         }
 
         /// <summary>The next message of that name from the connector; earlier ones of other names are passed over.</summary>

@@ -47,6 +47,10 @@ namespace CRMTapiInterface.Tests.Installer
                 EventLog.DeleteEventSource("CRM Tapi Manager");
                 Assert.Equal(ActionResult.Success, CustomActions.CustomAction2(new Session()));
                 Assert.False(EventLog.Exists("CRM Tapi Interface"));
+
+                // the removal finds its source already gone while the manager keeps the log
+                EventLog.CreateEventSource("CRM Tapi Manager", "CRM Tapi Interface");
+                Assert.Equal(ActionResult.Success, CustomActions.CustomAction2(new Session()));
             }
         }
     }

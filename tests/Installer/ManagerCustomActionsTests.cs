@@ -110,6 +110,11 @@ namespace CRMTapiInterface.Tests.Installer
                 Assert.False(EventLog.SourceExists("CRM Tapi Manager"));
                 Assert.False(EventLog.SourceExists("CRM Tapi Monitoring"));
                 Assert.False(EventLog.Exists("CRM Tapi Interface"));
+
+                // an installation that created only its first source is removed too
+                CustomActions.CustomActionInst(new Session());
+                Assert.Equal(ActionResult.Success, CustomActions.CustomActionUninst(new Session()));
+                Assert.False(EventLog.Exists("CRM Tapi Interface"));
             }
         }
 

@@ -153,8 +153,11 @@ namespace CRMTapiInterface.Tests.Jobs
         {
             byte[] frame = Torvarix.TapiSocket.GetBytes2(Encoding.UTF8.GetBytes(new XElement("tapiaction", new XAttribute("name", name),
                 content.Select(c => new XElement(c.element, c.value))).ToString()));
-            _client.GetStream().Write(frame, 0, frame.Length);
+            Connector.ManagerPeer.WriteInParts(_client.GetStream(), frame, SplitAt);
         }
+
+        /// <summary>When set, each frame goes out in two parts, split after this many bytes, as TCP may deliver it.</summary>
+        public int SplitAt;
 
         /// <summary>The next message of that name within 5 s (others are skipped), else null.</summary>
         public XElement Next(string name, int ms = 5000)

@@ -40,6 +40,10 @@ namespace CRMTapiInterface.Tests.Jobs
                 Assert.Equal(new[] { "ack", "ready" }, client.Seen);
                 client.Send("incalltest", ("userid", Manager.Anna), ("line", "Line 201"), ("incallVersion", "8.1.0.0"));
                 Assert.NotNull(client.Next("incalltestack"));
+                // a message that arrives in two parts is read whole
+                client.SplitAt = 10;
+                client.Send("incalltest", ("userid", Manager.Anna), ("line", "Line 201"), ("incallVersion", "8.1.0.0"));
+                Assert.NotNull(client.Next("incalltestack"));
                 Assert.Contains("Line 202 wurde vom TapiConnector nicht angemeldet", (string)other.Reply.Element("ackmsg"));
             }
         }
