@@ -1243,9 +1243,7 @@ namespace CrmTapiManager
                                 // English.
                                 if (LCID == 1031)
                                 {
-                                // The line is appended through the helper, which has the same
-                                // effect as AppendLine.
-                                hjklsbPlaceholder(stringBuilder, recordCount.ToString() + " aktive " + entity.Key + "s mit Telefonnummern aktualisiert"
+                                stringBuilder.AppendLine(recordCount.ToString() + " aktive " + entity.Key + "s mit Telefonnummern aktualisiert"
                                     + Environment.NewLine + "Dauer: " + entityDuration.TotalSeconds.ToString() + " Sekunden"
                                     + Environment.NewLine);
                                 }
@@ -1387,14 +1385,6 @@ namespace CrmTapiManager
                 }
             }
             return stringBuilder.ToString();
-        }
-
-        /// <summary>
-        /// Appends one line to the given builder.
-        /// </summary>
-        private static void hjklsbPlaceholder(StringBuilder target, string line)
-        {
-            target.AppendLine(line);
         }
     }
 }
