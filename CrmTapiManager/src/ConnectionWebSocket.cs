@@ -775,20 +775,20 @@ namespace CrmTapiManager
 		/// <param name="webSocket">Der WebSocket für den Versand</param>
 		private async void SendFaultToOldWebSocket(string command, string tapiline, string ackMsg, WebSocket webSocket)
         {
-			TapiAction successReady = new TapiAction(_eventLogLogging);
-			successReady.Type = TapiActionType.fault;
-			successReady.Command = command;
-			successReady.CurrLinename = tapiline;
-			successReady.AckMsg = ackMsg;
-			string successReadyMsg = successReady.GetXmlStr();
+			TapiAction faultAction = new TapiAction(_eventLogLogging);
+			faultAction.Type = TapiActionType.fault;
+			faultAction.Command = command;
+			faultAction.CurrLinename = tapiline;
+			faultAction.AckMsg = ackMsg;
+			string faultXml = faultAction.GetXmlStr();
             if (webSocket != null)
             {
                 if (webSocket.State == WebSocketState.Open)
                 {
-                    this.tapiLog.Log(EventLogEntryType.Information, "SendFaultToOldWebSocket - Message:" + Environment.NewLine + successReadyMsg);
+                    this.tapiLog.Log(EventLogEntryType.Information, "SendFaultToOldWebSocket - Message:" + Environment.NewLine + faultXml);
                     try
                     {
-                        await webSocket.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(successReadyMsg)), WebSocketMessageType.Text, true, CancellationToken.None);
+                        await webSocket.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(faultXml)), WebSocketMessageType.Text, true, CancellationToken.None);
                     }
                     catch (Exception ex)
                     {
@@ -1814,11 +1814,11 @@ namespace CrmTapiManager
         {
             if (tapiActionObject.Command == "userchangeall")
             {
-                bool datenPruefen, hatMarkierteDaten, datenZurueckgeschickt;
+                bool datenZurueckgeschickt, hatMarkierteDaten, datenPruefen;
                 string linename;
                 DateTime dateTime = DateTime.Now.AddSeconds(-1);
-                string result = Daten.FetchTapiInterface(true, Guid.Empty, true, out datenZurueckgeschickt, out linename, out hatMarkierteDaten, out datenPruefen);
-                if (!datenZurueckgeschickt)
+                string result = Daten.FetchTapiInterface(true, Guid.Empty, true, out datenPruefen, out linename, out hatMarkierteDaten, out datenZurueckgeschickt);
+                if (!datenPruefen)
                     Daten.DateTimeFetchTapiInterfaceSucessModified = dateTime;
                 if (!string.IsNullOrEmpty(result))
                     this.WriteLog(EventLogEntryType.Information, "ProcessWSUserChange" + Environment.NewLine + "userchangeall: " + result + " - zurückgeschicken" + Environment.NewLine, 4);

@@ -352,11 +352,11 @@ namespace CrmTapiManager
 							bool noPopup = CheckNoPopup(tapiActionObj.CallerNumber, userClient.Tapiline, userClient.telefondaten.nopopup);
 
 							// eingehende Telefonnummer konvertieren (wenn eine gültige Telefonnummer angezeigt werden soll)
-							string protNumber = _userServer.Daten.ConvertIncallNumber(tapiActionObj.CallerNumber, userClient.telefondaten, inverse, out string searchNumber);
+							string searchNumber = _userServer.Daten.ConvertIncallNumber(tapiActionObj.CallerNumber, userClient.telefondaten, inverse, out string protNumber);
 							// For a withheld number foundNumber keeps the value "empty" and is
 							// passed on as the caller number.
 							string foundNumber = "empty";
-							if (string.IsNullOrEmpty(searchNumber))
+							if (string.IsNullOrEmpty(protNumber))
 							{
 								// With neither caller nor called number there is nothing to show
 								// or log, so processing stops here.
@@ -371,19 +371,19 @@ namespace CrmTapiManager
 									// the English text for a withheld number.
 									if (_userServer.Daten.GetUserLanguage(userClient) == "1031")
 									{
-										searchNumber = "Rufnummer unterdrückt";
+										protNumber = "Rufnummer unterdrückt";
 									}
 									else
 									{
-										searchNumber = "Phone number suppressed";
+										protNumber = "Phone number suppressed";
 									}
 								}
 							}
 							else
 							{
-								foundNumber = protocol ? searchNumber : tapiActionObj.CallerNumber;
+								foundNumber = protocol ? protNumber : tapiActionObj.CallerNumber;
 							}
-							logIncall.AppendLine("ProcessConnectorIncall - konvertierte Nummer: " + protNumber);
+							logIncall.AppendLine("ProcessConnectorIncall - konvertierte Nummer: " + searchNumber);
 
 							{
 								try
@@ -411,9 +411,9 @@ namespace CrmTapiManager
 											Inverse = inverse,
 											Protocol = protocol,
 											NoPopup = noPopup,
-											ProtNumber = searchNumber,
+											ProtNumber = protNumber,
 											FoundNumber = foundNumber,
-											SearchNumber = protNumber,
+											SearchNumber = searchNumber,
 											LineInfo = lineInfo,
 											UserClient = userClient,
 											RelaySocket = relaySocket
@@ -432,7 +432,7 @@ namespace CrmTapiManager
 										{
 											try
 											{
-												Guid protId = _userServer.Daten.NewProtocol(tapiActionObj, userClient, searchNumber, "in", tapiProtocolFoundEntities);
+												Guid protId = _userServer.Daten.NewProtocol(tapiActionObj, userClient, protNumber, "in", tapiProtocolFoundEntities);
 												// The protocol id is stored on the call and the
 												// entry is written back, so later events for this
 												// call can find its protocol; a call not registered

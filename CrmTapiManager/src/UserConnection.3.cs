@@ -186,9 +186,9 @@ namespace CrmTapiManager {
                                                             // ended.
                                                             TapiAction sendTapiActionObj = new TapiAction(_eventLogLogging);
                                                             sendTapiActionObj.Type = TapiActionType.disconnected;
-                                                            string callIncomingInformationString = sendTapiActionObj.GetXmlStr();
+                                                            string disconnectedInformationString = sendTapiActionObj.GetXmlStr();
 
-                                                            WebSocketSendAsync(currentCheckedCall.PhoneCallWebSocket, callIncomingInformationString);
+                                                            WebSocketSendAsync(currentCheckedCall.PhoneCallWebSocket, disconnectedInformationString);
                                                         }
                                                     }
 

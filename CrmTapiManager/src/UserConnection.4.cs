@@ -423,7 +423,7 @@ namespace CrmTapiManager
             {
                 Guid tapiUserId = _userServer.Daten.GetTapiUserFromLine(tapiActionObject.CurrLinename);
                 WriteLog(EventLogEntryType.Information, "ProcessTapiUserDomainName - Tapiline: " + tapiActionObject.CurrLinename + " - TapiUserId: " + tapiUserId + " - CallIdentity: " + tapiActionObject.CallIdentity);
-                var domain = String.Empty;
+                var accountName = String.Empty;
                 
                 // Guid.Empty means no TAPI user is assigned to the line, so the directory lookup
                 // is skipped and an empty name is returned.
@@ -436,9 +436,9 @@ namespace CrmTapiManager
                     var splitName = activeDirectoryName.Split(new char[] { '\\' });
                     if (splitName.Length == 2)
                     {
-                        domain = splitName[1];
+                        accountName = splitName[1];
                     }
-                    WriteLog(EventLogEntryType.Information, "ProcessTapiUserDomainName - TapiUserId: " + tapiUserId + " - ActiveDirectoryName: " + domain);
+                    WriteLog(EventLogEntryType.Information, "ProcessTapiUserDomainName - TapiUserId: " + tapiUserId + " - ActiveDirectoryName: " + accountName);
                 }
 
                 // Without a socket, the lookup is only logged and no reply is sent.
@@ -447,17 +447,17 @@ namespace CrmTapiManager
                     // The ack is sent whether or not a name was found. An empty
                     // ActiveDirectoryName tells the connector that no name is available.
                     tapiActionObject.Type = TapiActionType.incalluseractivedirectorynameack;
-                    tapiActionObject.ActiveDirectoryName = domain;
-                    if (!String.IsNullOrEmpty(domain))
+                    tapiActionObject.ActiveDirectoryName = accountName;
+                    if (!String.IsNullOrEmpty(accountName))
                     {
                         try
                         {
                             AckTapiAction(tapiActionObject, handler);
-                            WriteLog(EventLogEntryType.Information, "Der Active-Directory-Benutzername '" + domain + "' wurde zum TAPI-Connector geschickt", 3, 23370);
+                            WriteLog(EventLogEntryType.Information, "Der Active-Directory-Benutzername '" + accountName + "' wurde zum TAPI-Connector geschickt", 3, 23370);
                         }
                         catch (Exception exc)
                         {
-                            WriteLog(EventLogEntryType.Error, "Der Active-Directory-Benutzername '" + domain + "' wurde nicht zum TAPI-Connector geschickt" + Environment.NewLine + exc.Message + Environment.NewLine + "ExceptionType: " + exc.GetType().Name, 0, 23380);
+                            WriteLog(EventLogEntryType.Error, "Der Active-Directory-Benutzername '" + accountName + "' wurde nicht zum TAPI-Connector geschickt" + Environment.NewLine + exc.Message + Environment.NewLine + "ExceptionType: " + exc.GetType().Name, 0, 23380);
                         }
                     }
                     else

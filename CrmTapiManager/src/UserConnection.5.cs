@@ -23,9 +23,9 @@ namespace CrmTapiManager
         {
             try
             {
-                string string_InfoAll;
-                bool fetchInfoError;
-                bool showHint;
+                string newTapiline;
+                bool licenseAvailable;
+                bool licensed;
 
 
                 string str = "ProcessUserChange - Type: " + tapiActionObject.Type.ToString() + Environment.NewLine +
@@ -76,7 +76,7 @@ namespace CrmTapiManager
                     DateTime modified2 = DateTime.Now.AddSeconds(-1);
 
                     _userServer.Daten.FetchTapiInterface(false, tapiActionObject.CurrDatasetId,
-                        true, out fetchWarning2, out string_InfoAll, out fetchInfoError, out showHint);
+                        true, out fetchWarning2, out newTapiline, out licenseAvailable, out licensed);
                     if (fetchWarning2)
                     {
                         WriteLog(EventLogEntryType.Information,
@@ -104,7 +104,7 @@ namespace CrmTapiManager
                     DateTime modified1 = DateTime.Now.AddSeconds(-1);
 
                     string fetchInfo = _userServer.Daten.FetchTapiInterface(true, Guid.Empty,
-                        true, out fetchWarning1, out string_InfoAll, out fetchInfoError, out showHint);
+                        true, out fetchWarning1, out newTapiline, out licenseAvailable, out licensed);
 
                     if (!fetchWarning1)
                     {
@@ -363,7 +363,7 @@ namespace CrmTapiManager
                 // The outer links from the interface go to principal access, then to the granted
                 // user, or to a team and its members. Only interfaces with config type 4 are read,
                 // ordered by line name.
-                QueryBase query1 = (QueryBase)new FetchExpression("<fetch mapping='logical' version='1.0' >" +
+                QueryBase query1 = new FetchExpression("<fetch mapping='logical' version='1.0' >" +
                     "<entity name='donau_tapiinterface'>" +
                     "<link-entity alias='POA' link-type='outer' from='objectid' name='principalobjectaccess'>" +
                     "<attribute name='accessrightsmask' />" +
@@ -381,7 +381,7 @@ namespace CrmTapiManager
                 #endregion
 
                 #region Fetch
-                EntityCollection retrieveMultiple3 = organizationService.RetrieveMultiple((QueryBase)query1);
+                EntityCollection retrieveMultiple3 = organizationService.RetrieveMultiple(query1);
                 if (retrieveMultiple3 != null)
                 {
                     string tapiInterfaceId = string.Empty;
@@ -550,11 +550,11 @@ namespace CrmTapiManager
 
                 bool fetchWarning1;
                 bool fetchWarning2;
-                String string_InfoAll;
-                bool fetchInfoError;
+                String newTapiline;
+                bool licenseAvailable;
 
                 DateTime modified1 = DateTime.Now.AddSeconds(-1);
-                string fetchInfo = _userServer.Daten.FetchTapiInterface(false, tapiActionObject.CurrDatasetId, true, out fetchWarning1, out string_InfoAll, out fetchInfoError, out _);
+                string fetchInfo = _userServer.Daten.FetchTapiInterface(false, tapiActionObject.CurrDatasetId, true, out fetchWarning1, out newTapiline, out licenseAvailable, out _);
                 if (!fetchWarning1)
                 {
                     _userServer.Daten.DateTimeFetchTapiInterfaceSucessModified = modified1;
@@ -564,7 +564,7 @@ namespace CrmTapiManager
                 // Each reload takes its own timestamp. The later successful one overwrites the
                 // mark from the first.
                 DateTime modified2 = DateTime.Now.AddSeconds(-1);
-                fetchInfo = _userServer.Daten.FetchTapiInterface(false, tapiActionObject.NewDatasetId, true, out fetchWarning2, out string_InfoAll, out fetchInfoError, out _);
+                fetchInfo = _userServer.Daten.FetchTapiInterface(false, tapiActionObject.NewDatasetId, true, out fetchWarning2, out newTapiline, out licenseAvailable, out _);
                 if (!fetchWarning2)
                 {
                     _userServer.Daten.DateTimeFetchTapiInterfaceSucessModified = modified2;

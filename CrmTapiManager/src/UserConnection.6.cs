@@ -197,12 +197,12 @@ namespace CrmTapiManager
                         string statusMsg = _userServer.Daten.FetchTapiInterface(false,
                                                 tapiActionObject.CurrDatasetId,
                                                 true,
-                                                out bool isNewDataset,
+                                                out bool fetchError,
                                                 out string reFetchedTapiline,
-                                                out bool isconnectorlineMode1,
-                                                out bool isconnectorlineMode0);
+                                                out bool licenseAvailable,
+                                                out bool licensed);
 
-                        if (!isNewDataset)
+                        if (!fetchError)
                         {
                             _userServer.Daten.DateTimeFetchTapiInterfaceSucessModified =
                                 restoreDateTimeFetchTapiInterfaceSucessModified;

@@ -556,14 +556,14 @@ namespace CrmTapiManager
         {
             try
             {
-                string complete;
-                if (!CheckIncallConnection(handler, true, out complete))
+                string tapilineError;
+                if (!CheckIncallConnection(handler, true, out tapilineError))
                     return;
 
-                if (!string.IsNullOrEmpty(complete))
+                if (!string.IsNullOrEmpty(tapilineError))
                 {
                     tapiActionObject.Type = TapiActionType.tapilineerror;
-                    tapiActionObject.AckMsg = complete;
+                    tapiActionObject.AckMsg = tapilineError;
                     if (handler != null && handler.Connected)
                         AckTapiAction(tapiActionObject, handler);
                     return;

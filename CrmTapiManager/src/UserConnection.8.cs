@@ -345,12 +345,12 @@ namespace CrmTapiManager
                                 {
                                     for (var zl = 0; zl < linedaten.Clients.Count; zl++)
                                     {
-                                        var line = linedaten.Clients[zl];
+                                        var client = linedaten.Clients[zl];
                                         // Clients holds value-type entries, so the changed copy
                                         // has to be written back to the list before the line data
                                         // is saved.
-                                        line.incallSocket = handler;
-                                        linedaten.Clients[zl] = line;
+                                        client.incallSocket = handler;
+                                        linedaten.Clients[zl] = client;
                                         // The line data is saved once per client inside the loop,
                                         // so after each pass the stored copy holds every socket
                                         // set so far.

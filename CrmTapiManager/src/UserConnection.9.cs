@@ -180,8 +180,7 @@ namespace CrmTapiManager
         private bool CheckOutcallConnection(Version outcallVersion, out string errorMsg)
         {
             errorMsg = string.Empty;
-            // Despite its name, true means the versions match and the connection is accepted.
-            bool retError;
+            bool versionsMatch;
 
             try
             {
@@ -195,7 +194,7 @@ namespace CrmTapiManager
                 if (managerVersion.Major == outcallVersion.Major &&
                     managerVersion.Minor == outcallVersion.Minor)
                 {
-                    retError = true;
+                    versionsMatch = true;
                     WriteLog(EventLogEntryType.Information, infoMsg + Environment.NewLine);
                 }
                 else
@@ -205,7 +204,7 @@ namespace CrmTapiManager
                         Environment.NewLine + "TapiManager-Version: " + managerVersion + Environment.NewLine);
 
                     errorMsg = "Die Versionen von Outcall-Client und TapiManager stimmen nicht überein";
-                    retError = false;
+                    versionsMatch = false;
                 }
             }
             catch (Exception ex)
@@ -216,10 +215,10 @@ namespace CrmTapiManager
                     ex.Message + Environment.NewLine + "ExceptionType: " + ex.GetType().Name + Environment.NewLine;
 
                 WriteLog(EventLogEntryType.Error, err);
-                retError = false;
+                versionsMatch = false;
             }
 
-            return retError;
+            return versionsMatch;
         }
 
         /// <summary>
