@@ -35,11 +35,10 @@ namespace CrmTapiManager
             {
                 Microsoft.Xrm.Sdk.Entity tapiInterface = new Microsoft.Xrm.Sdk.Entity("donau_tapiinterface");
                 tapiInterface["donau_name"] = "Standard";
-                tapiInterface["donau_configtype"] = new Microsoft.Xrm.Sdk.OptionSetValue(1);
+                tapiInterface["donau_configtype"] = new Microsoft.Xrm.Sdk.OptionSetValue(StandardDatenSetType.Standard);
                 tapiInterface["donau_inport"] = userPort;
                 tapiInterface["donau_tapimanager"] = tapiManager;
-                Guid newId = organizationService.Create(tapiInterface);
-                return newId;
+                return organizationService.Create(tapiInterface);
             }
             catch (SoapException sex)
             {
@@ -110,7 +109,7 @@ namespace CrmTapiManager
 	        {	            
                 Microsoft.Xrm.Sdk.Entity tapiInterface = new Microsoft.Xrm.Sdk.Entity("donau_tapiinterface");
                 tapiInterface["donau_name"] = "Standort";
-                tapiInterface["donau_configtype"] = new Microsoft.Xrm.Sdk.OptionSetValue(2);
+                tapiInterface["donau_configtype"] = new Microsoft.Xrm.Sdk.OptionSetValue(StandardDatenSetType.Location);
                 if (parent != Guid.Empty)
 	            {
                     tapiInterface["donau_parentid"] = new Microsoft.Xrm.Sdk.EntityReference("donau_tapiinterface", parent);

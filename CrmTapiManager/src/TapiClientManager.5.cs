@@ -42,13 +42,13 @@ namespace CrmTapiManager
 
             // Felder für eingehende Anrufe - incallphonefields
             string value;
-            bool _readOnly;
+            bool configChanged;
             // The config entity is checked again before reading the licence key, because the same
             // check also guards the key read further down.
             if (this.IsDonauConfigEntityAvailable("FetchConfiguration"))
             {
-                value = (string)this.GetConfigData("IncallPhoneFields", out _readOnly, out var hasError);
-                changed = _readOnly;
+                value = this.GetConfigData("IncallPhoneFields", out configChanged, out var hasError);
+                changed = configChanged;
                 if (hasError == true)
                 {
                     fetchConfigurationError = true;
@@ -577,7 +577,7 @@ namespace CrmTapiManager
                 else // keine Einträge vorhanden
                 {
                     // An empty setting is logged on a complete fetch. On a runtime refresh it is
-                    // only logged when the config read reported readOnly as false.
+                    // only logged when the config read reported no change.
                     if (complete == true)
                     {
                         this.WriteLog(EventLogEntryType.Information, "In der Konfigurationsentität sind keine Telefonfelder für eingehende Anrufe hinterlegt." + Environment.NewLine, 6);
@@ -585,7 +585,7 @@ namespace CrmTapiManager
                     else
                     {
                         // bei Konfigurationsänderungen während der Laufzeit --> keine Logmeldung
-                        if (_readOnly == false)
+                        if (configChanged == false)
                         {
                             this.WriteLog(EventLogEntryType.Information, "Die hinterlegten Telefonfelder für eingehende Anrufe wurden nicht geändert" + Environment.NewLine, 6);
                         }

@@ -46,7 +46,7 @@ namespace CrmTapiManager
             // Used only in the log text. Any licence type other than the two named cases is logged
             // as "demo".
             string lizenz = "demo";
-            bool licenseDataLoadError = true;
+            bool loadPopupSize = true;
 
             switch (LizenzArt)
             {
@@ -677,10 +677,10 @@ namespace CrmTapiManager
                                         {
                                             WriteLog(EventLogEntryType.Error, "FetchTapiInterface - CheckTapiline - Versionsart: voll" + Environment.NewLine + ex.Message + "ExeptionType: " + ex.GetType().Name + Environment.NewLine);
                                         }
-                                        // The popup size is loaded only while licenseDataLoadError
+                                        // The popup size is loaded only while loadPopupSize
                                         // is still true. After the first load error, later
                                         // entities keep the default 256 x 128.
-                                        if (licenseDataLoadError)
+                                        if (loadPopupSize)
                                         {
                                             try
                                             {
@@ -688,13 +688,13 @@ namespace CrmTapiManager
                                                 PopupSize popupSize = GetPopupSize(fetchedTapiClients[countFetchedEntries].Tapiline, fetchedTapiClients[countFetchedEntries].TapiInterfaceDataSetId, out popupDataLoadError);
                                                 popupDaten.popupheight = popupSize.Height;
                                                 popupDaten.popupwidth = popupSize.Width;
-                                                licenseDataLoadError = !popupDataLoadError;
+                                                loadPopupSize = !popupDataLoadError;
                                                 WriteLog(EventLogEntryType.Information, "FetchTapiInterface - Groesse des TAPI-Popups: " + popupDaten.popupwidth + " x " + popupDaten.popupheight + " - Tapiline: " + fetchedTapiClients[countFetchedEntries].Tapiline);
                                             }
                                             catch (Exception ex)
                                             {
                                                 WriteLog(EventLogEntryType.Error, "FetchTapiInterface - Groesse des Popups aus Benutzerdatensatz auslesen" + Environment.NewLine + ex.Message + Environment.NewLine + "ExceptionType: " + ex.GetType().Name);
-                                                licenseDataLoadError = false;
+                                                loadPopupSize = false;
                                             }
                                         }
                                         else

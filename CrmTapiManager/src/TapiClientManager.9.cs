@@ -56,11 +56,11 @@ namespace CrmTapiManager
                 + Environment.NewLine
                 + "Update: " + modifiedon.ToString());
             error = false;
-            bool verbindungsfehler, fetchConfigError;
+            bool verbindungsfehler, configChanged;
             // If the configuration cannot be loaded, no phone table is built. A connection failure
             // is only logged. Any other failure still runs FetchConfigurationAct. Both paths
             // return the failure text.
-            if (!FetchConfiguration(true, out verbindungsfehler, out fetchConfigError))
+            if (!FetchConfiguration(true, out verbindungsfehler, out configChanged))
             {
                 if (verbindungsfehler)
                 {
@@ -962,9 +962,8 @@ namespace CrmTapiManager
                                                         {
                                                             // The index key is the value returned by
                                                             // PreConvertTelefonNumber, not the raw field value.
-                                                            string orignumb = PreConvertTelefonNumber(numb);
-                                                            conversionLog.AppendLine("FetchEntities - Die Nummer " + numb + " wurde zu " + orignumb + " konvertiert");
-                                                            var origNumb = orignumb;
+                                                            string origNumb = PreConvertTelefonNumber(numb);
+                                                            conversionLog.AppendLine("FetchEntities - Die Nummer " + numb + " wurde zu " + origNumb + " konvertiert");
                                                             // One entry links a number to a record by type code
                                                             // and Id. The same Id can appear under several
                                                             // numbers.

@@ -671,10 +671,10 @@ namespace CrmTapiManager
                 }
                 try
                 {
-                    bool entityListExist;
-                    bool exec;
-                    bool isConfigurationEntity;
-                    string fetchStatus;
+                    bool fetchError;
+                    bool licensed;
+                    bool licenseAvailable;
+                    string newTapiline;
                     DateTime date = DateTime.Now;
                     DateTime lastsuccessdatetime;
                     // The success time is taken one second before the fetch starts, so records
@@ -683,17 +683,16 @@ namespace CrmTapiManager
                     lastsuccessdatetime = DateTime.Now.AddSeconds(-1);
                     int tapilineCount = GetNecessaryLicences();
                     logOut.AppendLine("TapiClientManager_Start - Es sind " + tapilineCount.ToString() + " Lizenzen für alle zugewiesenen Tapilines notwendig");
-                    FetchTapiInterface(true, Guid.Empty,false, out entityListExist, out fetchStatus, out isConfigurationEntity, out exec);
-                    // A false entityListExist is treated as success here, and only then is the
-                    // success time advanced.
-                    if(entityListExist == false)
+                    FetchTapiInterface(true, Guid.Empty,false, out fetchError, out newTapiline, out licenseAvailable, out licensed);
+                    // Only a fetch without error advances the success time.
+                    if(fetchError == false)
                     {
                         logOut.AppendLine("TapiClientManager_Start - FetchTapiInterface erfolgreich");
                         DateTimeFetchTapiInterfaceSucessModified = lastsuccessdatetime;
                     }
                     TimeSpan interfaceDuration = DateTime.Now.Subtract(date);
                     logOut.AppendLine("TapiClientManager_Start - FetchTapiInterface - Dauer: " + interfaceDuration.TotalSeconds.ToString() + " Sekunden");
-                    if (entityListExist == true)
+                    if (fetchError == true)
                     {
                         WriteLog(EventLogEntryType.Warning, "TapiClientManager_Start - FetchTapiInterface - fehlgeschlagen");
                         if (Closing == false)
