@@ -64,7 +64,7 @@ namespace Torvarix.Crm.TapiInterface.Configurator
 
         if (isNewRibbonDiff)
         {
-          sbLog.AppendLine("UpdateTapiEntitiesPrepare - Dauer bis hierher: " + ((TimeSpan)(DateTime.Now - now)).TotalSeconds + " Sekunden.");
+          sbLog.AppendLine("UpdateTapiEntitiesPrepare - Dauer bis hierher: " + (DateTime.Now - now).TotalSeconds + " Sekunden.");
           ConfigLog.EventlogWrite("UPDATETAPIENTITIESPREPARE - NO EXPORT SOLUTION", sbLog.ToString(), EventLogEntryType.Information);
 
           ConfigLog.WriteLogToCrm(context.OrganizationService, "UPDATETAPIENTITIESPREPARE - Without Export" + Environment.NewLine + "Stage: " + context.PluginExecutionContext.Stage + Environment.NewLine + "MessageName: " + context.PluginExecutionContext.MessageName + Environment.NewLine + "PrimaryEntity: " + context.PluginExecutionContext.PrimaryEntityName + Environment.NewLine + "Tiefe: " + context.PluginExecutionContext.Depth, string.Empty, null, EventLogEntryType.Information);
@@ -134,7 +134,7 @@ namespace Torvarix.Crm.TapiInterface.Configurator
         AddSolutionComponentRequest addActivitypointerRequest = new AddSolutionComponentRequest
         {
           ComponentId = activityPointerMetadataId,
-          ComponentType = 1, // Entity
+          ComponentType = (int)componenttype.Entity,
           AddRequiredComponents = false,
           SolutionUniqueName = SolutionUniqueName
         };
@@ -163,7 +163,7 @@ namespace Torvarix.Crm.TapiInterface.Configurator
         context.OrganizationServiceSystem.Execute(applicationRibbonRequest);
       }
 
-      sbLog.AppendLine("UpdateTapiEntitiesPrepare - Dauer bis hierher: " + ((TimeSpan)(DateTime.Now - now)).TotalSeconds + " Sekunden.");
+      sbLog.AppendLine("UpdateTapiEntitiesPrepare - Dauer bis hierher: " + (DateTime.Now - now).TotalSeconds + " Sekunden.");
 
       // Lösung exportieren
       ExportSolutionRequest exportRequest =
@@ -174,7 +174,7 @@ namespace Torvarix.Crm.TapiInterface.Configurator
         context.OrganizationServiceSystem.Execute(exportRequest);
       context.Trace("UpdateTapiEntitiesPrepare: Export Solution");
       sbLog.AppendLine("UpdateTapiEntitiesPrepare: Export Solution");
-      sbLog.AppendLine("UpdateTapiEntitiesPrepare - Dauer bis hierher: " + ((TimeSpan)(DateTime.Now - now)).TotalSeconds + " Sekunden.");
+      sbLog.AppendLine("UpdateTapiEntitiesPrepare - Dauer bis hierher: " + (DateTime.Now - now).TotalSeconds + " Sekunden.");
       ConfigLog.EventlogWrite("UPDATETAPIENTITIESPREPARE - EXPORT SOLUTION", sbLog.ToString(), EventLogEntryType.Information);
 
       ConfigLog.WriteLogToCrm(context.OrganizationService, "UPDATETAPIENTITIESPREPARE - Before Export" + Environment.NewLine + "Stage: " + context.PluginExecutionContext.Stage + Environment.NewLine + "MessageName: " + context.PluginExecutionContext.MessageName + Environment.NewLine + "PrimaryEntity: " + context.PluginExecutionContext.PrimaryEntityName + Environment.NewLine + "Tiefe: " + context.PluginExecutionContext.Depth, string.Empty, null, EventLogEntryType.Information);

@@ -27,11 +27,11 @@ namespace Torvarix.Crm.TapiInterface.Configurator
 			// Created only when no publisher with this unique name exists; the prefix and option
 			// value prefix become fixed for all later customizations under it.
 			Entity entity = new Entity("publisher");
-			entity["customizationoptionvalueprefix"] = 12215;
-			entity["customizationprefix"] = "donau";
-			entity["friendlyname"] = "CRM-Tapi-Interface Customization Publisher";
-			entity["uniquename"] = "donau_tapipublisher";
-			entity["versionnumber"] = "9.0.2";
+			entity["customizationoptionvalueprefix"] = CustomizationValuePrefix;
+			entity["customizationprefix"] = CustomizationPrefix;
+			entity["friendlyname"] = PublisherFriendlyName;
+			entity["uniquename"] = PublisherUniqueName;
+			entity["versionnumber"] = CustomizationVersion;
 			return context.OrganizationServiceSystem.Create(entity);
 		}
 
@@ -172,7 +172,7 @@ namespace Torvarix.Crm.TapiInterface.Configurator
 		public static string GetPhoneTimeFields(LocalPluginContext context)
 		{
 			XElement xElement = new XElement((XName)"phoneTimeFields");
-			EntityCollection val = context.OrganizationServiceSystem.RetrieveMultiple((QueryBase)new FetchExpression("\u003cfetch mapping='logical' version='1.0' \u003e\u003centity name='donau_configuration'\u003e\u003cattribute name='donau_value_str' /\u003e\u003cfilter \u003e\u003ccondition value='946410002' attribute='donau_application_opt' operator='eq' /\u003e\u003ccondition value='PhonecallTime' attribute='donau_name' operator='eq' /\u003e\u003c/filter\u003e\u003c/entity\u003e\u003c/fetch\u003e"));
+			EntityCollection val = context.OrganizationServiceSystem.RetrieveMultiple(new FetchExpression("\u003cfetch mapping='logical' version='1.0' \u003e\u003centity name='donau_configuration'\u003e\u003cattribute name='donau_value_str' /\u003e\u003cfilter \u003e\u003ccondition value='946410002' attribute='donau_application_opt' operator='eq' /\u003e\u003ccondition value='PhonecallTime' attribute='donau_name' operator='eq' /\u003e\u003c/filter\u003e\u003c/entity\u003e\u003c/fetch\u003e"));
 			if (val.Entities.Count > 0 && val.Entities.First().Contains("donau_value_str"))
 			{
 				string[] array = ((string)val.Entities.First()["donau_value_str"]).Split('\n');
@@ -206,7 +206,7 @@ namespace Torvarix.Crm.TapiInterface.Configurator
 
 		public static void SetPhoneTimeFields(LocalPluginContext context, string startField, string endField, string durationField)
 		{
-			EntityCollection val = context.OrganizationServiceSystem.RetrieveMultiple((QueryBase)new FetchExpression("\u003cfetch mapping='logical' version='1.0' \u003e\u003centity name='donau_configuration'\u003e\u003cattribute name='donau_configurationid' /\u003e\u003cfilter \u003e\u003ccondition value='946410002' attribute='donau_application_opt' operator='eq' /\u003e\u003ccondition value='PhonecallTime' attribute='donau_name' operator='eq' /\u003e\u003c/filter\u003e\u003c/entity\u003e\u003c/fetch\u003e"));
+			EntityCollection val = context.OrganizationServiceSystem.RetrieveMultiple(new FetchExpression("\u003cfetch mapping='logical' version='1.0' \u003e\u003centity name='donau_configuration'\u003e\u003cattribute name='donau_configurationid' /\u003e\u003cfilter \u003e\u003ccondition value='946410002' attribute='donau_application_opt' operator='eq' /\u003e\u003ccondition value='PhonecallTime' attribute='donau_name' operator='eq' /\u003e\u003c/filter\u003e\u003c/entity\u003e\u003c/fetch\u003e"));
 			// Start and end are always written, even when empty; the duration line is left out
 			// when blank, so GetPhoneTimeFields then returns no duration element.
 			string text = "phonecallstart:" + startField + "\nphonecallend:" + endField + (string.IsNullOrWhiteSpace(durationField) ? string.Empty : ("\nphonecallduration:" + durationField));

@@ -48,7 +48,7 @@ namespace Torvarix.Crm.TapiInterface.Configurator
         public static string DeleteOldTapiWebsecources(LocalPluginContext context, string installedVersion)
         {
             context.Trace("DeleteOldTapiWebsecources: Start");
-            int countDeletedWebresources = 0;
+            int countFoundWebresources = 0;
 
             try
             {
@@ -124,9 +124,8 @@ namespace Torvarix.Crm.TapiInterface.Configurator
                 EntityCollection resultWebresources = context.OrganizationService.RetrieveMultiple(new FetchExpression(fetchXmlWebespurces.ToString()));
                 {
                     int deletedWebresources = 0;
-                    // Holds the number of matching resources found, not the number deleted; the
-                    // catch block reports it as the count that should have been removed.
-                    countDeletedWebresources = resultWebresources.Entities.Count;
+                    // The catch block reports this as the count that should have been removed.
+                    countFoundWebresources = resultWebresources.Entities.Count;
                     StringBuilder sbDeletedWebresources = new StringBuilder();
 
                     foreach (var item in resultWebresources.Entities)
@@ -180,7 +179,7 @@ namespace Torvarix.Crm.TapiInterface.Configurator
                 // Any failure aborts the loop; resources deleted before the failure stay deleted,
                 // and the returned text gives only the found count.
                 context.Trace("DeleteOldTapiWebsecources - Exception" + Environment.NewLine + ex.Message + Environment.NewLine + "ExceptionType: " + ex.GetType().Name);
-                return "DeleteOldTapiWebsecources - Exception" + Environment.NewLine + ex.Message + Environment.NewLine + "ExceptionType: " + ex.GetType().Name + Environment.NewLine + countDeletedWebresources.ToString() + " Webresourcen sollten entfernt werden";
+                return "DeleteOldTapiWebsecources - Exception" + Environment.NewLine + ex.Message + Environment.NewLine + "ExceptionType: " + ex.GetType().Name + Environment.NewLine + countFoundWebresources.ToString() + " Webresourcen sollten entfernt werden";
             }
         }
         #endregion
@@ -191,12 +190,12 @@ namespace Torvarix.Crm.TapiInterface.Configurator
         /// Delete the pluginassemblies whose major or minor version differs from the given version.
         /// </summary>
         /// <param name="context">LocalPluginContext</param>
-        /// <param name="crmVersion">The CRM version.</param>
+        /// <param name="installedVersion">The installed version.</param>
         /// <returns>string This string is returned to the configurator in the browser.</returns>
-        public static string DeleteOldPlugInAssemblies(LocalPluginContext context, string crmVersion)
+        public static string DeleteOldPlugInAssemblies(LocalPluginContext context, string installedVersion)
         {
             StringBuilder message = new StringBuilder();
-            Version versionCrm = new Version(crmVersion);
+            Version installed = new Version(installedVersion);
 
             try
             {
@@ -218,9 +217,9 @@ namespace Torvarix.Crm.TapiInterface.Configurator
 
                         // Major and minor are compared as invariant-culture strings against the
                         // attribute's ToString. Every record whose major or minor differs from
-                        // crmVersion is deleted, including the one currently running if the passed
+                        // installedVersion is deleted, including the one currently running if the passed
                         // version does not match it; build and revision are ignored.
-                        if (item.Attributes["major"].ToString() != versionCrm.Major.ToString(CultureInfo.InvariantCulture))
+                        if (item.Attributes["major"].ToString() != installed.Major.ToString(CultureInfo.InvariantCulture))
                         {
                             message.AppendLine("PlugIn mit Version " + item.Attributes["version"] + " soll gelöscht werden");
 
@@ -231,7 +230,7 @@ namespace Torvarix.Crm.TapiInterface.Configurator
                         }
                         else
                         {
-                            if (item.Attributes["minor"].ToString() != versionCrm.Minor.ToString(CultureInfo.InvariantCulture))
+                            if (item.Attributes["minor"].ToString() != installed.Minor.ToString(CultureInfo.InvariantCulture))
                             {
                                 message.AppendLine("PlugIn mit Version " + item.Attributes["version"] + " soll gelöscht werden");
 
