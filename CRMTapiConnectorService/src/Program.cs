@@ -37,7 +37,7 @@ namespace CRMTapiConnectorService
                 string message = ex.Message;
                 string helplink = ex.HelpLink;
                 string strackTrace = ex.StackTrace;
-                string source = ex.TargetSite.Name;
+                string targetSite = ex.TargetSite.Name;
                 AppLog.WriteEntry(
                     "getUnhandledExceptionInfo: " + Environment.NewLine +
                     "Type: " + exceptionType + Environment.NewLine +
@@ -45,7 +45,7 @@ namespace CRMTapiConnectorService
                     "Helplink: " + helplink + Environment.NewLine +
                     "Source: " + Environment.NewLine +
                     "StackTrace: " + strackTrace + Environment.NewLine +
-                    "TargetSite: " + source, EventLogEntryType.Error);
+                    "TargetSite: " + targetSite, EventLogEntryType.Error);
             }
             catch (System.Exception exp)
             {

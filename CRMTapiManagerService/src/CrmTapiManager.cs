@@ -2042,8 +2042,8 @@ namespace CRMTapiManagerService
             // key usually surfaces as a CryptographicException on padding while reading. Callers
             // catch both through their general exception handlers.
             using (var stream = new MemoryStream(Convert.FromBase64String(text)))
-            using (var encrypt = new CryptoStream(stream, decryptor, CryptoStreamMode.Read))
-            using (var reader = new StreamReader(encrypt, Encoding.Unicode))
+            using (var decryptStream = new CryptoStream(stream, decryptor, CryptoStreamMode.Read))
+            using (var reader = new StreamReader(decryptStream, Encoding.Unicode))
                 return reader.ReadToEnd();
         }
     }

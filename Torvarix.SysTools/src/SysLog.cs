@@ -56,7 +56,7 @@ namespace Torvarix.SysTools
           }
           catch (Exception ex)
           {
-            ErrorLogFile("Eventlog " + _logname + " kann nicht angelegt werden" + Environment.NewLine + ex.Message);
+            ErrorAppLog("Eventlog " + _logname + " kann nicht angelegt werden" + Environment.NewLine + ex.Message);
           }
         }
       }
@@ -128,7 +128,7 @@ namespace Torvarix.SysTools
         }
         catch (Exception ex)
         {
-          ErrorLogFile("Syslog - Log ohne Loglevel kann nicht geschrieben werden " + Environment.NewLine + ex.Message + Environment.NewLine + "ExceptionType: " + ex.GetType().Name);
+          ErrorAppLog("Syslog - Log ohne Loglevel kann nicht geschrieben werden " + Environment.NewLine + ex.Message + Environment.NewLine + "ExceptionType: " + ex.GetType().Name);
         }
       }
     }
@@ -173,7 +173,7 @@ namespace Torvarix.SysTools
         }
         catch (Exception ex)
         {
-          ErrorLogFile("SysLog - Log 1 kann nicht geschrieben werden" + Environment.NewLine + ex.Message + Environment.NewLine + "ExceptionType: " + ex.GetType().Name);
+          ErrorAppLog("SysLog - Log 1 kann nicht geschrieben werden" + Environment.NewLine + ex.Message + Environment.NewLine + "ExceptionType: " + ex.GetType().Name);
         }
       }
     }
@@ -253,7 +253,7 @@ namespace Torvarix.SysTools
         }
         catch (Exception ex)
         {
-          ErrorLogFile("SysLog - Log 2 kann nicht geschrieben werden" + Environment.NewLine + ex.Message + Environment.NewLine + "ExceptionType: " + ex.GetType().Name);
+          ErrorAppLog("SysLog - Log 2 kann nicht geschrieben werden" + Environment.NewLine + ex.Message + Environment.NewLine + "ExceptionType: " + ex.GetType().Name);
         }
       }
     }
@@ -328,7 +328,7 @@ namespace Torvarix.SysTools
         }
         catch (Exception ex)
         {
-          ErrorLogFile("SysLog - Log 2 kann nicht geschrieben werden" + Environment.NewLine + ex.Message + Environment.NewLine + "ExceptionType: " + ex.GetType().Name);
+          ErrorAppLog("SysLog - Log 2 kann nicht geschrieben werden" + Environment.NewLine + ex.Message + Environment.NewLine + "ExceptionType: " + ex.GetType().Name);
         }
       }
     }
@@ -368,11 +368,11 @@ namespace Torvarix.SysTools
           }
           catch (ObjectDisposedException ex)
           {
-            ErrorLogFile(ex.Message + Environment.NewLine + text);
+            ErrorAppLog(ex.Message + Environment.NewLine + text);
           }
           catch (Exception ex)
           {
-            ErrorLogFile(ex.Message + Environment.NewLine + text);
+            ErrorAppLog(ex.Message + Environment.NewLine + text);
           }
         }
       }
@@ -396,7 +396,7 @@ namespace Torvarix.SysTools
             }
             catch (Exception ex)
             {
-              ErrorLogFile("LogPfad anlegen" + Environment.NewLine + ex.Message + Environment.NewLine + "ExceptionType: " + ex.GetType().Name + Environment.NewLine + text);
+              ErrorAppLog("LogPfad anlegen" + Environment.NewLine + ex.Message + Environment.NewLine + "ExceptionType: " + ex.GetType().Name + Environment.NewLine + text);
             }
             try
             {
@@ -411,7 +411,7 @@ namespace Torvarix.SysTools
                 catch (Exception ex)
                 {
                   var errortext = "Fehler beim Ermitteln der Dateigrösse des Logfiles" + Environment.NewLine + _logFile + Environment.NewLine + ex.Message + Environment.NewLine + "ExceptionType: " + ex.GetType().Name + Environment.NewLine + text + Environment.NewLine;
-                  ErrorLogFile(errortext);
+                  ErrorAppLog(errortext);
                 }
               }
               try
@@ -432,7 +432,7 @@ namespace Torvarix.SysTools
               catch (Exception ex)
               {
                 var errortext = "Fehler beim Umbenennen des Logfiles" + Environment.NewLine + _logFile + Environment.NewLine + ex.Message + Environment.NewLine + "ExceptionType: " + ex.GetType().Name + Environment.NewLine + text + Environment.NewLine;
-                ErrorLogFile(errortext);
+                ErrorAppLog(errortext);
               }
               var tsp = currDateTime - lastDateTime;
               var messageHead = string.Empty;
@@ -472,20 +472,20 @@ namespace Torvarix.SysTools
                 catch (Exception ex)
                 {
                   var errortext = "Fehler beim Schreiben des Logfiles im lock" + Environment.NewLine + "Logfile: " + _logFile + Environment.NewLine + ex.Message + Environment.NewLine + "ExceptionType: " + ex.GetType().Name + Environment.NewLine + text + Environment.NewLine + "currDate: " + _currDate + Environment.NewLine;
-                  ErrorLogFile(errortext);
+                  ErrorAppLog(errortext);
                 }
               }
             }
             catch (Exception ex)
             {
               var errortext = "Fehler beim Schreiben des Logfiles" + Environment.NewLine + "Logfile: " + _logFile + Environment.NewLine + ex.Message + Environment.NewLine + "ExceptionType: " + ex.GetType().Name + Environment.NewLine + text + Environment.NewLine;
-              ErrorLogFile(errortext);
+              ErrorAppLog(errortext);
             }
           }
           catch (Exception ex)
           {
             var errortext = "Fehler beim Schreiben des Logfiles - Logfile prüfen" + Environment.NewLine + "Logfile: " + _logFile + Environment.NewLine + ex.Message + Environment.NewLine + "ExceptionType: " + ex.GetType().Name + Environment.NewLine + text + Environment.NewLine;
-            ErrorLogFile(errortext);
+            ErrorAppLog(errortext);
           }
         }
         else
@@ -537,7 +537,7 @@ namespace Torvarix.SysTools
           }
           catch (Exception ex)
           {
-            ErrorLogFile("SourceExists - catch" + Environment.NewLine + ex.Message + Environment.NewLine + "return false");
+            ErrorAppLog("SourceExists - catch" + Environment.NewLine + ex.Message + Environment.NewLine + "return false");
             return false;
           }
         }
@@ -629,7 +629,7 @@ namespace Torvarix.SysTools
       }
       catch (Exception)
       {
-        ErrorLogFile(msg);
+        ErrorAppLog(msg);
       }
     }
 
@@ -637,7 +637,7 @@ namespace Torvarix.SysTools
     /// The last stop for errors: anything thrown is swallowed so that logging never throws into the
     /// caller.
     /// </summary>
-    private void ErrorLogFile(string msg)
+    private void ErrorAppLog(string msg)
     {
       try
       {

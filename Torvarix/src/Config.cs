@@ -103,7 +103,7 @@ namespace Torvarix
             int portNumber;
             // A missing, empty or non-numeric value yields 0, which fails the range check below,
             // so the port is never left unchecked.
-            string value2 = GetRegistryValue("CRMTapiManagerPort", "int", out portNumber); // liefert 0 wenn der Wert nicht zum dgn Datentyp passt
+            GetRegistryValue("CRMTapiManagerPort", "int", out portNumber); // liefert 0 wenn der Wert nicht zum dgn Datentyp passt
 
             // Accepted range is 4502 to 4534 inclusive; for example 4501 and 4535 both stop the
             // read and return false.
@@ -120,7 +120,7 @@ namespace Torvarix
             int keepAliveTime;
             // Zero, negative or unreadable values keep the default of 20, so only a positive
             // number overrides it.
-            string value3 = GetRegistryValue("ConnectionKeepAliveIntervall", "int", out keepAliveTime);
+            GetRegistryValue("ConnectionKeepAliveIntervall", "int", out keepAliveTime);
             if (keepAliveTime > 0)
 
             {

@@ -151,43 +151,43 @@ namespace WixCustomAction
                 }
 
                 X509Store store;
-                X509Certificate2Collection stores;
-                View stur;
+                X509Certificate2Collection certificates;
+                View comboBoxView;
                 int i;
 
                 try
                 {
                     store = new X509Store(StoreLocation.LocalMachine);
                     store.Open(OpenFlags.ReadOnly);
-                    stores = store.Certificates;
-                    sl.Log(EventLogEntryType.Information, "Anzahl der Zertifikate: " + stores.Count);
+                    certificates = store.Certificates;
+                    sl.Log(EventLogEntryType.Information, "Anzahl der Zertifikate: " + certificates.Count);
 
 
-                    stur = session.Database.OpenView("SELECT * FROM ComboBox");
-                    stur.Execute();
-                    for (i = 0; i < stores.Count; i++)
+                    comboBoxView = session.Database.OpenView("SELECT * FROM ComboBox");
+                    comboBoxView.Execute();
+                    for (i = 0; i < certificates.Count; i++)
                     {
                         string displayname = "leer";
-                        if (!string.IsNullOrEmpty(stores[i].FriendlyName))
+                        if (!string.IsNullOrEmpty(certificates[i].FriendlyName))
                         {
-                            displayname = stores[i].FriendlyName;
+                            displayname = certificates[i].FriendlyName;
                         }
                         else
                         {
-                            displayname = stores[i].Thumbprint;
+                            displayname = certificates[i].Thumbprint;
                         }
                         var combobox = session.Database.CreateRecord(4);
                         combobox.SetString(1, "CERTIFICATE");
                         combobox.SetInteger(2, i);
-                        combobox.SetString(3, stores[i].Thumbprint);
-                        combobox.SetString(4, displayname + " (" + stores[i].NotBefore.ToShortDateString() + " - " + stores[i].NotAfter.ToShortDateString() + ")");
-                        stur.Modify(ViewModifyMode.InsertTemporary, combobox);
+                        combobox.SetString(3, certificates[i].Thumbprint);
+                        combobox.SetString(4, displayname + " (" + certificates[i].NotBefore.ToShortDateString() + " - " + certificates[i].NotAfter.ToShortDateString() + ")");
+                        comboBoxView.Modify(ViewModifyMode.InsertTemporary, combobox);
 
-                        sl.Log(EventLogEntryType.Information, "Thumbprint: " + stores[i].Thumbprint + " - FriendlyName: " + stores[i].FriendlyName);
+                        sl.Log(EventLogEntryType.Information, "Thumbprint: " + certificates[i].Thumbprint + " - FriendlyName: " + certificates[i].FriendlyName);
 
                     }
 
-                    stur.Close();
+                    comboBoxView.Close();
 
                     return ActionResult.Success;
                 }
