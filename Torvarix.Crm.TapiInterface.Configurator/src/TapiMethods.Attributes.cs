@@ -55,15 +55,15 @@ namespace Torvarix.Crm.TapiInterface.Configurator
 				string[] array = ((string)entityCollection.Entities.First()["donau_value_str"]).Split('\n');
 				foreach (string text in array)
 				{
-					string[] array2 = text.Split(':');
+					string[] parts = text.Split(':');
 					// Lines without exactly one colon, including blank lines and values that
 					// themselves contain a colon, are skipped rather than failing the whole read.
-					if (array2.Length == 2)
+					if (parts.Length == 2)
 					{
 						// Dictionary.Add throws if the stored text repeats an entity name on two
 						// lines. Only the value part is trimmed, so a key keeps any leading blank,
 						// and a value list keeps blanks around items after the first comma.
-						dictionary.Add(array2[0], array2[1].Trim().Split(',').ToList());
+						dictionary.Add(parts[0], parts[1].Trim().Split(',').ToList());
 					}
 				}
 			}
@@ -77,17 +77,17 @@ namespace Torvarix.Crm.TapiInterface.Configurator
 		/// </summary>
 		public static string GetTapiAttributes(LocalPluginContext context, string direction)
 		{
-			XElement xElement = new XElement((XName)"entitylist");
+			XElement entityList = new XElement("entitylist");
 			foreach (KeyValuePair<string, List<string>> tapiAttribute in GetTapiAttributeList(context, direction))
 			{
-				XElement xElement2 = new XElement((XName)"attributes");
-				xElement.Add(new XElement((XName)"entity", new object[2] { new XAttribute((XName)"logicalName", tapiAttribute.Key), xElement2 }));
+				XElement attributes = new XElement("attributes");
+				entityList.Add(new XElement("entity", new object[2] { new XAttribute("logicalName", tapiAttribute.Key), attributes }));
 				foreach (string item in tapiAttribute.Value)
 				{
-					xElement2.Add(new XElement((XName)"attribute", (object)new XAttribute((XName)"logicalName", item)));
+					attributes.Add(new XElement("attribute", new XAttribute("logicalName", item)));
 				}
 			}
-			return xElement.ToString(SaveOptions.DisableFormatting);
+			return entityList.ToString(SaveOptions.DisableFormatting);
 		}
 
 		public static string UpdateTapiAttributes(LocalPluginContext context, Dictionary<string, List<string>> entityList, string direction)
@@ -101,24 +101,24 @@ namespace Torvarix.Crm.TapiInterface.Configurator
 			// contact:[mobilephone]} becomes "account:telephone1,telephone2\ncontact:mobilephone".
 			// An empty dictionary yields an empty string, which is still stored.
 			string text = entityList.Aggregate(string.Empty, (string current1, KeyValuePair<string, List<string>> entity) => current1 + entity.Key + ":" + (entity.Value.Aggregate(string.Empty, (string current, string item) => current + "," + item).Trim(new char[1] { ',' }) + "\n")).Trim();
-			Entity entity2 = new Entity("donau_configuration");
-			entity2.Attributes.Add("donau_value_str", (object)text);
+			Entity configuration = new Entity("donau_configuration");
+			configuration.Attributes.Add("donau_value_str", text);
 			// Creates the record on first save; otherwise updates the first match only, so further
 			// records with the same name stay as they are.
 			if (entityCollection.Entities.Count <= 0 || !entityCollection.Entities.First().Contains("donau_configurationid"))
 			{
 				// Name and option values are set only on create; an update touches nothing but the
 				// stored text and keeps the existing classification.
-				entity2.Attributes["donau_application_opt"] = (object)new OptionSetValue(946410002);
-				entity2.Attributes["donau_name"] = (object)(direction + "callPhoneFields");
-				entity2.Attributes["donau_datatype_opt"] = (object)new OptionSetValue(946410000);
-				context.OrganizationServiceSystem.Create(entity2);
+				configuration.Attributes["donau_application_opt"] = new OptionSetValue(946410002);
+				configuration.Attributes["donau_name"] = (direction + "callPhoneFields");
+				configuration.Attributes["donau_datatype_opt"] = new OptionSetValue(946410000);
+				context.OrganizationServiceSystem.Create(configuration);
 			}
 			else
 			{
-				Guid val = (Guid)entityCollection.Entities.First()["donau_configurationid"];
-				entity2.Attributes.Add("donau_configurationid", (object)val);
-				context.OrganizationServiceSystem.Update(entity2);
+				Guid configurationId = (Guid)entityCollection.Entities.First()["donau_configurationid"];
+				configuration.Attributes.Add("donau_configurationid", configurationId);
+				context.OrganizationServiceSystem.Update(configuration);
 			}
 			return text;
 		}
@@ -131,16 +131,16 @@ namespace Torvarix.Crm.TapiInterface.Configurator
 		{
 			// RetrieveAsIfPublished false returns published metadata only, so unpublished new
 			// fields are not offered.
-			RetrieveEntityResponse val = (RetrieveEntityResponse)context.OrganizationServiceSystem.Execute(new RetrieveEntityRequest
+			RetrieveEntityResponse response = (RetrieveEntityResponse)context.OrganizationServiceSystem.Execute(new RetrieveEntityRequest
 			{
 				EntityFilters = EntityFilters.Attributes,
 				LogicalName = "phonecall",
 				RetrieveAsIfPublished = false
 			});
-			XElement xElement = new XElement((XName)"attributes");
-			XElement xElement2 = new XElement((XName)"entitylist", (object)new XElement((XName)"entity", new object[2] { new XAttribute((XName)"logicalName", (object)val.EntityMetadata.LogicalName), xElement }));
+			XElement attributes = new XElement("attributes");
+			XElement entityList = new XElement("entitylist", new XElement("entity", new object[2] { new XAttribute("logicalName", response.EntityMetadata.LogicalName), attributes }));
 			int userLcid = Tools.GetUserLcid(context);
-			foreach (AttributeMetadata attribute in val.EntityMetadata.Attributes)
+			foreach (AttributeMetadata attribute in response.EntityMetadata.Attributes)
 			{
 				// IsCustomizable is a managed property read through Value; the type filter follows
 				// it.
@@ -152,17 +152,17 @@ namespace Torvarix.Crm.TapiInterface.Configurator
 					}
 					if (!ForbiddenAttributes.Contains(attribute.LogicalName))
 					{
-						xElement.Add(new XElement((XName)"attribute", new object[4]
+						attributes.Add(new XElement("attribute", new object[4]
 						{
-							new XAttribute((XName)"attributeType", attribute.AttributeType.ToString()),
-							new XAttribute((XName)"logicalName", (object)attribute.LogicalName),
-							new XAttribute((XName)"displayName", (object)Tools.GetLocalizedLabel(attribute.DisplayName, userLcid)),
+							new XAttribute("attributeType", attribute.AttributeType.ToString()),
+							new XAttribute("logicalName", attribute.LogicalName),
+							new XAttribute("displayName", Tools.GetLocalizedLabel(attribute.DisplayName, userLcid)),
 							Tools.GetLocalizedLabel(attribute.Description, userLcid)
 						}));
 					}
 				}
 			}
-			return xElement2.ToString(SaveOptions.DisableFormatting);
+			return entityList.ToString(SaveOptions.DisableFormatting);
 		}
 
 		/// <summary>
@@ -171,60 +171,60 @@ namespace Torvarix.Crm.TapiInterface.Configurator
 		/// </summary>
 		public static string GetPhoneTimeFields(LocalPluginContext context)
 		{
-			XElement xElement = new XElement((XName)"phoneTimeFields");
-			EntityCollection val = context.OrganizationServiceSystem.RetrieveMultiple(new FetchExpression("\u003cfetch mapping='logical' version='1.0' \u003e\u003centity name='donau_configuration'\u003e\u003cattribute name='donau_value_str' /\u003e\u003cfilter \u003e\u003ccondition value='946410002' attribute='donau_application_opt' operator='eq' /\u003e\u003ccondition value='PhonecallTime' attribute='donau_name' operator='eq' /\u003e\u003c/filter\u003e\u003c/entity\u003e\u003c/fetch\u003e"));
-			if (val.Entities.Count > 0 && val.Entities.First().Contains("donau_value_str"))
+			XElement phoneTimeFields = new XElement("phoneTimeFields");
+			EntityCollection result = context.OrganizationServiceSystem.RetrieveMultiple(new FetchExpression("\u003cfetch mapping='logical' version='1.0' \u003e\u003centity name='donau_configuration'\u003e\u003cattribute name='donau_value_str' /\u003e\u003cfilter \u003e\u003ccondition value='946410002' attribute='donau_application_opt' operator='eq' /\u003e\u003ccondition value='PhonecallTime' attribute='donau_name' operator='eq' /\u003e\u003c/filter\u003e\u003c/entity\u003e\u003c/fetch\u003e"));
+			if (result.Entities.Count > 0 && result.Entities.First().Contains("donau_value_str"))
 			{
-				string[] array = ((string)val.Entities.First()["donau_value_str"]).Split('\n');
+				string[] array = ((string)result.Entities.First()["donau_value_str"]).Split('\n');
 				foreach (string text in array)
 				{
 					// Unlike the phone-field list, each line is trimmed before splitting, so
 					// "\r\n" separators and surrounding blanks do not break the key match.
-					string[] array2 = text.Trim().Split(':');
-					if (array2.Length != 2)
+					string[] parts = text.Trim().Split(':');
+					if (parts.Length != 2)
 					{
 						continue;
 					}
 					// Unknown keys are ignored, and a repeated key adds a second element of the
 					// same name instead of replacing the first.
-					switch (array2[0])
+					switch (parts[0])
 					{
 					case "phonecallstart":
-						xElement.Add(new XElement((XName)"start", (object)array2[1].Trim()));
+						phoneTimeFields.Add(new XElement("start", parts[1].Trim()));
 						break;
 					case "phonecallend":
-						xElement.Add(new XElement((XName)"end", (object)array2[1].Trim()));
+						phoneTimeFields.Add(new XElement("end", parts[1].Trim()));
 						break;
 					case "phonecallduration":
-						xElement.Add(new XElement((XName)"duration", (object)array2[1].Trim()));
+						phoneTimeFields.Add(new XElement("duration", parts[1].Trim()));
 						break;
 					}
 				}
 			}
-			return xElement.ToString(SaveOptions.DisableFormatting);
+			return phoneTimeFields.ToString(SaveOptions.DisableFormatting);
 		}
 
 		public static void SetPhoneTimeFields(LocalPluginContext context, string startField, string endField, string durationField)
 		{
-			EntityCollection val = context.OrganizationServiceSystem.RetrieveMultiple(new FetchExpression("\u003cfetch mapping='logical' version='1.0' \u003e\u003centity name='donau_configuration'\u003e\u003cattribute name='donau_configurationid' /\u003e\u003cfilter \u003e\u003ccondition value='946410002' attribute='donau_application_opt' operator='eq' /\u003e\u003ccondition value='PhonecallTime' attribute='donau_name' operator='eq' /\u003e\u003c/filter\u003e\u003c/entity\u003e\u003c/fetch\u003e"));
+			EntityCollection result = context.OrganizationServiceSystem.RetrieveMultiple(new FetchExpression("\u003cfetch mapping='logical' version='1.0' \u003e\u003centity name='donau_configuration'\u003e\u003cattribute name='donau_configurationid' /\u003e\u003cfilter \u003e\u003ccondition value='946410002' attribute='donau_application_opt' operator='eq' /\u003e\u003ccondition value='PhonecallTime' attribute='donau_name' operator='eq' /\u003e\u003c/filter\u003e\u003c/entity\u003e\u003c/fetch\u003e"));
 			// Start and end are always written, even when empty; the duration line is left out
 			// when blank, so GetPhoneTimeFields then returns no duration element.
 			string text = "phonecallstart:" + startField + "\nphonecallend:" + endField + (string.IsNullOrWhiteSpace(durationField) ? string.Empty : ("\nphonecallduration:" + durationField));
-			Entity val2 = new Entity("donau_configuration");
-			val2.Attributes.Add("donau_value_str", (object)text);
+			Entity configuration = new Entity("donau_configuration");
+			configuration.Attributes.Add("donau_value_str", text);
 			// Same create-or-update rule as UpdateTapiAttributes: the first matching record wins
 			// and only its text is replaced.
-			if (val.Entities.Count <= 0 || !val.Entities.First().Contains("donau_configurationid"))
+			if (result.Entities.Count <= 0 || !result.Entities.First().Contains("donau_configurationid"))
 			{
-				val2.Attributes["donau_application_opt"] = (object)new OptionSetValue(946410002);
-				val2.Attributes["donau_name"] = (object)"PhonecallTime";
-				val2.Attributes["donau_datatype_opt"] = (object)new OptionSetValue(946410000);
-				context.OrganizationServiceSystem.Create(val2);
+				configuration.Attributes["donau_application_opt"] = new OptionSetValue(946410002);
+				configuration.Attributes["donau_name"] = "PhonecallTime";
+				configuration.Attributes["donau_datatype_opt"] = new OptionSetValue(946410000);
+				context.OrganizationServiceSystem.Create(configuration);
 				return;
 			}
-			Guid val3 = (Guid)val.Entities.First()["donau_configurationid"];
-			val2.Attributes.Add("donau_configurationid", (object)val3);
-			context.OrganizationServiceSystem.Update(val2);
+			Guid configurationId = (Guid)result.Entities.First()["donau_configurationid"];
+			configuration.Attributes.Add("donau_configurationid", configurationId);
+			context.OrganizationServiceSystem.Update(configuration);
 		}
 
 		/// <summary>
@@ -234,91 +234,91 @@ namespace Torvarix.Crm.TapiInterface.Configurator
 		private static void AddRibbonDiff(string logicalName, XElement ribbonDiffNode)
 		{
 			ConfigLog.EventlogWrite(string.Concat("AddRibbonDiff - Start", Environment.NewLine, "LogicalName: ", logicalName, Environment.NewLine, "RibbonDiffNode: ", Environment.NewLine, (ribbonDiffNode == null) ? null : ribbonDiffNode.ToString()), EventLogEntryType.Information);
-			XElement val = (globalButton ? TapiMethods.GetCustomActionGlobalButtonXml(logicalName) : TapiMethods.GetCustomActionXml(logicalName));
+			XElement customActions = (globalButton ? TapiMethods.GetCustomActionGlobalButtonXml(logicalName) : TapiMethods.GetCustomActionXml(logicalName));
 			// A fragment is merged only when its root has the expected name, so any other root is
 			// skipped for that section.
-			if (val.Name.LocalName == "CustomActions")
+			if (customActions.Name.LocalName == "CustomActions")
 			{
-				XElement val2 = ribbonDiffNode.Element((XName)"CustomActions");
-				if (val2 == null)
+				XElement customActionsNode = ribbonDiffNode.Element("CustomActions");
+				if (customActionsNode == null)
 				{
-					val2 = new XElement((XName)"CustomActions");
-					ribbonDiffNode.Add((object)val2);
+					customActionsNode = new XElement("CustomActions");
+					ribbonDiffNode.Add(customActionsNode);
 				}
-				foreach (XElement item in val.Elements())
+				foreach (XElement item in customActions.Elements())
 				{
 					// Any existing matching element is removed before the add, so calling this
 					// again replaces entries rather than duplicating them.
-					Tools.RemoveDuplicate(val2, item);
-					val2.Add((object)item);
+					Tools.RemoveDuplicate(customActionsNode, item);
+					customActionsNode.Add(item);
 				}
 			}
-			XElement val3 = (globalButton ? TapiMethods.GetCommandDefinitionGlobalButtonXml(logicalName) : TapiMethods.GetCommandDefinitionXml(logicalName));
-			if (val3.Name.LocalName == "CommandDefinitions")
+			XElement commandDefinitions = (globalButton ? TapiMethods.GetCommandDefinitionGlobalButtonXml(logicalName) : TapiMethods.GetCommandDefinitionXml(logicalName));
+			if (commandDefinitions.Name.LocalName == "CommandDefinitions")
 			{
-				XElement val4 = ribbonDiffNode.Element((XName)"CommandDefinitions");
-				if (val4 == null)
+				XElement commandDefinitionsNode = ribbonDiffNode.Element("CommandDefinitions");
+				if (commandDefinitionsNode == null)
 				{
-					val4 = new XElement((XName)"CommandDefinitions");
-					ribbonDiffNode.Add((object)val4);
+					commandDefinitionsNode = new XElement("CommandDefinitions");
+					ribbonDiffNode.Add(commandDefinitionsNode);
 				}
-				foreach (XElement item2 in val3.Elements())
+				foreach (XElement item2 in commandDefinitions.Elements())
 				{
-					Tools.RemoveDuplicate(val4, item2);
-					val4.Add((object)item2);
+					Tools.RemoveDuplicate(commandDefinitionsNode, item2);
+					commandDefinitionsNode.Add(item2);
 				}
 			}
 			// RuleDefinitions is created up front because both display and enable rules nest
 			// beneath it, unlike the other sections.
-			XElement val5 = ribbonDiffNode.Element((XName)"RuleDefinitions");
-			if (val5 == null)
+			XElement ruleDefinitionsNode = ribbonDiffNode.Element("RuleDefinitions");
+			if (ruleDefinitionsNode == null)
 			{
-				val5 = new XElement((XName)"RuleDefinitions");
-				ribbonDiffNode.Add((object)val5);
+				ruleDefinitionsNode = new XElement("RuleDefinitions");
+				ribbonDiffNode.Add(ruleDefinitionsNode);
 			}
-			XElement val6 = (globalButton ? TapiMethods.GetDisplayRuleGlobalButtonXml(logicalName) : TapiMethods.GetDisplayRuleXml(logicalName));
-			if (val6.Name.LocalName == "DisplayRules")
+			XElement displayRules = (globalButton ? TapiMethods.GetDisplayRuleGlobalButtonXml(logicalName) : TapiMethods.GetDisplayRuleXml(logicalName));
+			if (displayRules.Name.LocalName == "DisplayRules")
 			{
-				XElement val7 = val5.Element((XName)"DisplayRules");
-				if (val7 == null)
+				XElement displayRulesNode = ruleDefinitionsNode.Element("DisplayRules");
+				if (displayRulesNode == null)
 				{
-					val7 = new XElement((XName)"DisplayRules");
-					val5.Add((object)val7);
+					displayRulesNode = new XElement("DisplayRules");
+					ruleDefinitionsNode.Add(displayRulesNode);
 				}
-				foreach (XElement item3 in val6.Elements())
+				foreach (XElement item3 in displayRules.Elements())
 				{
-					Tools.RemoveDuplicate(val7, item3);
-					val7.Add((object)item3);
-				}
-			}
-			XElement val8 = (globalButton ? TapiMethods.GetEnableRuleGlobalButtonXml(logicalName) : TapiMethods.GetEnableRuleXml(logicalName));
-			if (val8.Name.LocalName == "EnableRules")
-			{
-				XElement val9 = val5.Element((XName)"EnableRules");
-				if (val9 == null)
-				{
-					val9 = new XElement((XName)"EnableRules");
-					val5.Add((object)val9);
-				}
-				foreach (XElement item4 in val8.Elements())
-				{
-					Tools.RemoveDuplicate(val9, item4);
-					val9.Add((object)item4);
+					Tools.RemoveDuplicate(displayRulesNode, item3);
+					displayRulesNode.Add(item3);
 				}
 			}
-			XElement val10 = (globalButton ? TapiMethods.GetLocLabelsGlobalButtonXml(logicalName) : TapiMethods.GetLocLabelsXml(logicalName));
-			if (val10.Name.LocalName == "LocLabels")
+			XElement enableRules = (globalButton ? TapiMethods.GetEnableRuleGlobalButtonXml(logicalName) : TapiMethods.GetEnableRuleXml(logicalName));
+			if (enableRules.Name.LocalName == "EnableRules")
 			{
-				XElement val11 = ribbonDiffNode.Element(XName.Get("LocLabels"));
-				if (val11 == null)
+				XElement enableRulesNode = ruleDefinitionsNode.Element("EnableRules");
+				if (enableRulesNode == null)
 				{
-					val11 = new XElement((XName)"LocLabels");
-					ribbonDiffNode.Add((object)val11);
+					enableRulesNode = new XElement("EnableRules");
+					ruleDefinitionsNode.Add(enableRulesNode);
 				}
-				foreach (XElement item5 in val10.Elements())
+				foreach (XElement item4 in enableRules.Elements())
 				{
-					Tools.RemoveDuplicate(val11, item5);
-					val11.Add((object)item5);
+					Tools.RemoveDuplicate(enableRulesNode, item4);
+					enableRulesNode.Add(item4);
+				}
+			}
+			XElement locLabels = (globalButton ? TapiMethods.GetLocLabelsGlobalButtonXml(logicalName) : TapiMethods.GetLocLabelsXml(logicalName));
+			if (locLabels.Name.LocalName == "LocLabels")
+			{
+				XElement locLabelsNode = ribbonDiffNode.Element("LocLabels");
+				if (locLabelsNode == null)
+				{
+					locLabelsNode = new XElement("LocLabels");
+					ribbonDiffNode.Add(locLabelsNode);
+				}
+				foreach (XElement item5 in locLabels.Elements())
+				{
+					Tools.RemoveDuplicate(locLabelsNode, item5);
+					locLabelsNode.Add(item5);
 				}
 			}
 			ConfigLog.EventlogWrite(string.Concat("AddRibbonDiff - Ende", Environment.NewLine, "LogicalName: ", logicalName, Environment.NewLine, "RibbonDiffNode: ", Environment.NewLine, (ribbonDiffNode == null) ? null : ribbonDiffNode.ToString()), EventLogEntryType.Information);
