@@ -173,14 +173,14 @@ namespace CrmTapiManager
         {
             // Semicolons and line breaks both end an instruction, so a script can be written on
             // one line or on many. Blank pieces are dropped after trimming.
-            char[] charsToTrim = { ';', '\r', '\n' };
+            char[] separators = { ';', '\r', '\n' };
 
             var tmpList = new List<string>();
 
             InstrList.Clear();
             if (!string.IsNullOrEmpty(Algo))
             {
-                var list = Algo.Trim().Split(charsToTrim);
+                var list = Algo.Trim().Split(separators);
 
                 tmpList.AddRange(
                                  list.Select(item => item.Trim()).Where(

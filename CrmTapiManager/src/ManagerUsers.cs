@@ -425,12 +425,12 @@ namespace CrmTapiManager
                 //
                 // der Socket wird an eine IP-Adresse und einen Port gebunden.
                 //
-                var tesingep = (IPEndPoint)localEndPoint;
+                var listenEndPoint = (IPEndPoint)localEndPoint;
                 try
                 {
                     // A failed bind is only logged; execution continues to Listen. The IsBound
                     // check further down then decides whether to try again.
-                    _listenSocket.Bind(tesingep);
+                    _listenSocket.Bind(listenEndPoint);
                     _tapiLog.Log(EventLogEntryType.Information, "ManagerUsers - Start - Bind erfolgreich" + Environment.NewLine +
                         "isBound: " + _listenSocket.IsBound + Environment.NewLine +
                         "Connected: " + _listenSocket.Connected, System.Threading.Thread.CurrentThread.ManagedThreadId, 4);
@@ -521,7 +521,7 @@ namespace CrmTapiManager
                         // This is the second bind attempt on the same socket object. If it fails,
                         // Start returns before the accept loop begins, and no connection is ever
                         // accepted.
-                        _listenSocket.Bind(tesingep);
+                        _listenSocket.Bind(listenEndPoint);
                         _tapiLog.Log(System.Diagnostics.EventLogEntryType.Information, "ManagerUsers - Start - erneutes Bind erfolgreich");
                         //
                         // Nach dem Binden muss ein Listen-Befehl
@@ -586,7 +586,7 @@ namespace CrmTapiManager
                                     // This rebind is tried once per loop pass, after a 100 ms
                                     // pause. If it fails, the loop is left for good and the
                                     // listener stops.
-                                    _listenSocket.Bind(tesingep);
+                                    _listenSocket.Bind(listenEndPoint);
                                     _tapiLog.Log(System.Diagnostics.EventLogEntryType.Information, "ManagerUsers - Start - erneutes Bind erfolgreich");
                                     //
                                     // Nach dem Binden muss ein Listen-Befehl
