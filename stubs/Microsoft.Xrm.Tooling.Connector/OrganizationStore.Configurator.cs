@@ -1,5 +1,5 @@
 // Stand-in for a Dynamics CRM organisation (see OrganizationStore.cs): the requests the configurator plug-in
-// (part 004) sends. Entity metadata comes from the entity definitions; an entity is customizable when the
+// (Torvarix.Crm.TapiInterface.Configurator) sends. Entity metadata comes from the entity definitions; an entity is customizable when the
 // organisation's "entity" table holds a record for it (its id is the MetadataId, originallocalizedname the display
 // name). ExportSolution builds a real solution zip whose customizations.xml holds the solution's entities with
 // their main forms (systemform) and ribbon diffs (ribbondiff rows: entity, rdx = one ribbon element; no entity =

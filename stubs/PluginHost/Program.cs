@@ -1,4 +1,4 @@
-// Example host of the configurator plug-in (part 004), in the CRM's place: it does the CRM's part only. Over the
+// Example host of the configurator plug-in (Torvarix.Crm.TapiInterface.Configurator), in the CRM's place: it does the CRM's part only. Over the
 // CRM stand-in's organisation file it runs the RetrieveMultiple on donau_automation whose condition carries the
 // request, builds the post-operation execution context and the service provider (tracing, and the organization
 // services of the calling user and of the SYSTEM user), runs the plug-in step and prints its answer.

@@ -1,4 +1,4 @@
-// Tests of the configurator plug-in (part 004): each command group through the plug-in step as its example host
+// Tests of the configurator plug-in (Torvarix.Crm.TapiInterface.Configurator): each command group through the plug-in step as its example host
 // (stubs/PluginHost) joins it, on a copy of the shipped organisation; and the rules beneath.
 using System;
 using System.Collections.Generic;

@@ -15,7 +15,7 @@ using CRMTapiInterface.Tests.Manager;
 namespace CRMTapiInterface.Tests.Jobs
 {
     /// <summary>
-    /// The manager as 003 joins it (TapiClientManager started on a copy of the organisation, ManagerUsers listening),
+    /// The manager as CRMTapiManagerService joins it (TapiClientManager started on a copy of the organisation, ManagerUsers listening),
     /// on a free loopback port; the organisation gets one user line record per (user, line).
     /// </summary>
     internal sealed class Manager : IDisposable
@@ -48,7 +48,7 @@ namespace CRMTapiInterface.Tests.Jobs
             // each test assigns its own lines
             foreach (var line in Records("donau_tapiinterface").Where(r => (string)r.Element("donau_configtype") == "4"))
                 Crm.Delete("donau_tapiinterface", (Guid)line.Attribute("id"));
-            // started as 003 starts it; its start fetches the phone numbers on a thread of its own
+            // started as CRMTapiManagerService starts it; its start fetches the phone numbers on a thread of its own
             Daten = new TapiClientManager(new object()) { ManagerVersionObj = new Version(8, 1, 0, 0) };
             var indexed = new ManualResetEventSlim();
             Daten.InitPhoneNumberTableFinished += (s, e) => indexed.Set();
@@ -89,7 +89,7 @@ namespace CRMTapiInterface.Tests.Jobs
 
         public Peer Connect() => new Peer(Port);
 
-        /// <summary>The WebSocket server as 003 builds it, on a free port (started on first use).</summary>
+        /// <summary>The WebSocket server as CRMTapiManagerService builds it, on a free port (started on first use).</summary>
         public Server_WebSockets WebSockets => _webSockets ?? (_webSockets = new Server_WebSockets(Daten, WebSocketPort, null, new object(), out _));
         public readonly int WebSocketPort = Connector.Connector.FreePort();
         private Server_WebSockets _webSockets;

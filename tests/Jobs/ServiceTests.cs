@@ -8,7 +8,7 @@ using static CRMTapiInterface.Tests.Jobs.IncallTests;
 
 namespace CRMTapiInterface.Tests.Jobs
 {
-    /// <summary>The jobs the service (003) runs on its timers, on the manager it was handed.</summary>
+    /// <summary>The jobs the service (CRMTapiManagerService) runs on its timers, on the manager it was handed.</summary>
     public class ServiceTests
     {
         private const BindingFlags Private = BindingFlags.Instance | BindingFlags.NonPublic;
