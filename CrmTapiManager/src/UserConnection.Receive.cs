@@ -392,13 +392,7 @@ namespace CrmTapiManager
                     {
                         try
                         {
-                            // TCP may deliver the bytes in parts, so the read goes on until all arrived.
-                            int read = 0, count;
-                            do
-                            {
-                                count = handler.Receive(receiveBytes, read, receiveBytes.Length - read, SocketFlags.None);
-                                read += count;
-                            } while (count > 0 && read < receiveBytes.Length);
+                            ReceiveFull(handler, receiveBytes);
                             WriteLog(EventLogEntryType.Information,
                                 @"Receive - Länge gelesen", 5, 7210);
                         }
@@ -451,13 +445,7 @@ namespace CrmTapiManager
                     byte[] receiveBytes = new byte[length];
                     if (handler != null && handler.Connected)
                     {
-                        // TCP may deliver the bytes in parts, so the read goes on until all arrived.
-                        int read = 0, count;
-                        do
-                        {
-                            count = handler.Receive(receiveBytes, read, receiveBytes.Length - read, SocketFlags.None);
-                            read += count;
-                        } while (count > 0 && read < receiveBytes.Length);
+                        ReceiveFull(handler, receiveBytes);
                         WriteLog(EventLogEntryType.Information,
                                  @"Receive - Nachricht gelesen", 5, 7220);
                     }
@@ -550,6 +538,20 @@ namespace CrmTapiManager
                         ex.Message + Environment.NewLine + @"Type: " + ex.GetType().Name);
                 ResetIncallClient(@"Receive - Exception");
             }
+        }
+
+        /// <summary>
+        /// TCP may deliver the bytes in parts, so the read goes on until the buffer is full or the
+        /// peer has closed.
+        /// </summary>
+        static void ReceiveFull(Socket handler, byte[] buffer)
+        {
+            int read = 0, count;
+            do
+            {
+                count = handler.Receive(buffer, read, buffer.Length - read, SocketFlags.None);
+                read += count;
+            } while (count > 0 && read < buffer.Length);
         }
 
         void ProcessIncallTestExt(TapiAction tapiActionObject, Socket handler)
