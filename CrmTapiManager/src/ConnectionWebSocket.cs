@@ -1228,13 +1228,20 @@ namespace CrmTapiManager
                                 case 2:
                                     this.WriteLog(EventLogEntryType.Information, "Outcall-Entity: contact");
                                     protocolParams.ContactId = tapiActionObject.OutcallEntityId;
-                                    IOrganizationService service = userClientKey.userService;
-                                    ColumnSet cols = new ColumnSet("parentcustomerid");
-                                    Entity contact = service.Retrieve("contact", tapiActionObject.OutcallEntityId, cols);
-                                    if (contact.Contains("parentcustomerid") && ((EntityReference)contact.Attributes["parentcustomerid"]).LogicalName == "account")
+                                    try
                                     {
-                                        this.WriteLog(EventLogEntryType.Information, "Outcall-Entity: account - parentcustomer from contact");
-                                        protocolParams.AccountId = ((EntityReference)contact.Attributes["parentcustomerid"]).Id;
+                                        IOrganizationService service = userClientKey.userService;
+                                        ColumnSet cols = new ColumnSet("parentcustomerid");
+                                        Entity contact = service.Retrieve("contact", tapiActionObject.OutcallEntityId, cols);
+                                        if (contact.Contains("parentcustomerid") && ((EntityReference)contact.Attributes["parentcustomerid"]).LogicalName == "account")
+                                        {
+                                            this.WriteLog(EventLogEntryType.Information, "Outcall-Entity: account - parentcustomer from contact");
+                                            protocolParams.AccountId = ((EntityReference)contact.Attributes["parentcustomerid"]).Id;
+                                        }
+                                    }
+                                    catch (Exception ex)
+                                    {
+                                        this.WriteLog(EventLogEntryType.Error, "ProcessWSOutcall - parentcustomer from contact" + Environment.NewLine + ex.Message + Environment.NewLine + "ExceptionType: " + ex.GetType().Name + Environment.NewLine);
                                     }
                                     break;
                                 case 4:

@@ -48,6 +48,12 @@ namespace CRMTapiInterface.Tests.Jobs
                 Assert.Equal("c3a7d9e4-2f6b-4a43-8d5c-8e1f3b4a5c63", (string)record.Element("donau_account_id"));
                 form.Send("endoutcall", ("userid", Manager.Anna), ("line", "Line 201"), ("calledNumber", "0891234567"));
                 Assert.Equal("Line 201", (string)connector.Next("endoutcall").Element("line"));
+                // a contact that the CRM no longer holds is dialled and recorded all the same
+                form.Send("outcall", ("userid", Manager.Anna), ("organisation", "torvarixdemo"), ("line", "Line 201"), ("phonecallVersion", "8.1.0.0"),
+                    ("calledNumber", "0891234568"), ("typecode", 2), ("entityid", "0e5c1a2b-3d4f-4a5b-9c6d-7e8f9a0b1c2d"));
+                Assert.Equal("0891234568", (string)connector.Next("outcall").Element("calledNumber"));
+                Assert.Contains(manager.Records("donau_tapiprotocol", r => (string)r.Element("donau_contact_id") == "0e5c1a2b-3d4f-4a5b-9c6d-7e8f9a0b1c2d"),
+                    r => (string)r.Element("donau_contact_id") == "0e5c1a2b-3d4f-4a5b-9c6d-7e8f9a0b1c2d");
             }
         }
 
