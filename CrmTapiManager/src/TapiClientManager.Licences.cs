@@ -444,10 +444,12 @@ namespace CrmTapiManager
             {
                 WriteLog(EventLogEntryType.Error, "StartFetchConfiguration - FetchConfiguration - Error:" + Environment.NewLine +
                     ex.Message + Environment.NewLine + "ExceptionType: " + ex.GetType().Name);
+                connectionerror = true;
             }
 
-            // Reached after a successful fetch or after a caught exception. A connection error
-            // triggers the entity availability action, but only while the manager is not closing.
+            // Reached after a successful fetch or after a caught exception. A connection error,
+            // an exception among them, triggers the entity availability action, but only while
+            // the manager is not closing.
             if (connectionerror)
             {
                 WriteLog(EventLogEntryType.Warning, "StartFetchConfiguration - FetchConfiguration - fehlgeschlagen");
