@@ -49,11 +49,12 @@ namespace CRMTapiInterface.Tests.Jobs
                 form.Send("endoutcall", ("userid", Manager.Anna), ("line", "Line 201"), ("calledNumber", "0891234567"));
                 Assert.Equal("Line 201", (string)connector.Next("endoutcall").Element("line"));
                 // a contact that the CRM no longer holds is dialled and recorded all the same
+                const string goneContact = "0e5c1a2b-3d4f-4a5b-9c6d-7e8f9a0b1c2d";
                 form.Send("outcall", ("userid", Manager.Anna), ("organisation", "torvarixdemo"), ("line", "Line 201"), ("phonecallVersion", "8.1.0.0"),
-                    ("calledNumber", "0891234568"), ("typecode", 2), ("entityid", "0e5c1a2b-3d4f-4a5b-9c6d-7e8f9a0b1c2d"));
+                    ("calledNumber", "0891234568"), ("typecode", 2), ("entityid", goneContact));
                 Assert.Equal("0891234568", (string)connector.Next("outcall").Element("calledNumber"));
-                Assert.Contains(manager.Records("donau_tapiprotocol", r => (string)r.Element("donau_contact_id") == "0e5c1a2b-3d4f-4a5b-9c6d-7e8f9a0b1c2d"),
-                    r => (string)r.Element("donau_contact_id") == "0e5c1a2b-3d4f-4a5b-9c6d-7e8f9a0b1c2d");
+                bool WithGoneContact(System.Xml.Linq.XElement r) => (string)r.Element("donau_contact_id") == goneContact;
+                Assert.Contains(manager.Records("donau_tapiprotocol", WithGoneContact), WithGoneContact);
             }
         }
 
